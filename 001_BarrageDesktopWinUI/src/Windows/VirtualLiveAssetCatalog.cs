@@ -1,0 +1,34 @@
+using System.IO.Compression;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Barrage.Contracts;
+using SharpCompress.Archives;
+using SharpCompress.Archives.Rar;
+
+namespace Barrage.Desktop.WinUI.Windows;
+
+/// <summary>
+/// One catalog entry per downloadable asset; Package and Background describe what gets fetched
+/// alongside the entry itself.
+/// </summary>
+internal sealed record VirtualLiveAssetCatalogItem(
+    string Id,
+    string Type,
+    string Name,
+    string Description,
+    string CoverUrl,
+    VirtualLiveAssetPackage Package,
+    VirtualLiveAssetBackground Background);
+
+internal sealed record VirtualLiveAssetCatalog(IReadOnlyList<VirtualLiveAssetCatalogItem> Assets);
+
+/// <summary>
+/// Ties a catalog entry to its on-disk copy: Root holds the files, EntryPath and BackgroundPath
+/// point into them.
+/// </summary>
+internal sealed record VirtualLiveInstalledAsset(
+    VirtualLiveAssetCatalogItem Item,
+    string Root,
+    string EntryPath,
+    string BackgroundPath);
