@@ -13,7 +13,7 @@ public sealed class CaptureCoordinator : IAsyncDisposable
     private readonly SemaphoreSlim _lifecycle = new(1, 1);
     private readonly object _gate = new();
 
-    private CaptureState _state = CaptureState.Idle;
+    private CaptureState _state = CaptureState.Stopped;
     private CaptureMode? _activeMode;
     private CaptureMode? _targetMode;
     private string? _sessionId;
@@ -46,7 +46,7 @@ public sealed class CaptureCoordinator : IAsyncDisposable
                 // capturing) is a no-op; anything else must go through SwitchModeAsync.
                 if (_activeMode is not null)
                 {
-                    if (_state == CaptureState.Capturing && _activeMode == mode &&
+                    if (_state == CaptureState.Running && _activeMode == mode &&
                         _sessionId == context.SessionId)
                         return;
                     throw new InvalidOperationException(
@@ -67,7 +67,7 @@ public sealed class CaptureCoordinator : IAsyncDisposable
                     _activeMode = mode;
                     _targetMode = null;
                     _sessionId = context.SessionId;
-                    _state = CaptureState.Capturing;
+                    _state = CaptureState.Running;
                 }
             }
             catch (Exception ex)
@@ -99,7 +99,7 @@ public sealed class CaptureCoordinator : IAsyncDisposable
             {
                 // Repeating the current mode and session is a no-op, so a switch is not forced to
                 // stop and restart the same adapter.
-                if (_state == CaptureState.Capturing && _activeMode == targetMode &&
+                if (_state == CaptureState.Running && _activeMode == targetMode &&
                     _sessionId == context.SessionId)
                     return;
                 previousMode = _activeMode;
@@ -139,7 +139,7 @@ public sealed class CaptureCoordinator : IAsyncDisposable
                     _activeMode = targetMode;
                     _targetMode = null;
                     _sessionId = context.SessionId;
-                    _state = CaptureState.Capturing;
+                    _state = CaptureState.Running;
                 }
             }
             catch (Exception ex)
@@ -165,11 +165,11 @@ public sealed class CaptureCoordinator : IAsyncDisposable
             lock (_gate)
             {
                 activeMode = _activeMode;
-                // Stopping with nothing active resets to Idle, which also clears a Failed state
+                // Stopping with nothing active resets to Stopped, which also clears a Failed state
                 // left by an earlier start error; the last error text is kept.
                 if (activeMode is null)
                 {
-                    _state = CaptureState.Idle;
+                    _state = CaptureState.Stopped;
                     _targetMode = null;
                     _sessionId = null;
                     return;
@@ -188,7 +188,7 @@ public sealed class CaptureCoordinator : IAsyncDisposable
                     _activeMode = null;
                     _targetMode = null;
                     _sessionId = null;
-                    _state = CaptureState.Idle;
+                    _state = CaptureState.Stopped;
                 }
             }
             catch (Exception ex)

@@ -2,31 +2,6 @@ using System.Threading.Channels;
 
 namespace Barrage.Contracts;
 
-public enum CaptureMode
-{
-    WebMessageListener,
-    TikTokJsHook
-}
-
-public enum CaptureState
-{
-    Unknown,
-    Online,
-    Offline,
-    Closed,
-    Error
-}
-
-/// <summary>
-/// Sequence and ReceivedAt are carried as given; Payload holds the raw frame bytes.
-/// </summary>
-public sealed record RawLiveFrame(
-    string SessionId,
-    long Sequence,
-    Uri? SourceUrl,
-    byte[] Payload,
-    DateTimeOffset ReceivedAt);
-
 public sealed record CaptureContext(
     string SessionId,
     Func<Uri, bool> AcceptsSource,
@@ -55,7 +30,7 @@ public sealed record CaptureContext(
 public sealed record CaptureHealth(
     CaptureMode Mode,
     CaptureState State,
-    string SessionId,
+    string? SessionId,
     DateTimeOffset? LastFrameReceivedAt,
     long AcceptedFrameCount,
     long RejectedFrameCount,

@@ -35,7 +35,7 @@ public sealed class SunnyNetCaptureAdapter(ISunnyNetCaptureTransport transport, 
     private long _rejected;
     private string? _lastError;
 
-    public CaptureMode Mode => CaptureMode.SunnyNetExplicitProxy;
+    public CaptureMode Mode => CaptureMode.SunnyNet;
 
     public Task StartAsync(CaptureContext context, CancellationToken cancellationToken)
     {
@@ -200,7 +200,7 @@ public sealed class SunnyNetCaptureAdapter(ISunnyNetCaptureTransport transport, 
                 // session or of a stop.
                 if (_generation == generation)
                 {
-                    _state = CaptureState.Faulted;
+                    _state = CaptureState.Failed;
                     _lastError = cleanupFailure is null
                         ? exception.Message
                         : $"{exception.Message}; cleanup failed: {cleanupFailure.Message}";

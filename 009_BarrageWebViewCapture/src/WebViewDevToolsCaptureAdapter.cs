@@ -25,7 +25,7 @@ public sealed class WebViewDevToolsCaptureAdapter(IWebViewDevToolsTransport tran
     private long _accepted;
     private long _rejected;
     private string? _lastError;
-    public CaptureMode Mode => CaptureMode.WebView2DevToolsProtocol;
+    public CaptureMode Mode => CaptureMode.WebViewDevTools;
 
     public Task StartAsync(CaptureContext context, CancellationToken cancellationToken)
     {
@@ -194,7 +194,7 @@ public sealed class WebViewDevToolsCaptureAdapter(IWebViewDevToolsTransport tran
             {
                 if (_generation == generation)
                 {
-                    _state = CaptureState.Faulted;
+                    _state = CaptureState.Failed;
                     _lastError = exception.Message;
                     _context = null;
                 }
