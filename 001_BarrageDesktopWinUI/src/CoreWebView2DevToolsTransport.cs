@@ -684,7 +684,7 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
             // Fetch endpoints are remembered until loading finishes. The body can only be read
             // once the load has completed.
             if (!string.IsNullOrWhiteSpace(requestId) && !string.IsNullOrWhiteSpace(url) &&
-                GetLiveFrameKind(url) == LiveFrameKind.FetchResponse)
+                GetLiveFrameKind(url) == LiveFrameKind.Response)
             {
                 _fetchUrls[requestId] = url;
                 _lastResponsePath = SanitizedPath(url);
@@ -805,7 +805,7 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
 
             Interlocked.Increment(ref _responseBodyCapturedCount);
             Interlocked.Increment(ref _framesDispatchedCount);
-            await DispatchAsync(handler, new DevToolsWebSocketFrame(url, 2, base64, LiveFrameKind.FetchResponse))
+            await DispatchAsync(handler, new DevToolsWebSocketFrame(url, 2, base64, LiveFrameKind.Response))
                 .ConfigureAwait(false);
         }
         catch (JsonException exception)
@@ -859,11 +859,11 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
             (uri.Host.StartsWith("im-ws-", StringComparison.OrdinalIgnoreCase) &&
              uri.AbsolutePath.Equals("/ws/v2", StringComparison.OrdinalIgnoreCase)))
         {
-            return LiveFrameKind.WebSocket;
+            return LiveFrameKind.PushFrame;
         }
 
         return uri.AbsolutePath.Contains("/webcast/im/fetch", StringComparison.OrdinalIgnoreCase)
-            ? LiveFrameKind.FetchResponse
+            ? LiveFrameKind.Response
             : null;
     }
 

@@ -24,7 +24,7 @@ public static class LegacyLiveEventSerializer
                 {
                     // Field names and casing mirror the older wire format that connected games
                     // expect. Renaming one breaks those games even though the code still compiles.
-                    type = (int)MessageType.ChatText,
+                    Type = (int)MessageType.ChatText,
                     Data = new
                     {
                         platform, MsgId = chat.MessageId, Uid = chat.UserId,
@@ -43,7 +43,7 @@ public static class LegacyLiveEventSerializer
             {
                 new
                 {
-                    type = (int)MessageType.LikeText,
+                    Type = (int)MessageType.LikeText,
                     Data = new
                     {
                         platform, MsgId = like.MessageId, Uid = like.UserId,
@@ -51,7 +51,7 @@ public static class LegacyLiveEventSerializer
                         anchor_nickname = anchorNickname, RoomId = like.RoomId, like.SecUid,
                         NickName = like.NickName, Avatar = like.Avatar,
                         PayGrade = like.UserMetadata?.PayGrade ?? 0,
-                        FansClubLevel = like.UserMetadata?.FansClubLevel ?? 0, like.Count,
+                        FansClubLevel = like.UserMetadata?.FansClubLevel ?? 0, LikeCount = like.Count,
                         TimeSpan = Timestamp(like)
                     }
                 }
@@ -60,7 +60,7 @@ public static class LegacyLiveEventSerializer
             {
                 new
                 {
-                    type = (int)MessageType.Welcome,
+                    Type = (int)MessageType.Welcome,
                     Data = new
                     {
                         platform, MsgId = member.MessageId, Uid = member.UserId,
@@ -83,14 +83,14 @@ public static class LegacyLiveEventSerializer
         // The outer message always uses the event's own count. Only the paid type-4 message uses
         // the filter's quantity.
         var data = GiftData(gift, gift.Count, anchorTiktokId, anchorNickname, platform);
-        if (filter == null) return new object[] { new { type = (int)MessageType.GiftText, Data = data } };
+        if (filter == null) return new object[] { new { Type = (int)MessageType.GiftText, Data = data } };
         // The filter runs on the current clock time, not on the event's timestamp.
         var result = filter.Process(gift, DateTimeOffset.UtcNow);
         // The outer projection already contains the exact cost for the leading
         // cost snapshot. The main process must charge it, but a 2 || 8 pair
         // still sends only 8 to games; a direct type-4 charges the same quantity.
         if (result.ChargeEventId!=null) data["charge_event_id"]=result.ChargeEventId;
-        var outer=new { type = (int)MessageType.GiftText, Data = data };
+        var outer=new { Type = (int)MessageType.GiftText, Data = data };
         // When the filter gives no type-4 event, only the outer gift message is sent. It still
         // carries charge_event_id if one was assigned.
         if (!result.EmitType4 || result.Event == null) return new object[]{ outer };
@@ -98,7 +98,7 @@ public static class LegacyLiveEventSerializer
         charge.Add("charge_event_id",result.ChargeEventId);
         // The paid message comes first, then the plain gift message. Both share the same
         // charge_event_id.
-        return new object[]{ new { type = (int)MessageType.PaidGiftText, Data = charge }, outer };
+        return new object[]{ new { Type = (int)MessageType.PaidGiftText, Data = charge }, outer };
     }
 
     private static Dictionary<string, object> GiftData(GiftEvent gift, long giftCount,

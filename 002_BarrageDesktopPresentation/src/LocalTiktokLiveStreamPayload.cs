@@ -73,3 +73,24 @@ public sealed record LocalTiktokLiveStreamPayload(
             candidates.Select(stream => LocalTiktokLiveStreamCandidate.From(stream, fallbackTiktokId)).ToArray());
     }
 }
+
+/// <summary>
+/// One distinct captured stream inside a LocalTiktokLiveStreamPayload, under camelCase JSON names.
+/// </summary>
+public sealed record LocalTiktokLiveStreamCandidate(
+    [property: JsonPropertyName("streamUrl")] string StreamUrl,
+    [property: JsonPropertyName("protocol")] string Protocol,
+    [property: JsonPropertyName("host")] string? Host,
+    [property: JsonPropertyName("roomId")] string? RoomId,
+    [property: JsonPropertyName("tiktokId")] string? TiktokId,
+    [property: JsonPropertyName("coverUrl")] string? CoverUrl,
+    [property: JsonPropertyName("expiresAt")] long? ExpiresAt,
+    [property: JsonPropertyName("capturedAt")] DateTimeOffset CapturedAt)
+{
+    /// <summary>
+    /// The stream's own TikTok ID wins; fallbackTiktokId is used only when it has none.
+    /// </summary>
+    public static LocalTiktokLiveStreamCandidate From(TiktokLiveStreamInfo stream, string? fallbackTiktokId = null) =>
+        new(stream.StreamUrl, stream.Protocol, stream.Host, stream.RoomId, stream.TiktokId ?? fallbackTiktokId,
+            stream.CoverUrl, stream.ExpiresAt, stream.CapturedAt);
+}

@@ -1,5 +1,3 @@
-using Barrage.Contracts.Models;
-using Barrage.Contracts.Services;
 using System.Text.Json;
 
 namespace Barrage.Desktop.Presentation;

@@ -30,7 +30,8 @@ public sealed class EventPipeline : IAsyncDisposable
         _options.Validate();
         _critical = CreateChannel(_options.CriticalCapacity);
         _normal = CreateChannel(_options.NormalCapacity);
-        _flushTask = FlushLoopAsync();
+        // A zero window merges nothing, so likes are queued as they come and no flush loop runs.
+        _flushTask = _options.LikeAggregationWindow > TimeSpan.Zero ? FlushLoopAsync() : Task.CompletedTask;
     }
 
     /// <summary>
@@ -56,7 +57,8 @@ public sealed class EventPipeline : IAsyncDisposable
             // else the normal one.
             return liveEvent switch
             {
-                LikeEvent like => EnqueueLikeAsync(like, cancellationToken),
+                LikeEvent like when _options.LikeAggregationWindow > TimeSpan.Zero =>
+                    EnqueueLikeAsync(like, cancellationToken),
                 _ => WriteAsync(
                     IsCritical(liveEvent)
                         ? _critical.Writer
@@ -102,8 +104,8 @@ public sealed class EventPipeline : IAsyncDisposable
                         _critical.Reader.WaitToReadAsync(linked.Token).AsTask(),
                         _normal.Reader.WaitToReadAsync(linked.Token).AsTask())
                     .ConfigureAwait(false);
-                cancellationToken.ThrowIfCancellationRequested();
-                if (completed != deadline)
+                // A cancelled reader still gets the events it already took; the next read throws.
+                if (completed != deadline && !cancellationToken.IsCancellationRequested)
                 {
                     // Awaiting the finished wait raises any channel completion error instead of
                     // leaving it unobserved.
@@ -238,7 +240,8 @@ public sealed class EventPipeline : IAsyncDisposable
         LikeEvent like,
         CancellationToken cancellationToken)
     {
-        var key = new LikeKey(like.SessionId, like.RoomId, like.UserId);
+        // Without a user id, the nickname tells viewers apart.
+        var key = new LikeKey(like.SessionId, like.RoomId, like.UserId, like.UserId is null ? like.NickName : null);
         while (true)
         {
             var now = DateTimeOffset.UtcNow;
@@ -425,7 +428,8 @@ public sealed class EventPipeline : IAsyncDisposable
     private readonly record struct LikeKey(
         string SessionId,
         string RoomId,
-        string UserId);
+        string? UserId,
+        string? NickName);
 
     private sealed class LikeAccumulator
     {

@@ -235,6 +235,9 @@ public sealed class WebViewDevToolsCaptureAdapter(IWebViewDevToolsTransport tran
                 }
             }
             await Task.WhenAll(callbacks).ConfigureAwait(false);
+            // Finished callbacks leave the set here too: their own removal needs the gate, which a
+            // stop that completes synchronously still holds.
+            lock (_gate) _callbacks.ExceptWith(callbacks);
         }
     }
 

@@ -29,6 +29,7 @@ public sealed partial class LoginPage : Page
         FlowDirection = App.Localization.FlowDirection;
         App.Localization.LanguageChanged += OnLanguageChanged;
         VersionText.Text = $"v{GetVersion()}";
+        RefreshLocalizedText();
         // Unloading cancels every in-flight request and navigation, then releases the client and
         // the language subscription.
         Unloaded += (_, _) =>
@@ -215,7 +216,7 @@ public sealed partial class LoginPage : Page
 
     private async void PasswordBox_KeyDown(object sender, KeyRoutedEventArgs e)
     {
-        if (e.Key != Windows.System.VirtualKey.Enter) return;
+        if (e.Key != global::Windows.System.VirtualKey.Enter) return;
         e.Handled = true;
         await LoginAsync();
     }
@@ -394,7 +395,7 @@ public sealed partial class LoginPage : Page
         return assembly.GetName().Version?.ToString(3) ?? "0.0.0";
     }
 
-    private AuthApiClient CreateAuthClient() => new(_sessionStore.GetOrCreateClientId(), GetVersion(), baseUrl: GetCompanionAuthBaseUrl());
+    private AuthApiClient CreateAuthClient() => new(_sessionStore.GetOrCreateClientId(), GetVersion(), companionBaseUrl: GetCompanionAuthBaseUrl());
 
     private static string GetCompanionAuthBaseUrl()
     {
@@ -435,6 +436,13 @@ public sealed partial class LoginPage : Page
 
     private void RefreshLocalizedText()
     {
+        ShowLoginButton.Content = L("login.button.show");
+        BackButton.Content = L("login.button.back");
+        UsernameBox.PlaceholderText = L("login.username.placeholder");
+        PasswordBox.PlaceholderText = L("login.password.placeholder");
+        RememberMeCheck.Content = L("login.remember_me");
+        LoginButton.Content = L("login.button.sign_in");
+        LoadingTitleText.Text = L("login.loading.title");
     }
 
 }

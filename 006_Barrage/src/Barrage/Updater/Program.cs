@@ -29,6 +29,9 @@ internal static class Program
                     // If the process has already gone, GetProcessById throws ArgumentException and
                     // the notice is shown at once.
                     watched.WaitForExit();
+                    // Mono returns from WaitForExit at once for a process it did not start, so the
+                    // exit is polled as well.
+                    while (!watched.HasExited) Thread.Sleep(200);
                 }
                 catch (ArgumentException)
                 {
