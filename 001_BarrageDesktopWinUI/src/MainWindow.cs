@@ -35,6 +35,7 @@ public sealed class MainWindow : Window
     private readonly Grid _root = new();
     private SignedInSession? _session;
     private AuthApiClient? _auth;
+    private DesktopSessionService? _desktopSession;
     private string? _boundTikTokId;
     private bool _isLive;
     private bool _connected;
@@ -75,6 +76,8 @@ public sealed class MainWindow : Window
         Closed += (_, _) =>
         {
             App.Localization.LanguageChanged -= OnLanguageChanged;
+            // The offline notice is sent before the app goes, for a few seconds at most.
+            EndDesktopSession("app_closed")?.Wait(TimeSpan.FromSeconds(3));
             _auth?.Dispose();
         };
         RefreshLocalizedText();
@@ -83,20 +86,40 @@ public sealed class MainWindow : Window
 
     /// <summary>
     /// The live allocation context of the desktop session; null while no desktop session has
-    /// been acquired (the shell does not acquire one yet).
+    /// been acquired.
     /// </summary>
-    public LiveAllocationContextTracker? AllocationContext { get; }
+    public LiveAllocationContextTracker? AllocationContext { get; private set; }
 
     /// <summary>
     /// Takes over the signed-in session from the sign-in page and moves on to the workspace.
     /// The credentials, when given, let GetValidAccessTokenAsync renew the token silently.
+    /// The desktop session is admitted first: a refusal throws the 40920 AuthApiException, which
+    /// the sign-in page shows with the server's reason.
     /// </summary>
-    public Task NavigateToWorkspaceAsync(string username, string account, string billingUsername, string? tiktokId,
+    public async Task NavigateToWorkspaceAsync(string username, string account, string billingUsername, string? tiktokId,
         string accessToken, DateTimeOffset expiresAt, StoredLoginCredentials? sessionCredentials, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         _session = new SignedInSession(username, account, billingUsername, accessToken, expiresAt, sessionCredentials);
         _boundTikTokId = tiktokId;
+        _auth ??= CreateAuthClient();
+        _desktopSession?.Dispose();
+        var desktopSession = new DesktopSessionService(_auth, _sessionStore.GetOrCreateClientId(), ClientVersion,
+            token => GetValidAccessTokenAsync(false, token), () => _boundTikTokId,
+            reason => HandleInvalidSessionAsync(reason), ExitForForcedSignOut);
+        _desktopSession = desktopSession;
+        try
+        {
+            await desktopSession.AcquireAsync(cancellationToken);
+        }
+        catch
+        {
+            desktopSession.Dispose();
+            _desktopSession = null;
+            _session = null;
+            throw;
+        }
+        AllocationContext = new LiveAllocationContextTracker(desktopSession.SessionId);
         _accountText.Text = username;
         _avatar.DisplayName = username;
         _avatar.ProfilePicture = null;
@@ -105,7 +128,6 @@ public sealed class MainWindow : Window
         RalnoVikLog.Write("auth", "signed in; workspace session started");
         // The workspace page and its login context join the build later; until then the session
         // stays here and the sign-in page keeps its place in the frame.
-        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -151,22 +173,24 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// Ends a session the service no longer accepts: the saved session is forgotten (remembered
-    /// credentials stay, so the form is filled in) and the sign-in page is shown again.
+    /// Ends a session the service no longer accepts: the desktop session goes offline, the saved
+    /// session is forgotten (remembered credentials stay, so the form is filled in) and the
+    /// sign-in page is shown again, with the reason when one is given.
     /// </summary>
-    public Task HandleInvalidSessionAsync()
+    public Task HandleInvalidSessionAsync(string? reason = null)
     {
         var done = new TaskCompletionSource();
         RunOnUiThread(() =>
         {
             try
             {
+                _ = EndDesktopSession("signed_out");
                 _session = null;
                 _sessionStore.Clear();
                 _sessionBar.Visibility = Visibility.Collapsed;
                 lock (_balanceGate) _balance = null;
                 RalnoVikLog.Write("auth", "session invalid; back to sign-in");
-                _frame.Navigate(typeof(LoginPage));
+                _frame.Navigate(typeof(LoginPage), reason);
                 done.SetResult();
             }
             catch (Exception exception)
@@ -320,12 +344,37 @@ public sealed class MainWindow : Window
         else DispatcherQueue.TryEnqueue(() => action());
     }
 
+    /// <summary>
+    /// Stops the heartbeat and sends the offline notice with the session's token; null when no
+    /// desktop session is running.
+    /// </summary>
+    private Task? EndDesktopSession(string reason)
+    {
+        var desktopSession = _desktopSession;
+        _desktopSession = null;
+        AllocationContext = null;
+        if (desktopSession is null) return null;
+        if (_session is { } session) return desktopSession.EndAsync(session.AccessToken, reason);
+        desktopSession.Dispose();
+        return null;
+    }
+
+    /// <summary>The server signed this device out: the exit notice is started, the app exits.</summary>
+    private void ExitForForcedSignOut() => RunOnUiThread(() =>
+    {
+        _desktopSession = null;
+        Close();
+        Application.Current.Exit();
+    });
+
+    private static string ClientVersion => typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+
     private AuthApiClient CreateAuthClient()
     {
         var assembly = typeof(MainWindow).Assembly;
         var baseUrl = assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(attribute => attribute.Key == "CompanionAuthBaseUrl")?.Value;
         if (string.IsNullOrWhiteSpace(baseUrl)) throw new InvalidOperationException("CompanionAuthBaseUrl assembly metadata is missing.");
-        return new AuthApiClient(_sessionStore.GetOrCreateClientId(), assembly.GetName().Version?.ToString(3) ?? "0.0.0", companionBaseUrl: baseUrl);
+        return new AuthApiClient(_sessionStore.GetOrCreateClientId(), ClientVersion, companionBaseUrl: baseUrl);
     }
 
     private sealed record SignedInSession(string Username, string Account, string BillingUsername, string AccessToken,

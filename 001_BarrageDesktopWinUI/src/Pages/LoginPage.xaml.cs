@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Navigation;
 using System.Reflection;
 using System.ComponentModel;
 using System.Net.Http;
@@ -39,6 +40,16 @@ public sealed partial class LoginPage : Page
             App.Localization.LanguageChanged -= OnLanguageChanged;
         };
         Loaded += LoginPage_Loaded;
+    }
+
+    /// <summary>
+    /// The shell passes the server's reason when it ended a blocked desktop session; it shows as a
+    /// refused admission does.
+    /// </summary>
+    protected override void OnNavigatedTo(NavigationEventArgs e)
+    {
+        base.OnNavigatedTo(e);
+        if (e.Parameter is string reason && !string.IsNullOrWhiteSpace(reason)) SetBusy(false, reason, true);
     }
 
     private async void LoginPage_Loaded(object sender, RoutedEventArgs e)
