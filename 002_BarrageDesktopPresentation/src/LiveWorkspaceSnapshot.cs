@@ -9,14 +9,14 @@ namespace Barrage.Desktop.Presentation;
 /// compares every field, including health and metrics.
 /// </summary>
 public sealed record LiveWorkspaceSnapshot(
-    string AccountName,
-    Uri RoomUri,
-    string SessionId,
+    string? AccountName,
+    Uri? RoomUri,
+    string? SessionId,
     CaptureMode SelectedMode,
     bool IsBusy,
-    string LastError,
+    string? LastError,
     CaptureCoordinatorHealth Health,
     PipelineMetricsSnapshot PipelineMetrics,
-    string LastDecodeError,
+    string? LastDecodeError,
     long DecodedFrameCount,
-    string DecodeLoopError);
+    string? DecodeLoopError);
