@@ -7,7 +7,7 @@ namespace Barrage.Protocol;
 
 /// <summary>
 /// Events decoded from one frame. Error is the first failure met; messages with an unknown method
-/// are skipped and counted in UnknownMessages without failing the frame.
+/// are skipped and counted in UnknownMessages, and give UnknownMethod only when nothing worse came up.
 /// </summary>
 public sealed record LiveFrameDecodeResult(
     IReadOnlyList<LiveEvent> Events,
@@ -88,6 +88,11 @@ public static class LiveFrameDecoder
             }
         }
 
+        if (unknown > 0 && error == ProtocolErrorCode.None)
+        {
+            error = ProtocolErrorCode.UnknownMethod;
+            errorMessage = $"{unknown} message(s) with an unknown method skipped.";
+        }
         return new LiveFrameDecodeResult(events, error, errorMessage, unknown);
     }
 

@@ -74,7 +74,7 @@ public class ProtocolTests
 
         var result = LiveFrameDecoder.Decode(frame);
 
-        Assert.Equal((ProtocolErrorCode.None, 1), (result.Error, result.UnknownMessages));
+        Assert.Equal((ProtocolErrorCode.UnknownMethod, 1), (result.Error, result.UnknownMessages));
         Assert.Equal(4, result.Events.Count);
         var chat = Assert.IsType<ChatEvent>(result.Events[0]);
         Assert.Equal(("session-1", "7001", "11", "42", "Ann", "hello", "sec", "https://p.example/a.jpg", "ann_1"),
