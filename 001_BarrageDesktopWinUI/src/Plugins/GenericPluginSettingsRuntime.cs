@@ -20,7 +20,7 @@ internal sealed class GenericPluginSettingsRuntime : IPluginSettingsRuntime, IDi
     private readonly Func<PluginLiveSubscriptionRequest, PluginRuntimeRequestResult> _liveSubscriptionRouter;
     private readonly Func<PluginBusRequest, PluginRuntimeRequestResult> _busRouter;
     private readonly GiftCatalog _giftCatalog;
-    private readonly Func<string, CancellationToken, Task<string>>? _tiktokAvatarLookup;
+    private readonly Func<string, CancellationToken, Task<string?>>? _tiktokAvatarLookup;
     private readonly PluginSharedStorage _sharedStorage;
     private readonly Func<PluginHostLocale> _localeProvider;
     private readonly HashSet<string> _sharedStoragePrefixes = new(StringComparer.Ordinal);
@@ -33,7 +33,7 @@ internal sealed class GenericPluginSettingsRuntime : IPluginSettingsRuntime, IDi
         Func<PluginOverlayRequest, PluginRuntimeRequestResult> overlayRouter,
         Func<PluginLiveSubscriptionRequest, PluginRuntimeRequestResult> liveSubscriptionRouter,
         Func<PluginBusRequest, PluginRuntimeRequestResult> busRouter,
-        Func<string, CancellationToken, Task<string>>? tiktokAvatarLookup = null,
+        Func<string, CancellationToken, Task<string?>>? tiktokAvatarLookup = null,
         GiftCatalog? giftCatalog = null,
         PluginSettingsStore? store = null,
         PluginSharedStorage? sharedStorage = null,
@@ -366,8 +366,8 @@ internal sealed class GenericPluginSettingsRuntime : IPluginSettingsRuntime, IDi
                 {
                     callId,
                     key,
-                    found = value.found,
-                    value = value.value,
+                    found = value.Exists,
+                    value = value.Value,
                 });
                 break;
             }

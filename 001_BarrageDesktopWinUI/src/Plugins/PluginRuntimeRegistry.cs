@@ -121,9 +121,10 @@ internal sealed partial class PluginRuntimeRegistry : IDisposable
         // Works on a snapshot so a subscriber that unsubscribes during delivery does not
         // invalidate the loop.
         var subscribers = _giftSubscriptions.ToArray();
-        var giftId = DiagnosticString(payload, "GiftId");
-        var messageId = DiagnosticString(payload, "MessageId");
-        var roomId = DiagnosticString(payload, "RoomId");
+        // Service events write GiftId/MsgId/RoomId, TikTok ones gift_id/message_id/room_id.
+        var giftId = DiagnosticString(payload, "GiftId", "gift_id");
+        var messageId = DiagnosticString(payload, "MsgId", "message_id");
+        var roomId = DiagnosticString(payload, "RoomId", "room_id");
         if (subscribers.Length == 0)
         {
             RalnoVikLog.Write("plugin-gift", $"dispatch skipped giftId={giftId} messageId={messageId} subscribers=0");
@@ -143,16 +144,17 @@ internal sealed partial class PluginRuntimeRegistry : IDisposable
     }
 
     /// <summary>
-    /// Gives "" when the payload is not an object or the property is missing; a non-string value is
-    /// written as its raw JSON text.
+    /// Gives the first of the named properties present, or "" when the payload is not an object or
+    /// none is there; a non-string value is written as its raw JSON text.
     /// </summary>
-    private static string DiagnosticString(JsonElement payload, string propertyName)
+    private static string DiagnosticString(JsonElement payload, params string[] propertyNames)
     {
         if (payload.ValueKind != JsonValueKind.Object
-            || !payload.TryGetProperty(propertyName, out var value))
+            || propertyNames.FirstOrDefault(name => payload.TryGetProperty(name, out _)) is not { } propertyName)
         {
             return string.Empty;
         }
+        var value = payload.GetProperty(propertyName);
         return value.ValueKind == JsonValueKind.String
             ? value.GetString() ?? string.Empty
             : value.ToString();

@@ -421,7 +421,7 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
             var dataFolder = Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.LocalApplicationData), "RalnoVik", "PluginSettingsWebView2");
             Directory.CreateDirectory(dataFolder);
-            var environment = await CoreWebView2Environment.CreateWithOptionsAsync(null, dataFolder);
+            var environment = await CoreWebView2Environment.CreateWithOptionsAsync(null, dataFolder, new CoreWebView2EnvironmentOptions());
             await _view.EnsureCoreWebView2Async(environment);
             if (_disposed) return;
             // Stored browsing data is wiped at each start, so nothing a plugin stored in the
@@ -519,8 +519,8 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
                   return;
                 window.chrome.webview.postMessage({
                   __ralnovikDiagnostic: 'live-gift-received',
-                  giftId: String(message.payload?.GiftId ?? ''),
-                  messageId: String(message.payload?.MessageId ?? '')
+                  giftId: String(message.payload?.GiftId ?? message.payload?.gift_id ?? ''),
+                  messageId: String(message.payload?.MsgId ?? message.payload?.message_id ?? '')
                 });
               });
             })();
@@ -572,7 +572,7 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
                 if (message.payload?.error)
                   call.reject(new Error(message.payload.error.message || 'TikTok avatar lookup failed.'));
                 else
-                  call.resolve(String(message.payload?.avatarBase64 || ''));
+                  call.resolve(String(message.payload?.avatarUrl || ''));
               });
             })();
             """;
@@ -621,7 +621,7 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
                 },
                 list: async (prefix = '') => {
                   const result = await request('list', { prefix: String(prefix ?? '') });
-                  return Array.isArray(result.items) ? result.items : [];
+                  return Array.isArray(result.entries) ? result.entries : [];
                 },
                 increment: async (key, amount) => {
                   const result = await request('increment', {

@@ -9,7 +9,7 @@ using Microsoft.UI.Xaml.Media.Imaging;
 
 namespace Barrage.Desktop.WinUI.Windows;
 
-public sealed class TeamBroadcastWindow : ToolWindowBase
+public sealed partial class TeamBroadcastWindow : ToolWindowBase
 {
     private readonly PluginInstallationService _plugins = new(null, null);
     private readonly Func<PluginManifest, string, IPluginSettingsRuntime> _runtimeFactory;
