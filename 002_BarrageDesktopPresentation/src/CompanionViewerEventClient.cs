@@ -11,7 +11,9 @@ namespace Barrage.Desktop.Presentation;
 public sealed class CompanionViewerEventClient(
     Func<CompanionViewerMessage, CancellationToken, Task> deliver,
     Func<Uri, string, CancellationToken, Task<WebSocket>>? connect = null,
-    bool receiveGifts = false) : IAsyncDisposable
+    bool receiveGifts = false,
+    Action<bool>? connectionChanged = null,
+    Action? ended = null) : IAsyncDisposable
 {
     /// <summary>
     /// Caps one reassembled text frame at 1 MiB; a larger message throws and forces a reconnect
@@ -173,11 +175,17 @@ public sealed class CompanionViewerEventClient(
                     // Backoff resets only after a connection succeeds; failures double it 1, 2, 4,
                     // 8, then hold at 15 seconds.
                     retrySeconds = 1;
+                    connectionChanged?.Invoke(true);
                     var result = await ReceiveAsync(socket, session, cancellation)
                         .ConfigureAwait(false);
+                    connectionChanged?.Invoke(false);
                     // A server "ended" frame finishes the session for good; every other outcome
                     // reconnects.
-                    if (result == CompanionViewerFrameKind.Ended) return;
+                    if (result == CompanionViewerFrameKind.Ended)
+                    {
+                        ended?.Invoke();
+                        return;
+                    }
                     if (result == CompanionViewerFrameKind.TokenExpired)
                         rejectedToken = credential.Token;
                 }
@@ -190,6 +198,7 @@ public sealed class CompanionViewerEventClient(
                 }
                 catch (Exception error)
                 {
+                    connectionChanged?.Invoke(false);
                     RalnoVikLog.Write(
                         "viewer-ws",
                         $"connection interrupted liveId={session.LiveId} error={error.GetType().Name}");
