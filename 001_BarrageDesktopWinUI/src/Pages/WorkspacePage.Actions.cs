@@ -206,9 +206,9 @@ namespace Barrage.Desktop.WinUI.Pages
                     }
                     plugin.LastPayload = payload;
                     plugin.SetHostVisible(true);
-                    // An explicit Open command overrides an earlier manual hide; other updates
+                    // An explicit Show command overrides an earlier manual hide; other updates
                     // respect it.
-                    if (state.LastCommandKind == VirtualLiveDisplayCommandKind.Open)
+                    if (state.LastCommandKind == VirtualLiveDisplayCommandKind.Show)
                     {
                         plugin.WasManuallyHidden = false;
                     }

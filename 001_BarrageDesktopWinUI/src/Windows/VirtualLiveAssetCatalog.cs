@@ -3,8 +3,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Barrage.Contracts;
-using SharpCompress.Archives;
-using SharpCompress.Archives.Rar;
 
 namespace Barrage.Desktop.WinUI.Windows;
 
@@ -20,6 +18,13 @@ internal sealed record VirtualLiveAssetCatalogItem(
     string CoverUrl,
     VirtualLiveAssetPackage Package,
     VirtualLiveAssetBackground Background);
+
+/// <summary>
+/// A downloadable file: the size and SHA-256 are checked after the download.
+/// </summary>
+internal sealed record VirtualLiveAssetPackage(string Url, string Sha256, long SizeBytes);
+
+internal sealed record VirtualLiveAssetBackground(string Url, string Sha256, long SizeBytes, string MimeType);
 
 internal sealed record VirtualLiveAssetCatalog(IReadOnlyList<VirtualLiveAssetCatalogItem> Assets);
 

@@ -22,18 +22,23 @@ internal sealed class VirtualLiveAssetService : IDisposable
     private readonly string _installRoot;
 
     public VirtualLiveAssetService()
+        : this(new HttpClientHandler { AllowAutoRedirect = true }, Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "RalnoVik",
+            "VirtualLive",
+            "Assets"))
     {
-        _http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true })
+    }
+
+    internal VirtualLiveAssetService(HttpMessageHandler handler, string installRoot)
+    {
+        _http = new HttpClient(handler)
         {
             // There is no overall timeout, because package downloads can be large. Callers limit
             // waits through the cancellation token.
             Timeout = Timeout.InfiniteTimeSpan
         };
-        _installRoot = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "RalnoVik",
-            "VirtualLive",
-            "Assets");
+        _installRoot = installRoot;
     }
 
     public async Task<IReadOnlyList<VirtualLiveAssetCatalogItem>> GetCatalogAsync(CancellationToken cancellationToken = default)
@@ -656,10 +661,10 @@ internal sealed class VirtualLiveAssetService : IDisposable
         // Id rules keep each asset folder a single plain path segment of 1–64 characters, which
         // AssetRoot relies on.
         return item.Type == "avatar"
-            && item.Id.Length is > 0 and <= 64
+            && item.Id is { Length: > 0 and <= 64 }
             && item.Id.All(character => char.IsAsciiLetterOrDigit(character) || character == '-')
-            && ValidFile(item.Package.SizeBytes, item.Package.Sha256)
-            && ValidFile(item.Background.SizeBytes, item.Background.Sha256)
+            && item.Package is not null && ValidFile(item.Package.SizeBytes, item.Package.Sha256)
+            && item.Background is not null && ValidFile(item.Background.SizeBytes, item.Background.Sha256)
             && item.Background.MimeType is "image/png" or "image/jpeg" or "image/webp";
     }
 
@@ -667,7 +672,7 @@ internal sealed class VirtualLiveAssetService : IDisposable
     /// The size must be positive, since it is used as a divisor for progress, and the hash must be
     /// 64 hex characters so FromHexString gives 32 bytes.
     /// </summary>
-    private static bool ValidFile(long size, string sha256) => size > 0 && sha256.Length == 64 && sha256.All(Uri.IsHexDigit);
+    private static bool ValidFile(long size, string? sha256) => size > 0 && sha256 is { Length: 64 } && sha256.All(Uri.IsHexDigit);
 
     private static string SafeChild(string root, string child)
     {

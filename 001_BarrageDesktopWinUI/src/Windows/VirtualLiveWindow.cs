@@ -343,7 +343,16 @@ public sealed class VirtualLiveWindow : ToolWindowBase
     private void BuildLibraryView()
     {
         _libraryView.Padding = new Thickness(16);
+        _libraryView.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _libraryView.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        _libraryTitle.FontSize = 20;
+        _libraryTitle.FontWeight = FontWeights.SemiBold;
+        _librarySubtitle.Foreground = ResourceBrush("RalnoVikTextSecondaryBrush");
+        _librarySubtitle.FontSize = 13;
+        var header = new StackPanel { Spacing = 4, Margin = new Thickness(0, 0, 0, 12) };
+        header.Children.Add(_libraryTitle);
+        header.Children.Add(_librarySubtitle);
+        _libraryView.Children.Add(header);
 
         _avatarCards.Margin = new Thickness(0);
 
@@ -362,7 +371,7 @@ public sealed class VirtualLiveWindow : ToolWindowBase
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
         };
-        Grid.SetRow(timelineScroll, 0);
+        Grid.SetRow(timelineScroll, 1);
 
         _libraryView.Children.Add(timelineScroll);
     }
@@ -439,6 +448,7 @@ public sealed class VirtualLiveWindow : ToolWindowBase
         _intro.Foreground = ResourceBrush("RalnoVikTextSecondaryBrush");
         _intro.FontSize = 13;
         _intro.TextWrapping = TextWrapping.Wrap;
+        stack.Children.Add(_intro);
 
         var cameraCard = CreateCard();
         var cameraStack = new StackPanel { Spacing = 8 };
@@ -474,6 +484,19 @@ public sealed class VirtualLiveWindow : ToolWindowBase
         backgroundStack.Children.Add(_backgroundSwitch);
         backgroundCard.Child = backgroundStack;
         stack.Children.Add(backgroundCard);
+
+        var trackingControlsCard = CreateCard();
+        var trackingStack = new StackPanel { Spacing = 4 };
+        _trackingTitle.FontWeight = FontWeights.SemiBold;
+        trackingStack.Children.Add(_trackingTitle);
+        AddTrackingControl(trackingStack, _headTrackingLabel, _headTrackingSlider);
+        AddTrackingControl(trackingStack, _eyeTrackingLabel, _eyeTrackingSlider);
+        AddTrackingControl(trackingStack, _mouthTrackingLabel, _mouthTrackingSlider);
+        _headTrackingSlider.ValueChanged += TrackingSlider_ValueChanged;
+        _eyeTrackingSlider.ValueChanged += TrackingSlider_ValueChanged;
+        _mouthTrackingSlider.ValueChanged += TrackingSlider_ValueChanged;
+        trackingControlsCard.Child = trackingStack;
+        stack.Children.Add(trackingControlsCard);
 
         _status.Foreground = ResourceBrush("RalnoVikTextSecondaryBrush");
         _status.FontSize = 12;
@@ -942,13 +965,13 @@ public sealed class VirtualLiveWindow : ToolWindowBase
             $"apply model={_modelPath ?? "-"} backgroundEnabled={backgroundEnabled} background={_backgroundPath ?? "-"}");
         var selectedCamera = _cameraPicker.SelectedItem as CameraOption;
         await _controller.ExecuteAsync(new VirtualLiveDisplayCommand(
-            VirtualLiveDisplayCommandKind.Apply,
+            VirtualLiveDisplayCommandKind.Show,
             _modelPath,
             selectedCamera?.Id,
-            MotionMapping: LoadMotionMappingJson(_modelPath),
-            BackgroundEnabled: backgroundEnabled,
+            MotionMappingJson: LoadMotionMappingJson(_modelPath),
+            UseBackground: backgroundEnabled,
             BackgroundPath: hasBackground ? _backgroundPath : null,
-            SourceName: selectedCamera?.Name));
+            CameraName: selectedCamera?.Name));
         await StopCameraPreviewAsync(hideAppliedDisplay: false);
         _live2dView.CoreWebView2?.PostWebMessageAsJson("{\"type\":\"runtime.render.stop\"}");
         _localRendererStopped = true;
@@ -976,7 +999,7 @@ public sealed class VirtualLiveWindow : ToolWindowBase
         {
             await _controller.ExecuteAsync(new VirtualLiveDisplayCommand(
                 VirtualLiveDisplayCommandKind.Update,
-                BackgroundEnabled: enabled,
+                UseBackground: enabled,
                 BackgroundPath: hasBackground ? _backgroundPath : null));
             RalnoVikLog.Write("virtual-live", $"background toggled enabled={enabled}");
         }
@@ -1091,12 +1114,12 @@ public sealed class VirtualLiveWindow : ToolWindowBase
                 throw new InvalidOperationException($"Camera frame reader failed to start: {readerStatus}.");
             }
 
-            // The controller is told to Stop, not Apply, so a preview start never publishes to the
+            // The controller is told to Hide, not Show, so a preview start never publishes to the
             // shared view. Publishing happens only through ApplyButton_Click.
             _isPreviewRunning = true;
             // Preview starts locally only. Apply publishes the display to the aggregator.
             await _controller.ExecuteAsync(new VirtualLiveDisplayCommand(
-                VirtualLiveDisplayCommandKind.Stop,
+                VirtualLiveDisplayCommandKind.Hide,
                 _modelPath,
                 selectedCamera.Id));
             _live2dView.CoreWebView2?.PostWebMessageAsJson("{\"type\":\"tracking.calibrate\"}");
@@ -1311,9 +1334,9 @@ public sealed class VirtualLiveWindow : ToolWindowBase
                     // command is sent fire-and-forget on every result.
                     _ = _controller.ExecuteAsync(new VirtualLiveDisplayCommand(
                         VirtualLiveDisplayCommandKind.Update,
-                        HeadAngle: _headTrackingSlider.Value,
-                        HeadYaw: payload.TryGetProperty("angleY", out var headYaw) ? headYaw.GetDouble() : null,
-                        HeadRoll: payload.TryGetProperty("angleZ", out var headRoll) ? headRoll.GetDouble() : null,
+                        AngleX: _headTrackingSlider.Value,
+                        AngleY: payload.TryGetProperty("angleY", out var headYaw) ? headYaw.GetDouble() : null,
+                        AngleZ: payload.TryGetProperty("angleZ", out var headRoll) ? headRoll.GetDouble() : null,
                         EyeOpen: _eyeTrackingSlider.Value,
                         EyeLeftOpen: payload.TryGetProperty("eyeLeftOpen", out var eyeLeftOpen) ? eyeLeftOpen.GetDouble() : null,
                         EyeRightOpen: payload.TryGetProperty("eyeRightOpen", out var eyeRightOpen) ? eyeRightOpen.GetDouble() : null,
@@ -1523,10 +1546,10 @@ public sealed class VirtualLiveWindow : ToolWindowBase
 
         _isPreviewRunning = false;
 
-        // The Stop command is sent fire-and-forget, so a controller failure here is not observed.
+        // The Hide command is sent fire-and-forget, so a controller failure here is not observed.
         if (hideAppliedDisplay)
         {
-            _ = _controller.ExecuteAsync(new VirtualLiveDisplayCommand(VirtualLiveDisplayCommandKind.Stop));
+            _ = _controller.ExecuteAsync(new VirtualLiveDisplayCommand(VirtualLiveDisplayCommandKind.Hide));
         }
     }
     /// <summary>
