@@ -79,6 +79,9 @@ public sealed class MainWindow : Window
         };
         RefreshLocalizedText();
         _frame.Navigate(typeof(LoginPage));
+        // The update check runs beside the sign-in; when the user takes an update, the service
+        // hands over to the updater and closes this window.
+        _ = new UpdateStartupService(this).RunAsync();
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ internal sealed class UpdateStartupService
         var version = Assembly.GetEntryAssembly()?.GetName().Version;
         var currentVersion = version is null ? "0.0.0" : $"{version.Major}.{version.Minor}.{version.Build}";
         var result = await new StartupUpdateCoordinator(new UpdateClient(manifestHttp), manifestUrl, currentVersion).CheckOnceAsync(CancellationToken.None);
-        if (result.Kind is UpdateCheckKind.UpToDate or UpdateCheckKind.CheckFailed) return true;
+        if (result.Kind is UpdateCheckKind.None or UpdateCheckKind.Failed) return true;
         var mandatory = result.Kind == UpdateCheckKind.Mandatory;
         var language = App.Localization.CurrentLanguage;
         var culture = App.Localization.CurrentCulture;

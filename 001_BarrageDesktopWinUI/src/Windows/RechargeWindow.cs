@@ -26,7 +26,7 @@ public sealed class RechargeWindow : ToolWindowBase
     public RechargeWindow(string accessToken) : base("recharge.title", 720, 680)
     {
         _accessToken = accessToken;
-        _auth = new AuthApiClient(new AuthSessionStore().GetOrCreateClientId(), typeof(RechargeWindow).Assembly.GetName().Version?.ToString(3) ?? "0.0.0", authBaseUrl: GetCompanionAuthBaseUrl());
+        _auth = new AuthApiClient(new AuthSessionStore().GetOrCreateClientId(), typeof(RechargeWindow).Assembly.GetName().Version?.ToString(3) ?? "0.0.0", companionBaseUrl: GetCompanionAuthBaseUrl());
         _webView = new WebView2
         {
             FlowDirection = FlowDirection.LeftToRight,
@@ -98,7 +98,7 @@ public sealed class RechargeWindow : ToolWindowBase
             if (!Uri.TryCreate(ticket.CheckoutUrl, UriKind.Absolute, out var checkoutUri) || !IsRechargeOrigin(checkoutUri))
                 throw new InvalidDataException("Recharge service returned an invalid checkout URL.");
             _loadFailed = false;
-            core.Navigate(checkoutUri.WithLanguage(App.Localization.CurrentLanguage.Tag).AbsoluteUri);
+            core.Navigate(RechargeLanguageBridge.WithLanguage(checkoutUri, App.Localization.CurrentLanguage.Tag).AbsoluteUri);
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception ex)
