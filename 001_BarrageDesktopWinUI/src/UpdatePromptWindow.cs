@@ -51,7 +51,7 @@ internal sealed class UpdatePromptWindow : Window
             FlowDirection = App.Localization.FlowDirection,
             Background = (Brush)Application.Current.Resources["ApplicationPageBackgroundThemeBrush"]
         };
-        UIElement[] rows =
+        FrameworkElement[] rows =
         [
             new TextBlock { Text = message, FontSize = 18, TextWrapping = TextWrapping.Wrap },
             new ScrollViewer { Content = new TextBlock { Text = notes, TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true } },
@@ -62,7 +62,7 @@ internal sealed class UpdatePromptWindow : Window
         for (var row = 0; row < rows.Length; row++)
         {
             layout.RowDefinitions.Add(new RowDefinition { Height = row == 1 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
-            Grid.SetRow((FrameworkElement)rows[row], row);
+            Grid.SetRow(rows[row], row);
             layout.Children.Add(rows[row]);
         }
         Content = layout;
