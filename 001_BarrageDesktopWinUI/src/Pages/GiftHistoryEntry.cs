@@ -1,0 +1,110 @@
+using System.ComponentModel;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Media.Imaging;
+
+namespace Barrage.Desktop.WinUI.Pages;
+
+/// <summary>
+/// One gift in the gift history: the payload it came from and the count shown for it, which grows
+/// while gifts of the same combo group keep arriving. It holds no UI object, so the page and the
+/// detached chat window each show it through their own <see cref="CreateItem"/>.
+/// </summary>
+internal sealed class GiftHistoryEntry
+{
+    private readonly LiveFeedPayload _payload;
+
+    public GiftHistoryEntry(in LiveFeedPayload payload, long count)
+    {
+        _payload = payload;
+        Count = count;
+    }
+
+    public long Count { get; private set; }
+
+    public void SetCount(long count) => Count = count;
+
+    /// <summary>
+    /// A snapshot of the entry at its current count for the gift panel.
+    /// </summary>
+    public GiftItem CreateItem() => new(_payload, Count);
+}
+
+/// <summary>
+/// The gift panel's content for one <see cref="GiftHistoryEntry"/>; its sender's avatar and the
+/// gift's image are filled in by <see cref="BeginLoadImages"/>.
+/// </summary>
+internal sealed class GiftItem : INotifyPropertyChanged
+{
+    private readonly string _avatarField;
+    private readonly string _giftImageField;
+    private BitmapImage? _avatar;
+    private BitmapImage? _giftImage;
+    private int _loadStarted;
+
+    public GiftItem(in LiveFeedPayload p, long count)
+    {
+        NickName = p.NickName;
+        GiftName = p.GiftName;
+        CountText = $"×{count}";
+        UserLevelText = p.PayGrade > 0 ? p.PayGrade.ToString() : string.Empty;
+        UserLevelVisibility = p.PayGrade > 0 ? Visibility.Visible : Visibility.Collapsed;
+        _avatarField = p.Avatar;
+        _giftImageField = p.GiftImage;
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    public string NickName { get; }
+
+    public string GiftName { get; }
+
+    public string CountText { get; }
+
+    public string UserLevelText { get; }
+
+    public Visibility UserLevelVisibility { get; }
+
+    public BitmapImage? Avatar
+    {
+        get => _avatar;
+        private set
+        {
+            _avatar = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Avatar)));
+        }
+    }
+
+    public BitmapImage? GiftImage
+    {
+        get => _giftImage;
+        private set
+        {
+            _giftImage = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(GiftImage)));
+        }
+    }
+
+    public void BeginLoadImages(DispatcherQueue dispatcher)
+    {
+        if (Interlocked.Exchange(ref _loadStarted, 1) != 0)
+        {
+            return;
+        }
+
+        _ = Task.Run(async () =>
+        {
+            // The loader gives null for a blank field, so either image may stay empty.
+            var avatar = AvatarImageLoader.LoadAsync(_avatarField, dispatcher);
+            var giftImage = AvatarImageLoader.LoadAsync(_giftImageField, dispatcher);
+            if (await avatar.ConfigureAwait(false) is { } resolvedAvatar)
+            {
+                dispatcher.TryEnqueue(() => Avatar = resolvedAvatar);
+            }
+            if (await giftImage.ConfigureAwait(false) is { } resolvedGift)
+            {
+                dispatcher.TryEnqueue(() => GiftImage = resolvedGift);
+            }
+        });
+    }
+}
