@@ -5,14 +5,23 @@ namespace Barrage.Desktop.WinUI.Windows;
 internal sealed class CloudGamePackageProvider : IGamePackageProvider, IDisposable
 {
     private readonly GameCatalogClient _access;
-    private readonly StreamingGamePackageProvider _provider = new();
+    private readonly StreamingGamePackageProvider _provider;
 
     public CloudGamePackageProvider(
         string accessToken,
         string platformAccount,
         Func<bool, CancellationToken, Task<string>> tokenProvider)
+        : this(new GameCatalogClient(accessToken, platformAccount, tokenProvider: tokenProvider), new StreamingGamePackageProvider())
     {
-        _access = new GameCatalogClient(accessToken, platformAccount, tokenProvider: tokenProvider);
+    }
+
+    /// <summary>
+    /// Takes clients built elsewhere, such as ones whose handlers a test serves.
+    /// </summary>
+    internal CloudGamePackageProvider(GameCatalogClient access, StreamingGamePackageProvider provider)
+    {
+        _access = access;
+        _provider = provider;
     }
 
     public Task<string> GetPackageAsync(

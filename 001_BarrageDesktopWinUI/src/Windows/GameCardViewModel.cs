@@ -144,7 +144,7 @@ internal sealed class GameCardViewModel : INotifyPropertyChanged
         get => _error;
         private set => Set(ref _error, value);
     }
-    public bool IsBusy => State is GameCardState.Preparing or GameCardState.Downloading or GameCardState.Extracting or GameCardState.Unpacking or GameCardState.Launching;
+    public bool IsBusy => State is GameCardState.Preparing or GameCardState.Validating or GameCardState.Downloading or GameCardState.Extracting or GameCardState.Unpacking or GameCardState.Launching;
     public Visibility ProgressVisibility => State is GameCardState.Downloading or GameCardState.Extracting ? Visibility.Visible : Visibility.Collapsed;
     /// <summary>
     /// Launching cannot be cancelled, although it counts as busy.
@@ -305,4 +305,17 @@ internal sealed class GameCardViewModel : INotifyPropertyChanged
 
     private void OnPropertyChanged([CallerMemberName] string? name = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+}
+
+internal enum GameCardState
+{
+    Idle,
+    Preparing,
+    Validating,
+    Downloading,
+    Extracting,
+    Unpacking,
+    Launching,
+    Installed,
+    Failed
 }

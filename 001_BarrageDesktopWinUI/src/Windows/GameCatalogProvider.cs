@@ -36,8 +36,16 @@ internal sealed class CloudGameCatalogProvider : IGameCatalogProvider, IDisposab
         string accessToken,
         string platformAccount,
         Func<bool, CancellationToken, Task<string>> tokenProvider)
+        : this(new GameCatalogClient(accessToken, platformAccount, tokenProvider: tokenProvider))
     {
-        _client = new GameCatalogClient(accessToken, platformAccount, tokenProvider: tokenProvider);
+    }
+
+    /// <summary>
+    /// Takes a client built elsewhere, such as one whose handler a test serves.
+    /// </summary>
+    internal CloudGameCatalogProvider(GameCatalogClient client)
+    {
+        _client = client;
     }
 
     public async Task<IReadOnlyList<GameCatalogItem>> GetGamesAsync(CancellationToken cancellationToken)
