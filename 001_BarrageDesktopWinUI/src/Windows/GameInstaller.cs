@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using Barrage.Desktop.Presentation;
-using SharpCompress.Archives;
+using SharpCompress.Readers;
 
 namespace Barrage.Desktop.WinUI.Windows;
 
@@ -52,8 +52,7 @@ internal sealed class GameInstaller
     /// <summary>
     /// Extracts a .zip, .rar or .package file (the format is read from its content) into a staging
     /// folder, which replaces the game's folder only once the whole package is out and its
-    /// executable found. An entry whose path leaves the folder fails the install. Progress is the
-    /// share of uncompressed bytes written, 0–100.
+    /// executable found. An entry whose path leaves the folder fails the install. Progress is 0–100.
     /// </summary>
     public Task InstallAsync(
         GameCatalogItem game,
@@ -69,23 +68,25 @@ internal sealed class GameInstaller
             try
             {
                 var stagingRoot = Path.GetFullPath(staging) + Path.DirectorySeparatorChar;
-                using (var archive = ArchiveFactory.Open(packagePath))
+                // Entries are read once in archive order, which a solid RAR requires; progress is
+                // the share of the package read so far.
+                await using (var package = File.OpenRead(packagePath))
+                using (var reader = ReaderFactory.Open(package))
                 {
-                    var entries = archive.Entries.Where(entry => !entry.IsDirectory).ToArray();
-                    var total = Math.Max(1, entries.Sum(entry => Math.Max(0, entry.Size)));
-                    long written = 0;
-                    foreach (var entry in entries)
+                    while (reader.MoveToNextEntry())
                     {
                         cancellationToken.ThrowIfCancellationRequested();
+                        var entry = reader.Entry;
+                        if (entry.IsDirectory)
+                            continue;
                         var target = Path.GetFullPath(Path.Combine(stagingRoot, entry.Key ?? string.Empty));
                         if (!target.StartsWith(stagingRoot, StringComparison.OrdinalIgnoreCase))
                             throw new InvalidDataException($"The game package has an entry outside its folder: {entry.Key}");
                         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                        await using (var input = entry.OpenEntryStream())
+                        await using (var input = reader.OpenEntryStream())
                         await using (var output = File.Create(target))
                             await input.CopyToAsync(output, cancellationToken);
-                        written += Math.Max(0, entry.Size);
-                        progress.Report(written * 100d / total);
+                        progress.Report(package.Position * 100d / Math.Max(1, package.Length));
                     }
                 }
 
