@@ -14,7 +14,7 @@ public sealed class AuthApiClient : IDisposable
     public AuthApiClient(string clientId, string clientVersion, HttpMessageHandler? handler = null, string? companionBaseUrl = null)
     {
         _http = handler == null ? new HttpClient() : new HttpClient(handler);
-        _http.BaseAddress = new Uri("https://api.service.example");
+        _http.BaseAddress = new Uri(string.IsNullOrWhiteSpace(companionBaseUrl) ? "https://api.service.example" : companionBaseUrl);
         _http.Timeout = AuthServiceOptions.Timeout;
         _http.DefaultRequestHeaders.Add("X-Client-Id", clientId);
         _http.DefaultRequestHeaders.Add("X-Client-Version", clientVersion);
@@ -171,7 +171,7 @@ public sealed class AuthApiClient : IDisposable
             // UploadUrl may be absolute, which overrides BaseAddress. Default headers such as
             // X-Client-Id still travel with it.
             using var upload = new HttpRequestMessage(HttpMethod.Put, target.UploadUrl) { Content = new StreamContent(stream) };
-            foreach (var header in target.Headers)
+            foreach (var header in target.Headers ?? [])
             {
                 // Content-Type has to be set on the content headers. Any other header is tried on
                 // the request first and then on the content, so headers such as
@@ -237,7 +237,7 @@ public sealed class AuthApiClient : IDisposable
         if (!response.IsSuccessStatusCode) throw new HttpRequestException($"Binding acknowledgement failed: {(int)response.StatusCode}");
     }
 
-    public async Task<GameTestAccessDecision> CheckGameTestAccessAsync(string token, string gameKey, string platformAccount, CancellationToken cancellationToken)
+    public async Task<GameAccessDecision> CheckGameTestAccessAsync(string token, string gameKey, string platformAccount, CancellationToken cancellationToken)
     {
         // These guards reject blank input before any request is sent. GameKey and platformAccount
         // are trimmed afterwards, so surrounding spaces are not sent.
@@ -249,7 +249,7 @@ public sealed class AuthApiClient : IDisposable
         request.Headers.Add("X-RalnoVik-Platform-Account", platformAccount.Trim());
         request.Content = JsonContent.Create(new { gameKey = gameKey.Trim() });
         using var response = await _http.SendAsync(request, cancellationToken).ConfigureAwait(false);
-        return await ReadAsync<GameTestAccessDecision>(response, cancellationToken).ConfigureAwait(false);
+        return await ReadAsync<GameAccessDecision>(response, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<CompanionGameWalletTicket> CreateCompanionGameWalletTicketAsync(string token, CancellationToken cancellationToken)
@@ -262,7 +262,7 @@ public sealed class AuthApiClient : IDisposable
         var ticket = await ReadAsync<RechargeWebTicket>(response, cancellationToken).ConfigureAwait(false);
         // The ticket is placed in the URL fragment, and it is escaped so that characters such as &
         // or # cannot break the fragment.
-        return new CompanionGameWalletTicket($"https://pay.service.example/#ticket={Uri.EscapeDataString(ticket.Ticket)}", ticket.Ticket);
+        return new CompanionGameWalletTicket($"https://pay.checkout.example/#ticket={Uri.EscapeDataString(ticket.Ticket)}", ticket.Ticket);
     }
 
     private static CompanionLoginData ToCompanionLogin(LoginData login)

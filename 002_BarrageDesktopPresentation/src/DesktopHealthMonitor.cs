@@ -11,6 +11,10 @@ public sealed class DesktopHealthMonitor
     private readonly DateTimeOffset startedAt = DateTimeOffset.UtcNow;
     private string previousAlerts = string.Empty;
     private long previousDropped;
+    // 001's caller (WorkspacePage health check) must pass new { Runtime = new { Workspace = <capture
+    // diagnostics: PipelineDepth, DecodeLoopError, PublishLoopError>, LocalSockets =
+    // _webSocketServer.GetDiagnostics(), Live = _tiktokPageWasLive, GameId = _trackedGameId },
+    // Billing = uploads, PendingGameGifts = <pending as { Count, OldestCreatedAt }> }.
     public IReadOnlyList<string> Evaluate(object health, long availableDiskBytes, DateTimeOffset? lastEventAt, DateTimeOffset now)
     {
         var alerts = new List<string>();
@@ -30,20 +34,20 @@ public sealed class DesktopHealthMonitor
         foreach (var socket in runtime.GetProperty("LocalSockets").EnumerateArray())
         {
             dropped += Number(socket,"Dropped");
-            if (Number(socket,"Depth") >= 768) alerts.Add("game-send-backlog");
-            if (Number(socket,"OldestPendingAgeMs") >= 30_000) alerts.Add("game-send-stalled");
+            if (Number(socket,"QueueDepth") >= 768) alerts.Add("game-send-backlog");
+            if (Number(socket,"SocketSendAgeMs") >= 30_000) alerts.Add("game-send-stalled");
         }
         // The drop counters are cumulative, so the alert fires only on calls where the total grew
         // since the previous call.
         if (dropped > previousDropped) alerts.Add("game-send-dropped"); previousDropped = dropped;
         foreach (var row in root.GetProperty("Billing").EnumerateArray())
         {
-            var status = row.GetProperty("Status").GetString();
+            var status = row.GetProperty("status").GetString();
             if (status is "pending" or "blocked")
             {
-                if (Number(row,"Count") >= 1000) alerts.Add("billing-backlog");
-                if (Number(row,"MaxAttempts") >= 5) alerts.Add("billing-retrying");
-                if (row.TryGetProperty("OldestCreatedAt", out var oldest) && DateTimeOffset.TryParse(oldest.GetString(), out var created) && now-created >= TimeSpan.FromMinutes(10)) alerts.Add("billing-pending-too-long");
+                if (Number(row,"count") >= 1000) alerts.Add("billing-backlog");
+                if (Number(row,"maxAttempts") >= 5) alerts.Add("billing-retrying");
+                if (row.TryGetProperty("oldest", out var oldest) && DateTimeOffset.TryParse(oldest.GetString(), out var created) && now-created >= TimeSpan.FromMinutes(10)) alerts.Add("billing-pending-too-long");
             }
         }
         var pendingGift = root.GetProperty("PendingGameGifts");

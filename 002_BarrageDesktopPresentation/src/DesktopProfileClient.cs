@@ -9,7 +9,13 @@ public sealed class DesktopProfileClient : IDisposable
     /// A five-second timeout bounds each save, and an expired timeout surfaces as a cancellation
     /// exception.
     /// </summary>
-    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(5) };
+    private readonly HttpClient _http;
+
+    public DesktopProfileClient(HttpMessageHandler? handler = null)
+    {
+        _http = handler is null ? new HttpClient() : new HttpClient(handler);
+        _http.Timeout = TimeSpan.FromSeconds(5);
+    }
 
     public async Task SaveAsync(string token, string tiktokId, string nickname, string avatarBase64)
     {

@@ -129,11 +129,13 @@ public sealed class GameCatalogClient : IDisposable
         if (response.StatusCode == System.Net.HttpStatusCode.Forbidden)
             throw new UnauthorizedAccessException("当前账号没有安装该游戏的权限。");
         response.EnsureSuccessStatusCode();
-        var decision = await response.Content
-            .ReadFromJsonAsync<ApiResponse<GameAccessDecision>>(cancellationToken)
-            .ConfigureAwait(false);
+        // The catalog service's envelope carries a text code ("OK", as in GameCatalogEnvelope), so
+        // only its data is read here.
+        var body = await response.Content.ReadFromJsonAsync<JsonElement>(cancellationToken).ConfigureAwait(false);
+        var decision = body.ValueKind == JsonValueKind.Object && body.TryGetProperty("data", out var data) &&
+            data.ValueKind == JsonValueKind.Object ? data.Deserialize<GameAccessDecision>() : null;
         // A missing body, missing data or Allowed of false all count as denial.
-        if (decision?.Data?.Allowed != true)
+        if (decision?.Allowed != true)
             throw new UnauthorizedAccessException("当前账号没有安装该游戏的权限。");
     }
 

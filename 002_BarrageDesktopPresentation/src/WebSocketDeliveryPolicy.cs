@@ -15,20 +15,20 @@ public static class WebSocketDeliveryPolicy
     /// A game the catalog let this account launch counts as allowed access under its catalog
     /// status; a coming-soon entry or one without an id grants nothing.
     /// </summary>
-    public static GameTestAccessDecision? FromLaunchCatalog(CloudGameCatalogItem? game) =>
+    public static GameAccessDecision? FromLaunchCatalog(CloudGameCatalogItem? game) =>
         game is null || string.IsNullOrWhiteSpace(game.Id) || game.IsComingSoon
             ? null
-            : new GameTestAccessDecision(game.Id, game.Status, true);
+            : new GameAccessDecision(game.Id, game.Status, true);
 
     /// <summary>
     /// A key is valid only when the backend allowed it; a failed lookup (null) is not.
     /// </summary>
-    public static bool HasValidKey(GameTestAccessDecision? decision) => decision is { Allowed: true };
+    public static bool HasValidKey(GameAccessDecision? decision) => decision is { Allowed: true };
 
     /// <summary>
     /// An observer needs a valid key and must name the TikTok account this workspace is live on.
     /// </summary>
-    public static bool CanObserve(GameTestAccessDecision? decision, string? requestedTiktokId, string? currentTiktokId) =>
+    public static bool CanObserve(GameAccessDecision? decision, string? requestedTiktokId, string? currentTiktokId) =>
         HasValidKey(decision)
         && !string.IsNullOrWhiteSpace(currentTiktokId)
         && string.Equals(requestedTiktokId?.Trim().TrimStart('@'), currentTiktokId.Trim().TrimStart('@'), StringComparison.OrdinalIgnoreCase);

@@ -184,7 +184,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
         return false;
     }
 
-    private async Task<GameTestAccessDecision?> GetCurrentGameAccessAsync(string gameKey)
+    private async Task<GameAccessDecision?> GetCurrentGameAccessAsync(string gameKey)
     {
         // Returns null without a session, and the caller then treats the key as unverified.
         if (string.IsNullOrWhiteSpace(_accessToken) || string.IsNullOrWhiteSpace(_platformUser)) return null;

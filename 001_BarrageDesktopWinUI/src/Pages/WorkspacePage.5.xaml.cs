@@ -107,7 +107,7 @@ public sealed partial class WorkspacePage : Page, IAsyncDisposable, ILiveRoomNav
         return false;
     }
 
-    private static bool IsDecisionGame(CloudGameCatalogItem game, GameTestAccessDecision accessDecision)
+    private static bool IsDecisionGame(CloudGameCatalogItem game, GameAccessDecision accessDecision)
     {
         return game.Id == accessDecision.GameId;
     }
