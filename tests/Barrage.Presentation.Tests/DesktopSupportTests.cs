@@ -92,6 +92,7 @@ public sealed class DesktopSupportTests : IDisposable
         File.WriteAllText(Path.Combine(logs, "workspace.log"), filler + "2026-01-02T00:00:00Z login token=abc123 Bearer xyz789\n");
         File.WriteAllText(Path.Combine(logs, "gift-diagnostic.log"), "2026-01-02T00:00:00Z gift ok\n");
         File.WriteAllText(Path.Combine(_directory, "AlvaZo-installer-1.log"), "installer ok\n");
+        File.SetLastWriteTimeUtc(Path.Combine(_directory, "AlvaZo-installer-1.log"), DateTime.UtcNow.AddHours(-1));
         DesktopDiagnosticArchive.UpdateHealth(new { alerts, password = "hunter2" });
         var zip = Path.Combine(_directory, "support.zip");
 
