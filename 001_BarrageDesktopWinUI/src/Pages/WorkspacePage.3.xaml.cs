@@ -314,7 +314,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
         new(
             new AuthSessionStore().GetOrCreateClientId(),
             typeof(WorkspacePage).Assembly.GetName().Version?.ToString(3) ?? "0.0.0",
-            companionAuthBaseUrl: GetCompanionAuthBaseUrl());
+            companionBaseUrl: GetCompanionAuthBaseUrl());
 
     private static string GetCompanionAuthBaseUrl()
     {

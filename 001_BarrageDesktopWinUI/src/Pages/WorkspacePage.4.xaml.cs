@@ -195,7 +195,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
         {
             // Reports Idle with zero counters and the localized reason as its message, so a health
             // view can explain why nothing is captured.
-            return new CaptureHealth(Mode, CaptureState.Idle, null, null, 0L, 0L, L("workspace.sunnynet.unavailable"));
+            return new CaptureHealth(Mode, CaptureState.Stopped, null, null, 0L, 0L, L("workspace.sunnynet.unavailable"));
         }
     }
 

@@ -662,7 +662,7 @@ public sealed partial class WorkspacePage
         try
         {
             CaptureModeSwitch.IsEnabled = false;
-            await _workspace.SelectModeAsync(CaptureModeSwitch.IsOn ? CaptureMode.RendererBridge : CaptureMode.EglFrame, _shutdown.Token);
+            await _workspace.SelectModeAsync(CaptureModeSwitch.IsOn ? CaptureMode.WebViewDevTools : CaptureMode.SunnyNet, _shutdown.Token);
         }
         catch (Exception error)
         {

@@ -109,7 +109,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                     var streams = Volatile.Read(ref _latestLiveStreams);
                     // Only streams that already exist get the new cover. Streams captured later
                     // read _liveCoverUrl directly.
-                    if (streams.Length > 0) Volatile.Write(ref _latestLiveStreams, streams.Select(stream => stream with { Cover = info.liveRoom?.coverUrl }).ToArray());
+                    if (streams.Length > 0) Volatile.Write(ref _latestLiveStreams, streams.Select(stream => stream with { CoverUrl = info.liveRoom?.coverUrl }).ToArray());
                     _anchor = new AnchorContext(info.user?.roomId ?? info.liveRoom?.roomID ?? string.Empty, boundTiktokId, info.user?.nickname ?? string.Empty);
                     if (App.MainWindowRef is MainWindow window)
                         window.UpdateStreamerProfile(info.user?.nickname, info.user?.avatarThumb, boundTiktokId);
