@@ -21,6 +21,10 @@ public sealed record TikTokBindingChangeRequest(
     [property: JsonPropertyName("id")] string Id,
     [property: JsonPropertyName("requested_tiktok_id")] string RequestedTikTokId,
     [property: JsonPropertyName("status")] string Status);
+public sealed record GameTestAccessDecision(
+    [property: JsonPropertyName("game_id")] string GameId,
+    [property: JsonPropertyName("mode")] string Mode,
+    [property: JsonPropertyName("allowed")] bool Allowed);
 
 public sealed record CurrentUser(
     [property: JsonPropertyName("subject")] string Subject,
