@@ -79,6 +79,22 @@ public class GameCentreTests : IDisposable
     }
 
     [Fact]
+    public async Task RarPackageIsInstalled()
+    {
+        // A RAR 4 archive with stored (uncompressed) entries Duel/bin/duel.exe (01 02 03) and
+        // Duel/readme.txt ("hi"); no library here writes RAR.
+        var package = Path.Combine(_folder.FullName, "duel.rar");
+        File.WriteAllBytes(package, Convert.FromBase64String(
+            "UmFyIRoHAM+QcwAADQAAAAAAAAA+xnQAgDEAAwAAAAMAAAADHYC8VQAAjloUMBEApIEAAER1ZWwvYmluL2R1ZWwuZXhlAQIDAg90AIAvAAIAAAACAAAAA6wqk9gAAI5aFDAPAKSBAABEdWVsL3JlYWRtZS50eHRoacQ9ewBABwA="));
+        var installer = new GameInstaller(Path.Combine(_folder.FullName, "games"));
+
+        await installer.InstallAsync(Duel, package, new LatestProgress(), CancellationToken.None);
+
+        Assert.True(installer.IsInstalled(Duel));
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_folder.FullName, "games", "g1", "Duel", "bin", "duel.exe")));
+    }
+
+    [Fact]
     public async Task PackageEscapingItsFolderIsRefused()
     {
         var package = Path.Combine(_folder.FullName, "evil.zip");
