@@ -8,7 +8,7 @@ using Barrage.Desktop.WinUI.Services;
 
 namespace Barrage.Desktop.WinUI.Tests;
 
-public sealed class WorkspaceServicesTests : IDisposable
+public sealed class WorkspaceBillingServiceTests : IDisposable
 {
     private static readonly TimeSpan Bound = TimeSpan.FromSeconds(15);
     private readonly string _root = Path.Combine(Path.GetTempPath(), "ws-services-" + Guid.NewGuid().ToString("N"));

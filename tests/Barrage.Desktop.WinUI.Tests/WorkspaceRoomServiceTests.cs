@@ -9,7 +9,7 @@ using Barrage.Desktop.WinUI.Services;
 
 namespace Barrage.Desktop.WinUI.Tests;
 
-public class WorkspaceServiceTests
+public class WorkspaceRoomServiceTests
 {
     private static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
 
