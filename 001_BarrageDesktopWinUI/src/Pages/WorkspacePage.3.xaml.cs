@@ -348,6 +348,4 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
         // Null ids become empty strings, so callers always get two non-null values.
         return (_startupTiktokId ?? string.Empty, _anchor.RoomId ?? string.Empty);
     }
-
-    private sealed partial record AnchorContext(string RoomId, string TiktokId, string Nickname);
 }

@@ -125,7 +125,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
             var environment = await CoreWebView2Environment.CreateWithOptionsAsync(null, userDataFolder, environmentOptions);
             await TikTokWebView.EnsureCoreWebView2Async(environment);
             // 把 WebView2 自身背景色设成深色，消弭源站加载前的白闪。
-            TikTokWebView.DefaultBackgroundColor = Windows.UI.Color.FromArgb(255, 11, 13, 19);
+            TikTokWebView.DefaultBackgroundColor = global::Windows.UI.Color.FromArgb(255, 11, 13, 19);
             // Handlers and settings below need the core, so they must follow
             // EnsureCoreWebView2Async.
             _core = TikTokWebView.CoreWebView2;

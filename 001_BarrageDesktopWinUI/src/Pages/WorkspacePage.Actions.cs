@@ -353,7 +353,7 @@ namespace Barrage.Desktop.WinUI.Pages
                 using var catalogClient = new GameCatalogClient(
                     _accessToken,
                     launchAccount,
-                    onAuthorizationChanged: GetCurrentAccessTokenAsync);
+                    tokenProvider: GetCurrentAccessTokenAsync);
                 // The catalog is fetched again at launch so a game removed or revoked since the
                 // window loaded cannot start.
                 var latestCatalog = await catalogClient.GetGamesAsync(_shutdown.Token);

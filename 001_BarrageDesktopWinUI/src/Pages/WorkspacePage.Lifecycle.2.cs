@@ -637,7 +637,7 @@ public sealed partial class WorkspacePage
             ShowTikTokLoading();
             // Publishing is invalidated and the socket stopped before switching so events from the
             // old session are not mixed into the new one.
-            InvalidateLivePublishing("manual TikTok refresh", restoreOriginalWindow: true);
+            InvalidateLivePublishing("manual TikTok refresh", markOffline: true);
             await _alvaZoWebSocket.StopAsync();
             await SwitchWebcastAsync(tiktokId);
             RalnoVikLog.Write("wv2", $"manual refresh page, capture and AlvaZo WS restarted userName={tiktokId}");

@@ -27,7 +27,7 @@ public sealed partial class WorkspacePage
             {
                 _liveStartClient = new CompanionLiveStartClient(
                     playbackUrlProvider: new LiveProxyPlaybackUrlClient(
-                        sourceProvider: RefreshLiveProxySourceAsync));
+                        sourceRefreshProvider: RefreshLiveProxySourceAsync));
             }
 
             // These loaders are started without being awaited. Each one guards itself against a
