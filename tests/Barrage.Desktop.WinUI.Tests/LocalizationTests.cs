@@ -7,7 +7,7 @@ namespace Barrage.Desktop.WinUI.Tests;
 public class LocalizationTests
 {
     [Fact]
-    public async Task ChangedLanguageFallsBackToTheShippedTableTurnsTheFlowAndIsKeptForTheNextStart()
+    public async Task ChangedLanguageTurnsTheFlowShowsAnUnknownKeyAsItselfAndIsKeptForTheNextStart()
     {
         var folder = Directory.CreateTempSubdirectory();
         try
@@ -23,10 +23,28 @@ public class LocalizationTests
 
             Assert.Equal("ar", changed?.Language.Tag);
             Assert.Equal(FlowDirection.RightToLeft, localization.FlowDirection);
-            Assert.Equal("Wrong username or password.", localization.Get("login.error.credentials"));
             Assert.Equal("TikTok: 1", localization.Format("main.tiktok_id", 1));
             Assert.Equal("no.such.key", localization.Get("no.such.key"));
             Assert.Equal(AppLanguage.Arabic, LocalizationService.Load(strings, settings).CurrentLanguage.Language);
+        }
+        finally
+        {
+            folder.Delete(true);
+        }
+    }
+
+    [Fact]
+    public async Task ChosenLanguageReadsItsOwnTable()
+    {
+        var folder = Directory.CreateTempSubdirectory();
+        try
+        {
+            var strings = Path.Combine(AppContext.BaseDirectory, "Strings");
+            var localization = LocalizationService.Load(strings, Path.Combine(folder.FullName, LocalizationSettings.FileName));
+
+            await localization.SetLanguageAsync(AppLanguages.Get(AppLanguage.Korean));
+
+            Assert.Equal("사용자 이름 또는 비밀번호가 올바르지 않습니다.", localization.Get("login.error.credentials"));
         }
         finally
         {

@@ -9,9 +9,9 @@ namespace Barrage.Desktop.WinUI.Localization;
 
 /// <summary>
 /// The app's texts and its current language. Each language's table is a JSON object of key to
-/// text in the strings folder, named by the language tag (en.json). Only the fallback language's
-/// table ships with the app; a language without a table, or a key missing from one, shows the
-/// fallback text, and a key missing there too shows the key itself.
+/// text in the strings folder, named by the language tag (en.json). Every language's table ships
+/// with the app; a key missing from one, or a missing table, shows the fallback (English) text,
+/// and a key missing there too shows the key itself.
 /// </summary>
 public sealed class LocalizationService
 {
