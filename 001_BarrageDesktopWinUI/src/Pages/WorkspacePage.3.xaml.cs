@@ -272,6 +272,8 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
         // Page direction is set before text refresh so refreshed text lays out in the new
         // direction.
         FlowDirection = App.Localization.FlowDirection;
+        // The page's labels bind to the strings table, which a language change replaces.
+        DataContext = App.Localization.Strings;
         RefreshLocalizedText();
         _pluginRuntimes.NotifyLocaleChanged();
         // Overlay notification is fire-and-forget, and its failures are only logged.

@@ -207,6 +207,23 @@ public sealed partial class WorkspacePage
         }
     }
 
+    // Opens the recharge page with the session's token; the window is reused until it is closed.
+    private void RechargeButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (string.IsNullOrWhiteSpace(_accessToken))
+        {
+            return;
+        }
+
+        if (_rechargeWindow is null)
+        {
+            _rechargeWindow = new Windows.RechargeWindow(_accessToken);
+            _rechargeWindow.Closed += (_, _) => _rechargeWindow = null;
+        }
+
+        _rechargeWindow.Activate();
+    }
+
     private void ApplyFeatureButtonLayout()
     {
         var buttons = new[]
