@@ -262,9 +262,10 @@ public sealed partial class WorkspacePage : Page, IAsyncDisposable, ILiveRoomNav
 
     /// <summary>
     /// Handlers are detached before the disposed check, so a second call still unhooks them. The
-    /// rest runs once, and the order matters: the companion live stop must run before _shutdown is
-    /// cancelled, with its own 3-second limit, and background tasks are awaited before the services
-    /// they use are disposed.
+    /// rest runs once, and the order matters: the companion live stop runs before
+    /// PrepareForApplicationShutdown cancels _shutdown, with its own 3-second limit (it never uses
+    /// _shutdown's token, so it also runs when the window prepared the shutdown first), and
+    /// background tasks are awaited before the services they use are disposed.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
@@ -275,7 +276,6 @@ public sealed partial class WorkspacePage : Page, IAsyncDisposable, ILiveRoomNav
             return;
         }
 
-        PrepareForApplicationShutdown();
         _disposed = true;
         StopOriginalTikTokPageMonitor();
         StopTikTokPlaybackMonitor();
@@ -288,6 +288,7 @@ public sealed partial class WorkspacePage : Page, IAsyncDisposable, ILiveRoomNav
             }
         }
 
+        PrepareForApplicationShutdown();
         StopOverlayForApplicationShutdown();
         // Bumping the generation makes any running profile extraction see itself as stale. The
         // source is swapped out atomically so it is cancelled and disposed only once.
@@ -298,10 +299,7 @@ public sealed partial class WorkspacePage : Page, IAsyncDisposable, ILiveRoomNav
         // Cancelling here ends the monitor and polling loops that are awaited below; their
         // cancellation exceptions are swallowed only when they come from this shutdown.
         _shutdown.Cancel();
-        if (_viewerEvents is not null)
-        {
-            await _viewerEvents.DisposeAsync();
-        }
+        await _liveComments.DisposeAsync();
 
         _giftImageCache.Dispose();
         StopOnlineCountPolling(false);

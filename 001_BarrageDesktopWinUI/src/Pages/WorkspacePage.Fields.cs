@@ -101,7 +101,7 @@ public sealed partial class WorkspacePage
 
     // Companion live.
     private CompanionLiveStartClient? _liveStartClient;
-    private CompanionViewerEventClient? _viewerEvents;
+    private readonly CompanionLiveCommentClient _liveComments = new(baseUrl: CompanionLiveOptions.BaseUrl);
     private int _livePublishingGeneration;
     private CancellationTokenSource? _livePublishingCancellation;
     private string? _livePublishingSourceRoomId;

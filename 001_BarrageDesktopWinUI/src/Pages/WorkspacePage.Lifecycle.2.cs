@@ -177,6 +177,7 @@ public sealed partial class WorkspacePage
         if (!LiveFeedPayload.TryParse(record, out var payload)) return;
         if (_endedTikTokRooms.ContainsKey(payload.RoomId)) return;
 
+        ForwardCommentToCompanionLive(record, payload);
         _incoming.Enqueue(payload);
     }
 
