@@ -115,7 +115,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
             var gameMetadata = reuse
                 ? launch!.Value.Game
                 : (await gameCatalog.GetGamesAsync(_shutdown.Token)).FirstOrDefault(candidate =>
-                    candidate.AcceptsKey(normalizedKey));
+                    IsDecisionGame(candidate, accessDecision!));
             if (gameMetadata is null) throw new InvalidOperationException("无法确认游戏分类，请刷新游戏目录后重试。");
             // Checked again after the awaits, because another connection may have claimed the
             // active slot while this one was waiting.

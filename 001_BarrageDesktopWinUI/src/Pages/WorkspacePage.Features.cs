@@ -121,10 +121,9 @@ public sealed partial class WorkspacePage
         }
     }
 
-    private async Task LoadCreditStatusAsync(string accessToken)
+    private async Task LoadCreditStatusAsync()
     {
-        // Single-instance guard, the same as the feature loop. A second call is dropped, even one
-        // with a different token.
+        // Single-instance guard, the same as the feature loop. A second call is dropped.
         if (Interlocked.Exchange(ref _creditStatusRefreshActive, 1) != 0)
         {
             return;
@@ -142,8 +141,8 @@ public sealed partial class WorkspacePage
                         throw new InvalidOperationException("Platform account is unavailable.");
                     }
 
-                    // This uses the token passed at start, not a renewed one, so an expired token
-                    // keeps failing every 2 s until shutdown.
+                    // The current token is read on every poll, so a renewed one is picked up.
+                    var accessToken = await GetCurrentAccessTokenAsync(false, _shutdown.Token);
                     var status = await _featureApi.GetMyCreditStatusAsync(
                         accessToken, account, _shutdown.Token);
                     // A change is reported only after the first successful read, so the initial

@@ -34,10 +34,9 @@ namespace Barrage.Desktop.WinUI.Pages
             Volatile.Write(ref _activeGameExternalSiteUrl, externalSiteUrl);
             _trackedGameStartTime = startTime;
             _barrageGameWindow?.SetActiveGame(gameId);
-            // The local function is passed to itself so the handler can unsubscribe the same
-            // delegate instance.
-            void exitedHandler(object? sender, EventArgs _) => HandleGameExited(process, generation, exitedHandler);
-            process.Exited += exitedHandler;
+            // Exited is raised on a worker thread; the handler marshals to the UI thread, where the
+            // tracked fields and the game window are touched.
+            process.Exited += CreateGameExitedHandler(process, generation);
             // Exited is raised only once EnableRaisingEvents is set, so the handler is attached
             // first.
             process.EnableRaisingEvents = true;

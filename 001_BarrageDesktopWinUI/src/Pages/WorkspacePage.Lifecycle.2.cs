@@ -245,8 +245,8 @@ public sealed partial class WorkspacePage
                     break;
                 case 4:
                     gifts.Add(payload);
-                    // Dashboard income and likes only count AlvaZo events; TikTok gifts are
-                    // displayed but not added to the totals.
+                    // Dashboard income, entries and likes only count AlvaZo events; TikTok events
+                    // are displayed but not added to the totals.
                     if (alvaZo)
                         _dashboardIncome = SaturatingAdd(
                             _dashboardIncome, SaturatingMultiply(payload.GiftCount, payload.GiftPrice));
@@ -257,6 +257,8 @@ public sealed partial class WorkspacePage
                     latestActivity = payload;
                     break;
                 case 1:
+                    if (alvaZo)
+                        _dashboardEntries = SaturatingAdd(_dashboardEntries, 1);
                     latestActivity = payload;
                     break;
             }

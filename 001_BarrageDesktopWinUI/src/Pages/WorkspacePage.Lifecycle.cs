@@ -33,7 +33,7 @@ public sealed partial class WorkspacePage
             // These loaders are started without being awaited. Each one guards itself against a
             // second concurrent run and stops when _shutdown is cancelled.
             LoadFeatureVisibilityAsync();
-            LoadCreditStatusAsync(context.AccessToken);
+            LoadCreditStatusAsync();
             // The task is kept so later steps can wait for the binding lookup before relying on
             // _startupTiktokId.
             _bindingLoadTask = LoadTikTokBindingAsync(context.AccessToken);
