@@ -42,7 +42,7 @@ public static class DiagnosticLogStore
     private static readonly string[] KnownNames =
     {
         "gift-diagnostic.log", "workspace.log", "game.log", "crash.log", "webview2-init-error.log",
-        "virtual-camera.log", "virtual-camera-native.log", "overlay-gift.log"
+        "virtual-camera.log", "virtual-camera-native.log", "overlay-gift.log", "cef-renderer.log"
     };
 
     /// <summary>
