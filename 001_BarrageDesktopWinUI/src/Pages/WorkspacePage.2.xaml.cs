@@ -383,7 +383,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
         var previous = Interlocked.Exchange(ref _profileExtractionCancellation, cancellation);
         previous?.Cancel();
         previous?.Dispose();
-        _ = ExtractProfileFromLoadedPageAsync(sender, profileId, generation, _roomInfoSession.Generation, cancellation.Token);
+        _ = ExtractPageAvatarAsync(sender, profileId, generation, _roomInfoSession.Generation, cancellation.Token);
         StartTikTokVideoFocus(sender, generation, cancellation.Token);
     }
 
@@ -411,6 +411,6 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                      generation,
                      requestedGeneration) != requestedGeneration);
 
-        _ = FocusLoadedTikTokVideoAsync(core, generation, cancellationToken);
+        _ = RunTikTokVideoFocusAttemptAsync(core, generation, cancellationToken);
     }
 }

@@ -335,7 +335,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
         }
     }
 
-    private static readonly Lazy<Dictionary<string, string>> StaticGiftCache = new(LoadStaticGiftCache);
+    private static readonly Lazy<Dictionary<string, string>> StaticGiftCache = new(LoadLocalGiftIconPaths);
     private static readonly bool ExternalLiveTransmissionEnabled = true;
     private static readonly SemaphoreSlim OverlayPipeWriteLock = new(1, 1);
     private static readonly TimeSpan LiveStartHeartbeatInterval = TimeSpan.FromSeconds(45);

@@ -54,11 +54,10 @@ public sealed partial class WorkspacePage : Page, IAsyncDisposable, ILiveRoomNav
                 var giftId = gift.GetProperty("gift_id").GetString() ?? "";
                 var sha256 = gift.GetProperty("sha256").GetString() ?? "";
                 var extension = Path.GetExtension(gift.GetProperty("exported_file").GetString() ?? "").ToLowerInvariant();
-                // The gift id length is capped by FlushBudget as well as being non-empty and ASCII
-                // digits only; any entry that fails a check is skipped rather than aborting the
-                // whole catalog.
+                // A gift id is a decimal number: 1 to 19 ASCII digits, as many as a long holds; any
+                // entry that fails a check is skipped rather than aborting the whole catalog.
                 var valid = giftId.Length > 0
-                    && giftId.Length <= FlushBudget
+                    && giftId.Length <= 19
                     && giftId.All(char.IsAsciiDigit)
                     && sha256.Length == 64
                     && sha256.All(char.IsAsciiHexDigit);
