@@ -4,6 +4,8 @@ using Barrage.Desktop.Presentation;
 using Barrage.Desktop.Presentation.Localization;
 using Barrage.Desktop.WinUI.Localization;
 using Barrage.Desktop.WinUI.Pages;
+using Barrage.Desktop.WinUI.Windows;
+using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -31,6 +33,10 @@ public sealed class MainWindow : Window
     private readonly TextBlock _connectionText = new() { VerticalAlignment = VerticalAlignment.Center };
     private readonly TextBlock _balanceText = new() { VerticalAlignment = VerticalAlignment.Center };
     private readonly Button _playbackButton = new() { IsEnabled = false };
+    private readonly Button _refreshButton = new();
+    private readonly DropDownButton _accountButton = new();
+    private readonly MenuFlyoutItem _rebindItem = new();
+    private readonly ToggleMenuFlyoutItem _lockInputItem = new();
     private readonly ComboBox _languageBox = new() { MinWidth = 140 };
     private readonly Grid _root = new();
     private SignedInSession? _session;
@@ -43,6 +49,8 @@ public sealed class MainWindow : Window
     private bool? _playbackPaused;
     private bool _playbackBusy;
     private long? _balance;
+    private FloatingQuickLauncherWindow? _launcher;
+    private bool _workspaceClosed;
 
     public MainWindow()
     {
@@ -50,12 +58,26 @@ public sealed class MainWindow : Window
         statusBar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         statusBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         _sessionBar.Children.Add(_avatar);
-        _sessionBar.Children.Add(_accountText);
+        // The account menu: rebind the TikTok id, lock the TikTok page's input.
+        _accountButton.Content = _accountText;
+        _accountButton.Flyout = new MenuFlyout { Items = { _rebindItem, _lockInputItem } };
+        _rebindItem.Click += RebindItem_Click;
+        _lockInputItem.Click += (_, _) => Workspace?.SetTikTokInputLocked(_lockInputItem.IsChecked);
+        _sessionBar.Children.Add(_accountButton);
         _sessionBar.Children.Add(_tiktokIdText);
         _sessionBar.Children.Add(_liveText);
         _sessionBar.Children.Add(_connectionText);
         _sessionBar.Children.Add(_balanceText);
         _sessionBar.Children.Add(_playbackButton);
+        _sessionBar.Children.Add(_refreshButton);
+        _playbackButton.Click += async (_, _) =>
+        {
+            if (Workspace is { } page) await page.ToggleTikTokPlaybackAsync();
+        };
+        _refreshButton.Click += async (_, _) =>
+        {
+            if (Workspace is { } page) await page.RefreshTikTokAsync();
+        };
         statusBar.Children.Add(_sessionBar);
         foreach (var language in AppLanguages.All)
             _languageBox.Items.Add(new ComboBoxItem { Content = System.Globalization.CultureInfo.GetCultureInfo(language.Tag).NativeName, Tag = language });
@@ -71,11 +93,30 @@ public sealed class MainWindow : Window
         Grid.SetRow(statusBar, 1);
         _root.Children.Add(statusBar);
         Content = _root;
+        _frame.Navigated += Frame_Navigated;
+        // The close waits for the workspace's shutdown, which stops the companion live with the
+        // session's token before the window goes.
+        AppWindow.Closing += async (_, args) =>
+        {
+            if (_workspaceClosed || Workspace is null) return;
+            args.Cancel = true;
+            _workspaceClosed = true;
+            try { await CloseWorkspaceAsync(); }
+            finally { Close(); }
+        };
+        // The floating launcher stands in for the window while it is minimized.
+        AppWindow.Changed += (_, args) =>
+        {
+            if (!args.DidPresenterChange && !args.DidVisibilityChange) return;
+            if (AppWindow.Presenter is OverlappedPresenter { State: OverlappedPresenterState.Minimized }) _launcher?.ShowLauncher();
+            else _launcher?.HideLauncher();
+        };
 
         App.Localization.LanguageChanged += OnLanguageChanged;
         Closed += (_, _) =>
         {
             App.Localization.LanguageChanged -= OnLanguageChanged;
+            _ = CloseWorkspaceAsync();
             // The offline notice is sent before the app goes, for a few seconds at most.
             EndDesktopSession("app_closed")?.Wait(TimeSpan.FromSeconds(3));
             _auth?.Dispose();
@@ -129,9 +170,11 @@ public sealed class MainWindow : Window
         _sessionBar.Visibility = Visibility.Visible;
         RefreshLocalizedText();
         RalnoVikLog.Write("auth", "signed in; workspace session started");
-        // The workspace page and its login context join the build later; until then the session
-        // stays here and the sign-in page keeps its place in the frame.
+        _frame.Navigate(typeof(WorkspacePage), new WorkspaceLoginContext(account, billingUsername, accessToken));
     }
+
+    /// <summary>The workspace page while the frame shows it.</summary>
+    private WorkspacePage? Workspace => _frame.Content as WorkspacePage;
 
     /// <summary>
     /// The access token, renewed first when forceRenewal is set or it expires within a minute.
@@ -167,6 +210,7 @@ public sealed class MainWindow : Window
             _session = renewed;
             UpdateSavedSession(saved => saved with { AccessToken = login.AccessToken, ExpiresAt = login.ExpiresTime });
             RalnoVikLog.Write("auth", "access token renewed by silent sign-in");
+            RunOnUiThread(() => Workspace?.UpdateAccessToken(renewed.AccessToken));
             return renewed.AccessToken;
         }
         finally
@@ -187,6 +231,7 @@ public sealed class MainWindow : Window
         {
             try
             {
+                _ = CloseWorkspaceAsync();
                 _ = EndDesktopSession("signed_out");
                 _session = null;
                 _sessionStore.Clear();
@@ -286,6 +331,71 @@ public sealed class MainWindow : Window
         RunOnUiThread(RefreshLocalizedText);
     }
 
+    private void Frame_Navigated(object sender, Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
+    {
+        if (e.Content is not WorkspacePage page) return;
+        page.RefreshTikTokPlaybackButton();
+        page.RefreshDiagnosticHealth();
+        _launcher ??= new FloatingQuickLauncherWindow(AppWindow.Id, page.GetFloatingLauncherAvailability, RestoreFromLauncher,
+            page.OpenVirtualLiveShortcut, page.OpenTeamBroadcastShortcut, page.OpenBarrageGameShortcut, page.OpenDetachedChatShortcut,
+            Close);
+    }
+
+    private void RestoreFromLauncher()
+    {
+        if (AppWindow.Presenter is OverlappedPresenter presenter) presenter.Restore();
+        Activate();
+        _launcher?.HideLauncher();
+    }
+
+    /// <summary>
+    /// Ends the workspace when the window closes or the session ends: its shutdown stops the
+    /// games, the overlay and the tool windows, then the page is disposed. Both steps run once,
+    /// however often this is called.
+    /// </summary>
+    private async Task CloseWorkspaceAsync()
+    {
+        _launcher?.Close();
+        _launcher = null;
+        if (Workspace is not { } page) return;
+        page.PrepareForApplicationShutdown();
+        await page.DisposeAsync();
+    }
+
+    private async void RebindItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (Workspace is not { } page) return;
+        var input = new TextBox { Text = page.BoundTikTokId ?? string.Empty };
+        var dialog = new ContentDialog
+        {
+            XamlRoot = _root.XamlRoot,
+            Title = App.Localization.Get("main.account.rebind"),
+            Content = input,
+            PrimaryButtonText = App.Localization.Get("common.ok"),
+            CloseButtonText = App.Localization.Get("common.cancel"),
+            DefaultButton = ContentDialogButton.Primary
+        };
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+        string message;
+        try
+        {
+            await page.ChangeBoundTikTokIdAsync(input.Text);
+            if (!page.LastTikTokBindingChangeRequiresReview) return;
+            message = App.Localization.Get("main.account.rebind_review");
+        }
+        catch (Exception exception)
+        {
+            message = exception.Message;
+        }
+        await new ContentDialog
+        {
+            XamlRoot = _root.XamlRoot,
+            Title = App.Localization.Get("main.account.rebind"),
+            Content = message,
+            CloseButtonText = App.Localization.Get("common.ok")
+        }.ShowAsync();
+    }
+
     private void RefreshPlaybackButton()
     {
         _playbackButton.Content = App.Localization.Get(_playbackPaused is true ? "main.playback.play" : "main.playback.pause");
@@ -300,6 +410,9 @@ public sealed class MainWindow : Window
             ? App.Localization.Get("main.tiktok_id.none")
             : App.Localization.Format("main.tiktok_id", _boundTikTokId);
         _liveText.Text = App.Localization.Get(_isLive ? "main.live.on" : "main.live.off");
+        _refreshButton.Content = App.Localization.Get("main.tiktok.refresh");
+        _rebindItem.Text = App.Localization.Get("main.account.rebind");
+        _lockInputItem.Text = App.Localization.Get("main.account.lock_input");
         _connectionText.Text = App.Localization.Get(_connected ? "main.connection.connected" : "main.connection.disconnected");
         lock (_balanceGate)
         {

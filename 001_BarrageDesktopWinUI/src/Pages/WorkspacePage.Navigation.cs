@@ -79,6 +79,7 @@ public sealed partial class WorkspacePage
             return;
         }
         object snapshot;
+        object runtime;
         try
         {
             // This snapshot is taken on the calling thread. Only the async store diagnostics run
@@ -96,6 +97,15 @@ public sealed partial class WorkspacePage
                 balanceReady = _gameBalanceReady,
                 creditReady = _creditStatusReady,
                 tiktokPageLive = _tiktokPageWasLive
+            };
+            // The names DesktopHealthMonitor.Evaluate reads.
+            var capture = _workspace?.GetDiagnostics();
+            runtime = new
+            {
+                Workspace = capture is null ? null : new { PipelineDepth = capture.PipelineMetrics.CurrentDepth, capture.DecodeLoopError },
+                LocalSockets = _webSocketServer.GetDiagnostics(),
+                Live = _tiktokPageWasLive,
+                GameId = _trackedGameId
             };
             DesktopDiagnosticArchive.UpdateHealth(snapshot);
         }
@@ -116,9 +126,10 @@ public sealed partial class WorkspacePage
                 var delivery = await _gameGiftDelivery.GetDiagnosticsAsync(_shutdown.Token);
                 var evidence = new
                 {
+                    Runtime = runtime,
+                    Billing = uploads,
+                    PendingGameGifts = SummarizePendingGameGifts(pending),
                     snapshot,
-                    uploads,
-                    pending,
                     delivery
                 };
                 RalnoVikLog.Maintain();
@@ -178,6 +189,19 @@ public sealed partial class WorkspacePage
         {
             DiagnosticInfoBar.Message = L($"workspace.diagnostics.{active}");
         }
+    }
+
+    /// <summary>
+    /// The pending-gift store reports a row per delivered state; the monitor reads the undelivered
+    /// gifts' count and oldest creation time.
+    /// </summary>
+    internal static object SummarizePendingGameGifts(object storeRows)
+    {
+        var waiting = JsonSerializer.SerializeToElement(storeRows).EnumerateArray()
+            .FirstOrDefault(row => !row.GetProperty("delivered").GetBoolean());
+        return waiting.ValueKind == JsonValueKind.Object
+            ? new { Count = waiting.GetProperty("count").GetInt64(), OldestCreatedAt = waiting.GetProperty("oldest").GetString() }
+            : new { Count = 0L, OldestCreatedAt = (string?)null };
     }
 
     private static string AgeSeconds(DateTimeOffset? timestamp)

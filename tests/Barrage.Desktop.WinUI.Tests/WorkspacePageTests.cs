@@ -1,8 +1,9 @@
+using Barrage.Desktop.Presentation;
 using Barrage.Desktop.WinUI.Pages;
 
 namespace Barrage.Desktop.WinUI.Tests;
 
-public class WorkspaceTikTokPageTests
+public class WorkspacePageTests
 {
     [Fact]
     public void OnlyTikTokProfileUrlsNameAnAccountAndOnlyItsLivePathIsTheLivePage()
@@ -25,5 +26,22 @@ public class WorkspaceTikTokPageTests
         Assert.Equal("bob", profile);
         Assert.False(WorkspacePage.TryGetTiktokProfileId("https://www.tiktok.com/live", out _, out _));
         Assert.False(WorkspacePage.TryGetTiktokProfileId("https://www.tiktok.com/login", out _, out _));
+    }
+
+    [Fact]
+    public void OnlyUndeliveredGameGiftsReachTheHealthMonitorAsPendingReplays()
+    {
+        var health = (object rows) => new
+        {
+            Runtime = new { Workspace = (object?)null, LocalSockets = Array.Empty<object>(), Live = false, GameId = (string?)null },
+            Billing = Array.Empty<object>(),
+            PendingGameGifts = WorkspacePage.SummarizePendingGameGifts(rows)
+        };
+        var now = DateTimeOffset.Parse("2026-01-01T00:30:00Z");
+        var delivered = new { delivered = true, count = 2000L, oldest = "2026-01-01T00:00:00Z" };
+        var waiting = new { delivered = false, count = 3L, oldest = "2026-01-01T00:00:00Z" };
+
+        Assert.Empty(new DesktopHealthMonitor().Evaluate(health(new[] { delivered }), -1, null, now));
+        Assert.Equal(["gift-replay-pending-too-long"], new DesktopHealthMonitor().Evaluate(health(new object[] { delivered, waiting }), -1, null, now));
     }
 }
