@@ -190,7 +190,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
             }
             catch (Exception) when (DateTime.UtcNow < deadline)
             {
-                await Task.Delay(ChatRowCap);
+                await Task.Delay(TimeSpan.FromMilliseconds(250));
             }
         }
     }
