@@ -100,9 +100,7 @@ public sealed class MainWindow : Window
         {
             if (_workspaceClosed || Workspace is null) return;
             args.Cancel = true;
-            _workspaceClosed = true;
-            try { await CloseWorkspaceAsync(); }
-            finally { Close(); }
+            await CloseAfterWorkspaceAsync();
         };
         // The floating launcher stands in for the window while it is minimized.
         AppWindow.Changed += (_, args) =>
@@ -227,11 +225,12 @@ public sealed class MainWindow : Window
     public Task HandleInvalidSessionAsync(string? reason = null)
     {
         var done = new TaskCompletionSource();
-        RunOnUiThread(() =>
+        RunOnUiThread(async () =>
         {
             try
             {
-                _ = CloseWorkspaceAsync();
+                // The workspace stops the companion live while the session's token is still there.
+                await CloseWorkspaceAsync();
                 _ = EndDesktopSession("signed_out");
                 _session = null;
                 _sessionStore.Clear();
@@ -338,7 +337,7 @@ public sealed class MainWindow : Window
         page.RefreshDiagnosticHealth();
         _launcher ??= new FloatingQuickLauncherWindow(AppWindow.Id, page.GetFloatingLauncherAvailability, RestoreFromLauncher,
             page.OpenVirtualLiveShortcut, page.OpenTeamBroadcastShortcut, page.OpenBarrageGameShortcut, page.OpenDetachedChatShortcut,
-            Close);
+            () => _ = CloseAfterWorkspaceAsync());
     }
 
     private void RestoreFromLauncher()
@@ -346,6 +345,17 @@ public sealed class MainWindow : Window
         if (AppWindow.Presenter is OverlappedPresenter presenter) presenter.Restore();
         Activate();
         _launcher?.HideLauncher();
+    }
+
+    /// <summary>
+    /// Closes the window once the workspace has shut down. Window.Close raises no AppWindow.Closing,
+    /// so closes the app makes itself come here.
+    /// </summary>
+    private async Task CloseAfterWorkspaceAsync()
+    {
+        _workspaceClosed = true;
+        try { await CloseWorkspaceAsync(); }
+        finally { Close(); }
     }
 
     /// <summary>
@@ -476,10 +486,10 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>The server signed this device out: the exit notice is started, the app exits.</summary>
-    private void ExitForForcedSignOut() => RunOnUiThread(() =>
+    private void ExitForForcedSignOut() => RunOnUiThread(async () =>
     {
         _desktopSession = null;
-        Close();
+        await CloseAfterWorkspaceAsync();
         Application.Current.Exit();
     });
 

@@ -115,7 +115,8 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
             var gameMetadata = reuse
                 ? launch!.Value.Game
                 : (await gameCatalog.GetGamesAsync(_shutdown.Token)).FirstOrDefault(candidate =>
-                    IsDecisionGame(candidate, accessDecision!));
+                    IsDecisionGame(candidate, accessDecision!) ||
+                    normalizedKey.StartsWith(candidate.Id + "_", StringComparison.OrdinalIgnoreCase));
             if (gameMetadata is null) throw new InvalidOperationException("无法确认游戏分类，请刷新游戏目录后重试。");
             // Checked again after the awaits, because another connection may have claimed the
             // active slot while this one was waiting.

@@ -39,6 +39,10 @@ public sealed partial class WorkspacePage
         {
             RalnoVikLog.Write("game-guard", $"tracked game gone gameId={_trackedGameId}");
             ReleaseTrackedGameProcess();
+            // The release retires the exit handler, so its billing end and stop report run here.
+            EndGameBillingSession("tracked game gone");
+            _barrageGameWindow?.SetActiveGame(null);
+            _ = ReportGameStoppedLiveAsync(_gameProcessGeneration);
         }
         var adopted = !cleanupOnly && _gameProcess is null && runningGames.Count == 1 ? runningGames[0] : null;
         foreach (var running in runningGames)
