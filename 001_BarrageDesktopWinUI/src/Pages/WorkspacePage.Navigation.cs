@@ -84,11 +84,13 @@ public sealed partial class WorkspacePage
         {
             // This snapshot is taken on the calling thread. Only the async store diagnostics run
             // on the thread pool.
+            var capture = _workspace?.GetDiagnostics();
+            var webSocket = _webSocketServer.GetDiagnostics();
             snapshot = new
             {
-                capture = _workspace?.GetDiagnostics(),
+                capture,
                 transport = _devToolsTransport?.GetDiagnostics(),
-                webSocket = _webSocketServer.GetDiagnostics(),
+                webSocket,
                 gameEvents = GameEventDiagnostics.Snapshot(),
                 trackedGameId = _trackedGameId,
                 gameProcessId = _gameProcess?.Id,
@@ -98,12 +100,11 @@ public sealed partial class WorkspacePage
                 creditReady = _creditStatusReady,
                 tiktokPageLive = _tiktokPageWasLive
             };
-            // The names DesktopHealthMonitor.Evaluate reads.
-            var capture = _workspace?.GetDiagnostics();
+            // The same readings under the names DesktopHealthMonitor.Evaluate reads.
             runtime = new
             {
                 Workspace = capture is null ? null : new { PipelineDepth = capture.PipelineMetrics.CurrentDepth, capture.DecodeLoopError },
-                LocalSockets = _webSocketServer.GetDiagnostics(),
+                LocalSockets = webSocket,
                 Live = _tiktokPageWasLive,
                 GameId = _trackedGameId
             };
