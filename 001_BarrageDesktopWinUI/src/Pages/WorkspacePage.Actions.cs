@@ -197,28 +197,16 @@ namespace Barrage.Desktop.WinUI.Pages
                 var plugin = FindAggregatorPlugin("virtual-live", "default");
                 if (state.IsVisible)
                 {
-                    if (plugin is null)
+                    // A manually hidden entry still stores the latest payload but does not
+                    // reappear or push to the overlay.
+                    if (!ShowAggregatorPlugin(
+                            plugin,
+                            () => new AggregatorPluginItem("virtual-live", "default", L("workspace.virtual_live"), true),
+                            payload,
+                            state.LastCommandKind == VirtualLiveDisplayCommandKind.Show))
                     {
-                        plugin = new AggregatorPluginItem("virtual-live", "default", L("workspace.virtual_live"), true);
-                        plugin.SetHostVisible(true);
-                        _aggregatorPlugins.Insert(0, plugin);
-                        UpdateAggregatorPluginSectionVisibility();
-                    }
-                    plugin.LastPayload = payload;
-                    plugin.SetHostVisible(true);
-                    // An explicit Show command overrides an earlier manual hide; other updates
-                    // respect it.
-                    if (state.LastCommandKind == VirtualLiveDisplayCommandKind.Show)
-                    {
-                        plugin.WasManuallyHidden = false;
-                    }
-                    if (plugin.WasManuallyHidden)
-                    {
-                        // A manually hidden entry still stores the latest payload but does not
-                        // reappear or push to the overlay.
                         return;
                     }
-                    plugin.SetVisible(true);
                 }
                 else
                 {

@@ -227,6 +227,36 @@ public sealed partial class WorkspacePage
         }
     }
 
+    /// <summary>
+    /// Lists the overlay entry (created first in the list, as the newest overlay is on top) with
+    /// its latest message and shows it. An explicit show overrides a hide the user chose on the
+    /// overlay; other updates respect it, and then false is returned and the entry stays hidden.
+    /// </summary>
+    private bool ShowAggregatorPlugin(AggregatorPluginItem? item, Func<AggregatorPluginItem> create, string payload, bool explicitShow)
+    {
+        if (item is null)
+        {
+            item = create();
+            _aggregatorPlugins.Insert(0, item);
+            UpdateAggregatorPluginSectionVisibility();
+        }
+
+        item.LastPayload = payload;
+        item.SetHostVisible(true);
+        if (explicitShow)
+        {
+            item.WasManuallyHidden = false;
+        }
+
+        if (item.WasManuallyHidden)
+        {
+            return false;
+        }
+
+        item.SetVisible(true);
+        return true;
+    }
+
     private void UpdateAggregatorPluginSectionVisibility()
     {
         AggregatorPluginList.Visibility = _aggregatorPlugins.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -257,30 +287,18 @@ public sealed partial class WorkspacePage
             }
             else
             {
-                if (item is null)
-                {
-                    var name = new PluginInstallationService().GetInstalled(request.PluginId)?.Name ?? request.PluginId;
-                    // First in the list, as the newest overlay is on top.
-                    item = new AggregatorPluginItem(request.PluginId, request.InstanceId, name);
-                    _aggregatorPlugins.Insert(0, item);
-                    UpdateAggregatorPluginSectionVisibility();
-                }
-
-                item.LastPayload = message;
-                item.SetHostVisible(true);
                 // As with the avatar: a show overrides a hide the user chose on the overlay, an
                 // update keeps it.
-                if (request.Action == "show")
-                {
-                    item.WasManuallyHidden = false;
-                }
-
-                if (item.WasManuallyHidden)
+                if (!ShowAggregatorPlugin(
+                        item,
+                        () => new AggregatorPluginItem(request.PluginId, request.InstanceId,
+                            new PluginInstallationService().GetInstalled(request.PluginId)?.Name ?? request.PluginId),
+                        message,
+                        request.Action == "show"))
                 {
                     return PluginRuntimeRequestResult.Ok();
                 }
 
-                item.SetVisible(true);
                 StartOverlay();
             }
 
