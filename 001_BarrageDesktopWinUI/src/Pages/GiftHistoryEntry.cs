@@ -28,6 +28,13 @@ internal sealed class GiftHistoryEntry
     /// A snapshot of the entry at its current count for the gift panel.
     /// </summary>
     public GiftItem CreateItem() => new(_payload, Count);
+
+    /// <summary>
+    /// The history index a mouse wheel turn moves to: up to older gifts, down to newer, clamped to
+    /// the history bounds.
+    /// </summary>
+    public static int WheelStep(int index, int count, int wheelDelta) =>
+        wheelDelta > 0 ? Math.Max(0, index - 1) : Math.Min(count - 1, index + 1);
 }
 
 /// <summary>

@@ -428,9 +428,7 @@ public sealed partial class WorkspacePage
         var delta = e.GetCurrentPoint(GiftPanelBorder).Properties.MouseWheelDelta;
         if (delta == 0)
             return;
-        var next = delta > 0
-            ? Math.Max(0, _giftHistoryIndex - 1)
-            : Math.Min(_giftHistory.Count - 1, _giftHistoryIndex + 1);
+        var next = GiftHistoryEntry.WheelStep(_giftHistoryIndex, _giftHistory.Count, delta);
         if (next != _giftHistoryIndex)
         {
             _giftHistoryIndex = next;
@@ -500,7 +498,7 @@ public sealed partial class WorkspacePage
     /// <summary>
     /// Depth-first search returning the first match; null if none exists.
     /// </summary>
-    private static T? FindDescendant<T>(DependencyObject root) where T : DependencyObject
+    internal static T? FindDescendant<T>(DependencyObject root) where T : DependencyObject
     {
         var childCount = VisualTreeHelper.GetChildrenCount(root);
         for (var i = 0; i < childCount; i++)

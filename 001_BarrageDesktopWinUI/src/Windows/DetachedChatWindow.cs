@@ -4,7 +4,6 @@ using Barrage.Desktop.WinUI.Pages;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
 
 namespace Barrage.Desktop.WinUI.Windows;
 
@@ -149,9 +148,7 @@ internal sealed class DetachedChatWindow : ToolWindowBase
             return;
         }
 
-        var next = delta > 0
-            ? Math.Max(0, _giftHistoryIndex - 1)
-            : Math.Min(_giftHistory.Count - 1, _giftHistoryIndex + 1);
+        var next = GiftHistoryEntry.WheelStep(_giftHistoryIndex, _giftHistory.Count, delta);
         if (next != _giftHistoryIndex)
         {
             _giftHistoryIndex = next;
@@ -162,7 +159,7 @@ internal sealed class DetachedChatWindow : ToolWindowBase
 
     private void OnChatListLoaded(object sender, RoutedEventArgs e)
     {
-        if (_chatScrollViewer is null && FindDescendant<ScrollViewer>(_chatList) is { } scrollViewer)
+        if (_chatScrollViewer is null && WorkspacePage.FindDescendant<ScrollViewer>(_chatList) is { } scrollViewer)
         {
             _chatScrollViewer = scrollViewer;
             // Following stays on while the list is within 24px of its bottom, as on the page.
@@ -181,16 +178,5 @@ internal sealed class DetachedChatWindow : ToolWindowBase
         {
             _chatList.ScrollIntoView(_chatItems[_chatItems.Count - 1]);
         }
-    }
-
-    private static T? FindDescendant<T>(DependencyObject root) where T : DependencyObject
-    {
-        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
-        {
-            var child = VisualTreeHelper.GetChild(root, i);
-            if (child is T match) return match;
-            if (FindDescendant<T>(child) is { } descendant) return descendant;
-        }
-        return null;
     }
 }
