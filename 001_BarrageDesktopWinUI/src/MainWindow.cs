@@ -37,6 +37,7 @@ public sealed class MainWindow : Window
     private readonly DropDownButton _accountButton = new();
     private readonly MenuFlyoutItem _rebindItem = new();
     private readonly ToggleMenuFlyoutItem _lockInputItem = new();
+    private readonly MenuFlyoutItem _originalPageItem = new();
     private readonly ComboBox _languageBox = new() { MinWidth = 140 };
     private readonly Grid _root = new();
     private SignedInSession? _session;
@@ -58,11 +59,15 @@ public sealed class MainWindow : Window
         statusBar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         statusBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         _sessionBar.Children.Add(_avatar);
-        // The account menu: rebind the TikTok id, lock the TikTok page's input.
+        // The account menu: rebind the TikTok id, lock the TikTok page's input, show TikTok's own page.
         _accountButton.Content = _accountText;
-        _accountButton.Flyout = new MenuFlyout { Items = { _rebindItem, _lockInputItem } };
+        _accountButton.Flyout = new MenuFlyout { Items = { _rebindItem, _lockInputItem, _originalPageItem } };
         _rebindItem.Click += RebindItem_Click;
         _lockInputItem.Click += (_, _) => Workspace?.SetTikTokInputLocked(_lockInputItem.IsChecked);
+        _originalPageItem.Click += async (_, _) =>
+        {
+            if (Workspace is { } page) await page.ToggleOriginalTikTokPageAsync();
+        };
         _sessionBar.Children.Add(_accountButton);
         _sessionBar.Children.Add(_tiktokIdText);
         _sessionBar.Children.Add(_liveText);
@@ -423,6 +428,7 @@ public sealed class MainWindow : Window
         _refreshButton.Content = App.Localization.Get("main.tiktok.refresh");
         _rebindItem.Text = App.Localization.Get("main.account.rebind");
         _lockInputItem.Text = App.Localization.Get("main.account.lock_input");
+        _originalPageItem.Text = App.Localization.Get("main.account.original_page");
         _connectionText.Text = App.Localization.Get(_connected ? "main.connection.connected" : "main.connection.disconnected");
         lock (_balanceGate)
         {

@@ -97,7 +97,7 @@ public sealed class WorkspaceBillingServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task PendingGiftsWaitForTheGameAndReachItOnceInOrder()
+    public async Task PendingGiftsWaitForTheGameAndReachItOnceInOrderButARejectedOneNever()
     {
         var owner = new GameGiftDeliveryOwner("host", "game-1", "@Anchor");
         var journal = new GameGiftDeliveryJournal(Database);
@@ -128,9 +128,11 @@ public sealed class WorkspaceBillingServiceTests : IDisposable
         await DrainAsync(false);
         Assert.Empty(sent);
         Assert.Equal(messages.Select(ChargeId), (await store.GetPendingAsync("host", "key-1", CancellationToken.None)).Select(gift => gift.ChargeEventId));
+        // As the page does when the wallet rejects a charge: that gift is never to be sent.
+        await store.RemoveAsync(ChargeId(messages[1]), CancellationToken.None);
         await DrainAsync(true);
         await DrainAsync(true);
-        Assert.Equal(messages.Select(ChargeId), sent);
+        Assert.Equal([ChargeId(messages[0]), ChargeId(messages[2])], sent);
         Assert.Empty(await new PendingGameGiftStore(Path.Combine(_root, "pending.db")).GetPendingAsync("host", "key-1", CancellationToken.None));
         Assert.False(await store.RetainAsync(ChargeId(messages[0]), "host", "key-1", "{}", CancellationToken.None));
     }

@@ -1,6 +1,7 @@
 using Barrage.Desktop.Presentation;
 using Barrage.Desktop.WinUI.Services;
 using Barrage.Desktop.WinUI.Plugins;
+using Barrage.Desktop.WinUI.Windows;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -106,6 +107,81 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
         catch (Exception exception)
         {
             RalnoVikLog.Write("aggregator", $"plugin lock FAILED: {exception.GetType().Name}: {exception.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Hides the overlay entry, or shows its last message again, and records it as the user's
+    /// choice, as a hide or show made on the overlay is. The avatar's message names no plug-in, so
+    /// it is hidden with virtual-live.hide.
+    /// </summary>
+    private async void AggregatorPluginVisibility_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: AggregatorPluginItem item })
+        {
+            return;
+        }
+        var visible = !item.IsVisible;
+        item.WasManuallyHidden = !visible;
+        item.SetVisible(visible);
+        try
+        {
+            if (visible)
+            {
+                StartOverlay();
+                await SendOverlayCommandWithRetryAsync("message", item.LastPayload, TimeSpan.FromSeconds(5));
+            }
+            else if (_overlayProcess is { HasExited: false })
+            {
+                await (item.IsVirtualLive
+                    ? SendAggregatorPluginCommandAsync(item, "virtual-live.hide")
+                    : SendAggregatorPluginHideAsync(item));
+            }
+        }
+        catch (Exception exception)
+        {
+            RalnoVikLog.Write("aggregator", $"plugin visible={visible} FAILED: {exception.GetType().Name}: {exception.Message}");
+        }
+    }
+
+    private async void AggregatorPluginRemove_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: AggregatorPluginItem item })
+        {
+            await RemoveAggregatorPluginAsync(item, removedByOverlay: false);
+        }
+    }
+
+    /// <summary>
+    /// Brings up the instance's settings window, opening one on the page's plug-in runtime when
+    /// none is open; the avatar's settings are the virtual-live window.
+    /// </summary>
+    private void AggregatorPluginSettings_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: AggregatorPluginItem item })
+        {
+            return;
+        }
+        if (item.IsVirtualLive)
+        {
+            OpenVirtualLive(independent: false);
+            return;
+        }
+        if (PluginSettingsWindow.ShowOpen(item.PluginId, item.InstanceId))
+        {
+            return;
+        }
+        try
+        {
+            var plugins = new PluginInstallationService();
+            var manifest = plugins.GetInstalled(item.PluginId) ??
+                throw new InvalidOperationException($"Plugin '{item.PluginId}' is not installed.");
+            new PluginSettingsWindow(item.PluginId, item.InstanceId, plugins.GetInstallDirectory(manifest),
+                manifest.SettingsEntry, manifest.Version, CreatePluginSettingsRuntime(manifest, item.InstanceId)).ShowSettings();
+        }
+        catch (Exception exception)
+        {
+            RalnoVikLog.Write("aggregator", $"plugin settings FAILED: {exception.GetType().Name}: {exception.Message}");
         }
     }
 

@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Barrage.Contracts;
 using Barrage.Desktop.Presentation;
+using Barrage.Desktop.WinUI.Windows;
 using Windows.Graphics;
 
 
@@ -136,11 +137,15 @@ public sealed partial class WorkspacePage
     }
 
     /// <summary>
-    /// A rejected charge clears its pending id so the wallet can be reconciled; ids not pending are
-    /// ignored silently.
+    /// A rejected charge's gift is never sent, so it leaves the pending game gifts whichever game
+    /// it was for. The charge's pending id is cleared so the wallet can be reconciled; ids not
+    /// pending are ignored silently.
     /// </summary>
     private void OnDeductionRejected(GiftDeductionRejection rejection)
     {
+        _ = _pendingGameGiftStore.RemoveAsync(rejection.ChargeEventId, CancellationToken.None).ContinueWith(
+            task => RalnoVikLog.Write("game-gift", $"rejected gift not removed id={rejection.ChargeEventId}: {task.Exception!.GetBaseException().Message}"),
+            TaskContinuationOptions.OnlyOnFaulted);
         if (!string.Equals(Volatile.Read(ref _gameKey), rejection.GameKey, StringComparison.Ordinal))
             return;
         lock (_gameBalanceGate)
@@ -722,6 +727,7 @@ public sealed partial class WorkspacePage
         try { _detachedChatWindow?.Close(); } catch { }
         try { _rechargeWindow?.Close(); } catch { }
         try { _virtualLiveWindow?.ClosePermanently(); } catch { }
+        try { PluginSettingsWindow.CloseAll(); } catch { }
     }
 
     private static bool IsLiveMessageEndpoint(string uri)

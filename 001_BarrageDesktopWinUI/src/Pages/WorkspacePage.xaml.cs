@@ -86,6 +86,29 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
         _originalTikTokPageTimer.Stop();
         _originalTikTokPageTimer.Start();
     }
+    /// <summary>
+    /// The user's toggle (MainWindow's account menu): shows TikTok's own page, or restores the
+    /// video view when it is shown, under the same gate as the timer's transitions.
+    /// </summary>
+    public async Task ToggleOriginalTikTokPageAsync()
+    {
+        try
+        {
+            await _originalTikTokPageTransition.WaitAsync(_shutdown.Token);
+            try
+            {
+                if (_disposed || _core is null) return;
+                if (_showOriginalTikTokPage) await RestoreTikTokVideoViewAsync();
+                else await ShowOriginalTikTokPageAsync();
+            }
+            finally { _originalTikTokPageTransition.Release(); }
+        }
+        catch (OperationCanceledException) when (_shutdown.IsCancellationRequested) { }
+        catch (Exception exception)
+        {
+            RalnoVikLog.Write("tiktok-page", "original page toggle: " + exception.GetType().Name + ": " + exception.Message);
+        }
+    }
     private DispatcherQueueTimer CreateOriginalTikTokPageTimer()
     {
         var timer = DispatcherQueue.CreateTimer();

@@ -97,6 +97,18 @@ ORDER BY sequence;
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Takes out a gift that is never to be sent, as its charge was rejected; a delivered one stays.
+    /// </summary>
+    public async Task RemoveAsync(string chargeEventId, CancellationToken cancellationToken)
+    {
+        await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = connection.CreateCommand();
+        command.CommandText = "DELETE FROM pending_game_gift WHERE charge_event_id = $id AND delivered_at IS NULL;";
+        command.Parameters.AddWithValue("$id", chargeEventId);
+        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+    }
+
     public async Task<object> GetDiagnosticsAsync(CancellationToken cancellationToken = default)
     {
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);

@@ -280,6 +280,16 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
         return matches.Length > 0;
     }
 
+    /// <summary>
+    /// Closes every open settings window for good, as the app closes: a parked window would keep
+    /// the process alive.
+    /// </summary>
+    internal static void CloseAll()
+    {
+        foreach (var window in OpenWindows.ToArray())
+            window.ClosePermanently();
+    }
+
     internal static bool ShowOpen(string pluginId, string instanceId)
     {
         var window = OpenWindows.FirstOrDefault(candidate =>
