@@ -18,6 +18,13 @@ public class OverlayLineTests
     }
 
     [Fact]
+    public void A_virtual_live_update_names_its_model_folder_for_the_model_host()
+    {
+        var forward = Assert.IsType<OverlayPipeCommand.Forward>(OverlayPipeCommand.Parse("""{"type":"message","message":{"type":"virtual-live.update","state":{"modelPath":"Models/rattan/rattan.model3.json"}}}"""));
+        Assert.Equal(Path.Combine("Models", "rattan"), forward.ModelFolder);
+    }
+
+    [Fact]
     public void The_page_messages_the_app_reads_become_output_lines_and_others_none()
     {
         Assert.Equal("""{"type":"ready"}""", OverlayPageMessage.ToOutputLine("""{"type":"ready","extra":1}"""));

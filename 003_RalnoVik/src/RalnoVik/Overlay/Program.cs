@@ -62,6 +62,7 @@ internal static class Program
             var ready = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             var waiting = new List<string>();
             var pageReady = false;
+            string? modelFolder = null;
             renderer.MessageReceived += payload =>
             {
                 if (OverlayPageMessage.ToOutputLine(payload) is not { } line) return;
@@ -87,6 +88,10 @@ internal static class Program
 
             void Apply(OverlayPipeCommand command) => window.Invoke(() =>
             {
+                // The avatar page fetches its model from ralnovik-model.local, another host (so with
+                // CORS): as the virtual-live window does, the host is mapped to the folder of the
+                // model an update names, when it is not already, before the page gets the update.
+                if (command is OverlayPipeCommand.Forward { ModelFolder: { } folder } && folder != modelFolder) renderer.SetVirtualHostNameToFolderMapping("ralnovik-model.local", modelFolder = folder, true);
                 switch (command)
                 {
                     case OverlayPipeCommand.Forward forward when pageReady:
