@@ -91,7 +91,8 @@ internal static class Program
                 // The avatar page fetches its model from ralnovik-model.local, another host (so with
                 // CORS): as the virtual-live window does, the host is mapped to the folder of the
                 // model an update names, when it is not already, before the page gets the update.
-                if (command is OverlayPipeCommand.Forward { ModelFolder: { } folder } && folder != modelFolder) renderer.SetVirtualHostNameToFolderMapping("ralnovik-model.local", modelFolder = folder, true);
+                if (command is OverlayPipeCommand.Forward { ModelFolder: { } folder } && folder != modelFolder)
+                    renderer.SetVirtualHostNameToFolderMapping("ralnovik-model.local", modelFolder = folder, true);
                 switch (command)
                 {
                     case OverlayPipeCommand.Forward forward when pageReady:
