@@ -887,7 +887,8 @@ public sealed class VirtualLiveWindow : ToolWindowBase
 
     private async Task RefreshCamerasAsync()
     {
-        await StopCameraPreviewAsync();
+        // A published avatar stays on the shared view; only the local preview is stopped.
+        await StopCameraPreviewAsync(hideAppliedDisplay: !_appliedToAggregator);
         _refreshCamerasButton.IsEnabled = false;
         _cameraPicker.IsEnabled = false;
         _cameraPicker.Items.Clear();
@@ -964,14 +965,26 @@ public sealed class VirtualLiveWindow : ToolWindowBase
             "virtual-live",
             $"apply model={_modelPath ?? "-"} backgroundEnabled={backgroundEnabled} background={_backgroundPath ?? "-"}");
         var selectedCamera = _cameraPicker.SelectedItem as CameraOption;
-        await _controller.ExecuteAsync(new VirtualLiveDisplayCommand(
-            VirtualLiveDisplayCommandKind.Show,
-            _modelPath,
-            selectedCamera?.Id,
-            MotionMappingJson: LoadMotionMappingJson(_modelPath),
-            UseBackground: backgroundEnabled,
-            BackgroundPath: hasBackground ? _backgroundPath : null,
-            CameraName: selectedCamera?.Name));
+        try
+        {
+            await _controller.ExecuteAsync(new VirtualLiveDisplayCommand(
+                VirtualLiveDisplayCommandKind.Show,
+                _modelPath,
+                selectedCamera?.Id,
+                MotionMappingJson: LoadMotionMappingJson(_modelPath),
+                UseBackground: backgroundEnabled,
+                BackgroundPath: hasBackground ? _backgroundPath : null,
+                CameraName: selectedCamera?.Name));
+        }
+        catch (Exception exception)
+        {
+            // The apply did not complete: the preview keeps running and Apply can be pressed again.
+            _loadingOverlay.Visibility = Visibility.Collapsed;
+            _status.Text = exception.Message;
+            RefreshPreviewControls();
+            RalnoVikLog.Write("virtual-live", $"apply failed: {exception.GetType().Name}: {exception.Message}");
+            return;
+        }
         await StopCameraPreviewAsync(hideAppliedDisplay: false);
         _live2dView.CoreWebView2?.PostWebMessageAsJson("{\"type\":\"runtime.render.stop\"}");
         _localRendererStopped = true;
