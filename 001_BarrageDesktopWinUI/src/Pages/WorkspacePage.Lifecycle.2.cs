@@ -674,6 +674,7 @@ public sealed partial class WorkspacePage
         {
             StatusInfoBar.Title = L("workspace.capture.switch_failed");
             StatusInfoBar.Message = error.Message;
+            StatusInfoBar.IsOpen = true;
         }
         finally
         {
