@@ -310,6 +310,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
     {
         while (!_shutdown.IsCancellationRequested)
         {
+            var gated = false;
             try
             {
                 // The first poll waits 15 seconds. Shutdown cancels the wait.
@@ -323,6 +324,15 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                 // Any status other than "approved" or "rejected" keeps polling.
                 if (request.Status != "approved") continue;
 
+                // The approved change takes the same gate and teardown as a change from the menu.
+                await _tiktokBindingGate.WaitAsync(_shutdown.Token);
+                gated = true;
+                _tiktokPageWasLive = false;
+                _workspace?.SetEventsEnabled(false);
+                ClearEndedLiveFeed();
+                await StopThirdPartyLiveAsync("TikTok binding changed", _shutdown.Token);
+                InvalidateLivePublishing("TikTok binding changed", true);
+                await _alvaZoWebSocket.StopAsync();
                 var updated = await _featureApi.UpdateTikTokIdAsync(_accessToken!, requestedTikTokId, _shutdown.Token);
                 var confirmed = updated.Bound ? NormalizeTiktokId(updated.TiktokId) : null;
                 // This throw is caught below, logged, and polled again, so the update is retried
@@ -347,6 +357,10 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                 // Once a binding is submitted, the desktop keeps waiting quietly until
                 // an administrator approves or rejects it; no extra confirmation button exists.
                 RalnoVikLog.Write("binding", "approval poll failed id=" + requestId + ": " + ex.GetType().Name);
+            }
+            finally
+            {
+                if (gated) _tiktokBindingGate.Release();
             }
         }
     }
