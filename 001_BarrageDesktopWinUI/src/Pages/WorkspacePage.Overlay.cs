@@ -110,9 +110,12 @@ public sealed partial class WorkspacePage
 
         var hostHeight = TikTokHost.ActualHeight;
         // The video width is capped at 9:16 of the host height. For example, a host of 1000×800
-        // gives min(1000, 450) = 450 wide, with a left inset of (1000 − 450) / 2 = 275.
+        // gives min(1000, 450) = 450 wide, with a left inset of (1000 − 450) / 2 = 275. A host
+        // narrower than that, e.g. 360×800, gives a 360×640 video with a top inset of 80.
         var videoSide = Math.Min(TikTokHost.ActualWidth, hostHeight * 9d / 16d);
+        var videoHeight = Math.Min(hostHeight, TikTokHost.ActualWidth * 16d / 9d);
         var logicalLeft = root.X + (TikTokHost.ActualWidth - videoSide) / 2d;
+        var logicalTop = root.Y + (hostHeight - videoHeight) / 2d;
         int screenLeft;
         int screenTop;
         int screenRight;
@@ -125,9 +128,9 @@ public sealed partial class WorkspacePage
             // Floor the top-left and ceiling the bottom-right so the overlay never rounds inside
             // the video area.
             screenLeft = origin.X + (int)Math.Floor(logicalLeft * scale);
-            screenTop = origin.Y + (int)Math.Floor(root.Y * scale);
+            screenTop = origin.Y + (int)Math.Floor(logicalTop * scale);
             screenRight = origin.X + (int)Math.Ceiling((logicalLeft + videoSide) * scale);
-            screenBottom = origin.Y + (int)Math.Ceiling((root.Y + hostHeight) * scale);
+            screenBottom = origin.Y + (int)Math.Ceiling((logicalTop + videoHeight) * scale);
         }
         else
         {
@@ -139,12 +142,12 @@ public sealed partial class WorkspacePage
             var topLeft = new NativePoint
             {
                 X = origin.X + (int)Math.Floor(logicalLeft),
-                Y = origin.Y + (int)Math.Floor(root.Y)
+                Y = origin.Y + (int)Math.Floor(logicalTop)
             };
             var bottomRight = new NativePoint
             {
                 X = origin.X + (int)Math.Ceiling(logicalLeft + videoSide),
-                Y = origin.Y + (int)Math.Ceiling(root.Y + hostHeight)
+                Y = origin.Y + (int)Math.Ceiling(logicalTop + videoHeight)
             };
             if (!LogicalToPhysicalPointForPerMonitorDPI(handle, ref topLeft)
                 || !LogicalToPhysicalPointForPerMonitorDPI(handle, ref bottomRight))
