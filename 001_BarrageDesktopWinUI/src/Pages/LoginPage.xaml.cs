@@ -180,6 +180,8 @@ public sealed partial class LoginPage : Page
                 {
                     SetBusy(false, signInException.Message, true);
                 }
+                // An unloaded page cancels the sign-in; the saved session is kept.
+                catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
                 catch (Exception signInException) when (signInException is AuthApiException or AuthProtocolException or HttpRequestException or TaskCanceledException)
                 {
                     RalnoVikLog.Write("auth", $"silent sign-in failed: {signInException.GetType().Name}");
