@@ -324,15 +324,9 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                 // Any status other than "approved" or "rejected" keeps polling.
                 if (request.Status != "approved") continue;
 
-                // The approved change takes the same gate and teardown as a change from the menu.
+                // The approved change takes the gate, so it cannot interleave with a change from the menu.
                 await _tiktokBindingGate.WaitAsync(_shutdown.Token);
                 gated = true;
-                _tiktokPageWasLive = false;
-                _workspace?.SetEventsEnabled(false);
-                ClearEndedLiveFeed();
-                await StopThirdPartyLiveAsync("TikTok binding changed", _shutdown.Token);
-                InvalidateLivePublishing("TikTok binding changed", true);
-                await _alvaZoWebSocket.StopAsync();
                 var updated = await _featureApi.UpdateTikTokIdAsync(_accessToken!, requestedTikTokId, _shutdown.Token);
                 var confirmed = updated.Bound ? NormalizeTiktokId(updated.TiktokId) : null;
                 // This throw is caught below, logged, and polled again, so the update is retried
