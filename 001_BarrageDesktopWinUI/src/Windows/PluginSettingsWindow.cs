@@ -730,6 +730,10 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
 
     private void OnWebMessageReceived(CoreWebView2 sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
+        // Only the plug-in's own page, served from its virtual host, may talk to the runtime; a
+        // page the view was navigated to elsewhere is ignored.
+        if (!Uri.TryCreate(e.Source, UriKind.Absolute, out var source) ||
+            source.GetLeftPart(UriPartial.Authority) != "https://" + BuildVirtualHost(_pluginId)) return;
         try
         {
             using var document = JsonDocument.Parse(e.WebMessageAsJson);
