@@ -428,14 +428,16 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
     {
         try
         {
+            // Each plug-in has its own data folder, named by its checked virtual host, so the wipe
+            // below leaves the data of other plug-ins' running windows alone.
             var dataFolder = Path.Combine(Environment.GetFolderPath(
-                Environment.SpecialFolder.LocalApplicationData), "RalnoVik", "PluginSettingsWebView2");
+                Environment.SpecialFolder.LocalApplicationData), "RalnoVik", "PluginSettingsWebView2", BuildVirtualHost(_pluginId));
             Directory.CreateDirectory(dataFolder);
             var environment = await CoreWebView2Environment.CreateWithOptionsAsync(null, dataFolder, new CoreWebView2EnvironmentOptions());
             await _view.EnsureCoreWebView2Async(environment);
             if (_disposed) return;
-            // Stored browsing data is wiped at each start, so nothing a plugin stored in the
-            // shared WebView2 data folder carries over between sessions.
+            // Stored browsing data is wiped at each start, so nothing a plugin stored in its
+            // WebView2 data folder carries over between sessions.
             await _view.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.Cookies | CoreWebView2BrowsingDataKinds.LocalStorage | CoreWebView2BrowsingDataKinds.IndexedDb | CoreWebView2BrowsingDataKinds.FileSystems | CoreWebView2BrowsingDataKinds.CacheStorage | CoreWebView2BrowsingDataKinds.BrowsingHistory | CoreWebView2BrowsingDataKinds.GeneralAutofill);
             _view.CoreWebView2.Settings.AreDevToolsEnabled = false;
             _view.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
