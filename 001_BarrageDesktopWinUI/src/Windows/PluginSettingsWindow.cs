@@ -360,7 +360,7 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
         {
             var mouse = Marshal.PtrToStructure<MouseLowLevelHookStruct>(data);
             var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
-            if (GetWindowRect(hwnd, out var bounds) &&
+            if (GetForegroundWindow() == hwnd && GetWindowRect(hwnd, out var bounds) &&
                 mouse.Point.X >= bounds.Left && mouse.Point.X < bounds.Right &&
                 mouse.Point.Y >= bounds.Top && mouse.Point.Y < bounds.Bottom)
             {
@@ -374,8 +374,9 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
                     // so the sign is flipped. A delta of 120 becomes a scroll of -120 pixels.
                     _ = ScrollAtScreenPointAsync(mouse.Point.X, mouse.Point.Y, -delta);
                     // Returning nonzero swallows the message for every application, not just this
-                    // one. That only happens when the pointer is inside this window's rectangle
-                    // and the delta is nonzero. Every other case goes on to CallNextHookEx.
+                    // one. That only happens while this window is in the foreground, the pointer
+                    // is inside its rectangle and the delta is nonzero. Every other case goes on
+                    // to CallNextHookEx.
                     return 1; // Do not let WebView2 see and displace the HWND.
                 }
             }
