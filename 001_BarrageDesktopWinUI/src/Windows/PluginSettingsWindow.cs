@@ -73,6 +73,9 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
     [DllImport("user32.dll")]
     private static extern bool GetWindowRect(nint hwnd, out NativeRect bounds);
 
+    [DllImport("user32.dll")]
+    private static extern bool ScreenToClient(nint hwnd, ref NativePoint point);
+
     private delegate nint HookProc(int code, nint message, nint data);
 
     private const int WhMouseLowLevel = 14;
@@ -390,15 +393,18 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
         try
         {
             var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
-            if (!GetWindowRect(hwnd, out var bounds)) return;
-            // The WebView may not start at the window's top-left corner. This offset is the
-            // WebView's origin in window coordinates, and it is taken away together with the
-            // window's screen position.
+            // The screen point is turned into the client area's physical pixels, then into view
+            // pixels by the display scale, since the page works in view pixels.
+            var point = new NativePoint { X = screenX, Y = screenY };
+            if (!ScreenToClient(hwnd, ref point)) return;
+            double scale = _view.XamlRoot?.RasterizationScale ?? 1d;
+            // The WebView may not start at the client area's top-left corner. This offset is the
+            // WebView's origin in view pixels within the window content, and it is taken away.
             var offset = _view.TransformToVisual(null).TransformPoint(new global::Windows.Foundation.Point(0, 0));
             // The point is clamped to 0, because elementFromPoint with negative coordinates
             // returns null and no scroll would happen.
-            double x = Math.Max(0, screenX - bounds.Left - offset.X);
-            double y = Math.Max(0, screenY - bounds.Top - offset.Y);
+            double x = Math.Max(0, point.X / scale - offset.X);
+            double y = Math.Max(0, point.Y / scale - offset.Y);
             // The numbers are formatted with the invariant culture so that a decimal comma from
             // the user's locale cannot break the JavaScript.
             var script = $$"""
