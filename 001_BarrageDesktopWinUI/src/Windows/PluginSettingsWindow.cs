@@ -344,6 +344,9 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
                 DispatcherQueue.TryEnqueue(() =>
                 {
                     if (_disposed || _view.CoreWebView2 is null) return;
+                    // DevTools are switched off at initialization, which also stops this call, so
+                    // the chord switches them on first.
+                    _view.CoreWebView2.Settings.AreDevToolsEnabled = true;
                     _view.CoreWebView2.OpenDevToolsWindow();
                     Barrage.Desktop.Presentation.RalnoVikLog.Write("plugin-devtools",
                         "opened plugin=" + _pluginId + " instance=" + _instanceId);
