@@ -197,9 +197,17 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
         EnsureMouseWheelHook();
         // Activation fires many times. The two flags make sure initialization starts once, and
         // they allow a retry after a failed attempt, because _initializing is cleared in finally
-        // while _initialized stays false.
-        if (_initialized || _initializing) return;
+        // while _initialized stays false. A view that was already initialized keeps its
+        // environment and cannot take a new one, so only an attempt that failed before that is
+        // retried, with the view put back in place of the error panel.
+        if (_initialized || _initializing || _view.CoreWebView2 is not null) return;
         _initializing = true;
+        if (!ContentHost.Children.Contains(_view))
+        {
+            ContentHost.Children.Clear();
+            ContentHost.Children.Add(_view);
+            ContentHost.Children.Add(_loadingSurface);
+        }
         _ = InitializeAsync();
     }
 
@@ -874,7 +882,8 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
     {
         if (_disposed) return;
         // Clearing the host removes both the WebView and the loading overlay, so after an error
-        // the page can no longer be seen in this window.
+        // the page can no longer be seen in this window, unless a retried initialization puts
+        // them back.
         ContentHost.Children.Clear();
         ContentHost.Children.Add(new Border
         {
