@@ -128,6 +128,10 @@ public sealed class RechargeWindow : ToolWindowBase
 
     private void OnNavigationCompleted(CoreWebView2 sender, CoreWebView2NavigationCompletedEventArgs args)
     {
+        // A navigation cancelled while a recharge page is shown, such as a link to another origin
+        // that OnNavigationStarting refused, leaves that page in place and working.
+        if (!args.IsSuccess && args.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled &&
+            _statusSurface.Visibility == Visibility.Collapsed) return;
         if (!args.IsSuccess)
         {
             _loadFailed = true;
