@@ -65,6 +65,7 @@ internal sealed class FloatingQuickLauncherWindow : Window
     private readonly nint _hwnd;
     private int _physicalDiameter;
     private bool _artworkReady;
+    private bool _artworkFailed;
     private bool _artworkPresentedOnce;
     private bool _prewarmRequested;
     private bool _renderProbeAttached;
@@ -192,13 +193,15 @@ internal sealed class FloatingQuickLauncherWindow : Window
         {
             StopCompositionProbe();
             _artworkReady = false;
+            _artworkFailed = true;
             _prewarmRequested = false;
             RalnoVikLog.Write(
                 "floating-launcher",
                 "artwork load failed; launcher kept hidden: "
                     + args.ErrorMessage);
             // Without artwork the window would be an invisible clickable circle, so a decode
-            // failure keeps the launcher hidden and cancels the pending prewarm.
+            // failure keeps the launcher hidden, now and at later shows and prewarms, and cancels
+            // the pending prewarm.
             AppWindow.Hide();
         };
         _logoImage.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(
@@ -931,7 +934,7 @@ internal sealed class FloatingQuickLauncherWindow : Window
 
     internal void ShowLauncher()
     {
-        if (_closed)
+        if (_closed || _artworkFailed)
         {
             return;
         }
@@ -964,7 +967,7 @@ internal sealed class FloatingQuickLauncherWindow : Window
 
     internal void Prewarm()
     {
-        if (_closed)
+        if (_closed || _artworkFailed)
         {
             return;
         }
