@@ -73,6 +73,9 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
     [DllImport("user32.dll")]
     private static extern bool GetWindowRect(nint hwnd, out NativeRect bounds);
 
+    [DllImport("user32.dll")]
+    private static extern bool ScreenToClient(nint hwnd, ref NativePoint point);
+
     private delegate nint HookProc(int code, nint message, nint data);
 
     private const int WhMouseLowLevel = 14;
@@ -194,9 +197,17 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
         EnsureMouseWheelHook();
         // Activation fires many times. The two flags make sure initialization starts once, and
         // they allow a retry after a failed attempt, because _initializing is cleared in finally
-        // while _initialized stays false.
-        if (_initialized || _initializing) return;
+        // while _initialized stays false. A view that was already initialized keeps its
+        // environment and cannot take a new one, so only an attempt that failed before that is
+        // retried, with the view put back in place of the error panel.
+        if (_initialized || _initializing || _view.CoreWebView2 is not null) return;
         _initializing = true;
+        if (!ContentHost.Children.Contains(_view))
+        {
+            ContentHost.Children.Clear();
+            ContentHost.Children.Add(_view);
+            ContentHost.Children.Add(_loadingSurface);
+        }
         _ = InitializeAsync();
     }
 
@@ -341,6 +352,9 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
                 DispatcherQueue.TryEnqueue(() =>
                 {
                     if (_disposed || _view.CoreWebView2 is null) return;
+                    // DevTools are switched off at initialization, which also stops this call, so
+                    // the chord switches them on first.
+                    _view.CoreWebView2.Settings.AreDevToolsEnabled = true;
                     _view.CoreWebView2.OpenDevToolsWindow();
                     Barrage.Desktop.Presentation.RalnoVikLog.Write("plugin-devtools",
                         "opened plugin=" + _pluginId + " instance=" + _instanceId);
@@ -360,7 +374,7 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
         {
             var mouse = Marshal.PtrToStructure<MouseLowLevelHookStruct>(data);
             var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
-            if (GetWindowRect(hwnd, out var bounds) &&
+            if (GetForegroundWindow() == hwnd && GetWindowRect(hwnd, out var bounds) &&
                 mouse.Point.X >= bounds.Left && mouse.Point.X < bounds.Right &&
                 mouse.Point.Y >= bounds.Top && mouse.Point.Y < bounds.Bottom)
             {
@@ -374,8 +388,9 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
                     // so the sign is flipped. A delta of 120 becomes a scroll of -120 pixels.
                     _ = ScrollAtScreenPointAsync(mouse.Point.X, mouse.Point.Y, -delta);
                     // Returning nonzero swallows the message for every application, not just this
-                    // one. That only happens when the pointer is inside this window's rectangle
-                    // and the delta is nonzero. Every other case goes on to CallNextHookEx.
+                    // one. That only happens while this window is in the foreground, the pointer
+                    // is inside its rectangle and the delta is nonzero. Every other case goes on
+                    // to CallNextHookEx.
                     return 1; // Do not let WebView2 see and displace the HWND.
                 }
             }
@@ -389,15 +404,18 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
         try
         {
             var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
-            if (!GetWindowRect(hwnd, out var bounds)) return;
-            // The WebView may not start at the window's top-left corner. This offset is the
-            // WebView's origin in window coordinates, and it is taken away together with the
-            // window's screen position.
+            // The screen point is turned into the client area's physical pixels, then into view
+            // pixels by the display scale, since the page works in view pixels.
+            var point = new NativePoint { X = screenX, Y = screenY };
+            if (!ScreenToClient(hwnd, ref point)) return;
+            double scale = _view.XamlRoot?.RasterizationScale ?? 1d;
+            // The WebView may not start at the client area's top-left corner. This offset is the
+            // WebView's origin in view pixels within the window content, and it is taken away.
             var offset = _view.TransformToVisual(null).TransformPoint(new global::Windows.Foundation.Point(0, 0));
             // The point is clamped to 0, because elementFromPoint with negative coordinates
             // returns null and no scroll would happen.
-            double x = Math.Max(0, screenX - bounds.Left - offset.X);
-            double y = Math.Max(0, screenY - bounds.Top - offset.Y);
+            double x = Math.Max(0, point.X / scale - offset.X);
+            double y = Math.Max(0, point.Y / scale - offset.Y);
             // The numbers are formatted with the invariant culture so that a decimal comma from
             // the user's locale cannot break the JavaScript.
             var script = $$"""
@@ -428,14 +446,16 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
     {
         try
         {
+            // Each plug-in has its own data folder, named by its checked virtual host, so the wipe
+            // below leaves the data of other plug-ins' running windows alone.
             var dataFolder = Path.Combine(Environment.GetFolderPath(
-                Environment.SpecialFolder.LocalApplicationData), "RalnoVik", "PluginSettingsWebView2");
+                Environment.SpecialFolder.LocalApplicationData), "RalnoVik", "PluginSettingsWebView2", BuildVirtualHost(_pluginId));
             Directory.CreateDirectory(dataFolder);
             var environment = await CoreWebView2Environment.CreateWithOptionsAsync(null, dataFolder, new CoreWebView2EnvironmentOptions());
             await _view.EnsureCoreWebView2Async(environment);
             if (_disposed) return;
-            // Stored browsing data is wiped at each start, so nothing a plugin stored in the
-            // shared WebView2 data folder carries over between sessions.
+            // Stored browsing data is wiped at each start, so nothing a plugin stored in its
+            // WebView2 data folder carries over between sessions.
             await _view.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.Cookies | CoreWebView2BrowsingDataKinds.LocalStorage | CoreWebView2BrowsingDataKinds.IndexedDb | CoreWebView2BrowsingDataKinds.FileSystems | CoreWebView2BrowsingDataKinds.CacheStorage | CoreWebView2BrowsingDataKinds.BrowsingHistory | CoreWebView2BrowsingDataKinds.GeneralAutofill);
             _view.CoreWebView2.Settings.AreDevToolsEnabled = false;
             _view.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
@@ -730,6 +750,10 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
 
     private void OnWebMessageReceived(CoreWebView2 sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
+        // Only the plug-in's own page, served from its virtual host, may talk to the runtime; a
+        // page the view was navigated to elsewhere is ignored.
+        if (!Uri.TryCreate(e.Source, UriKind.Absolute, out var source) ||
+            source.GetLeftPart(UriPartial.Authority) != "https://" + BuildVirtualHost(_pluginId)) return;
         try
         {
             using var document = JsonDocument.Parse(e.WebMessageAsJson);
@@ -858,7 +882,8 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
     {
         if (_disposed) return;
         // Clearing the host removes both the WebView and the loading overlay, so after an error
-        // the page can no longer be seen in this window.
+        // the page can no longer be seen in this window, unless a retried initialization puts
+        // them back.
         ContentHost.Children.Clear();
         ContentHost.Children.Add(new Border
         {
