@@ -139,6 +139,10 @@ public sealed class EventPipeline : IAsyncDisposable
         Exception? failure = null;
         try
         {
+            // The flush loop is stopped and waited for first: a write it was waiting on puts its
+            // accumulator back for the final flush, and it cannot write into a completed channel.
+            _flushStop.Cancel();
+            await _flushTask.ConfigureAwait(false);
             // Pending likes are written before the writers complete. Otherwise merged likes would
             // be rejected by a closed channel.
             await FlushPendingLikesAsync(cancellationToken, force: true)
@@ -149,9 +153,6 @@ public sealed class EventPipeline : IAsyncDisposable
             failure = ex;
         }
 
-        // The flush loop is stopped before the writers complete, so it cannot write into a
-        // completed channel.
-        _flushStop.Cancel();
         // The flush failure is passed on as the completion error, so readers see it when they
         // drain.
         _critical.Writer.TryComplete(failure);
@@ -188,16 +189,20 @@ public sealed class EventPipeline : IAsyncDisposable
         Exception? failure = null;
         try
         {
-            // Disposal uses no token, so the final flush is never cut short by the caller.
-            await FlushPendingLikesAsync(CancellationToken.None, force: true)
-                .ConfigureAwait(false);
+            _flushStop.Cancel();
+            await _flushTask.ConfigureAwait(false);
+            // Disposal uses no token, so the final flush is never cut short by the caller. It
+            // writes what the queue has room for; the shutdown source is then cancelled, which
+            // aborts a write left waiting on a full queue that no reader may ever drain.
+            var finalFlush = FlushPendingLikesAsync(CancellationToken.None, force: true);
+            _shutdown.Cancel();
+            await finalFlush.ConfigureAwait(false);
         }
         catch (Exception ex)
         {
             failure = ex;
         }
 
-        _flushStop.Cancel();
         _critical.Writer.TryComplete(failure);
         _normal.Writer.TryComplete(failure);
         try
@@ -245,16 +250,19 @@ public sealed class EventPipeline : IAsyncDisposable
         while (true)
         {
             var now = DateTimeOffset.UtcNow;
+            // An accumulator already taken for writing refuses the like, which then goes to a new
+            // one.
             if (_likes.TryGetValue(key, out var current) &&
-                now - current.StartedAt <= _options.LikeAggregationWindow)
+                now - current.StartedAt <= _options.LikeAggregationWindow &&
+                current.Add(like))
             {
-                current.Add(like);
                 _metrics.Aggregated();
                 return;
             }
 
-            // Adding fails only if an entry for this key already exists but its window has passed.
-            // That entry is removed, written out, and the loop tries again.
+            // Adding fails only if an entry for this key already exists but its window has passed,
+            // or a failed write put it back. That entry is removed, written out, and the loop tries
+            // again.
             if (_likes.TryAdd(key, new LikeAccumulator(like)))
             {
                 return;
@@ -381,10 +389,12 @@ public sealed class EventPipeline : IAsyncDisposable
             }
 
             // Both queues must be completed, and the TryRead above must have found nothing, before
-            // the stream ends. Remaining events are drained first.
+            // the stream ends. Remaining events are drained first; a completion error is raised.
             if (_critical.Reader.Completion.IsCompleted &&
                 _normal.Reader.Completion.IsCompleted)
             {
+                await Task.WhenAll(_critical.Reader.Completion, _normal.Reader.Completion)
+                    .ConfigureAwait(false);
                 throw new ChannelClosedException();
             }
 
@@ -433,8 +443,10 @@ public sealed class EventPipeline : IAsyncDisposable
 
     private sealed class LikeAccumulator
     {
+        private readonly object _gate = new();
         private LikeEvent _initial;
         private long _count;
+        private bool _taken;
 
         public LikeAccumulator(LikeEvent initial)
         {
@@ -448,15 +460,29 @@ public sealed class EventPipeline : IAsyncDisposable
         public DateTimeOffset StartedAt { get; }
 
         /// <summary>
-        /// Concurrent enqueues for the same viewer may add at once, hence the atomic add.
+        /// Concurrent enqueues for the same viewer may add at once, hence the lock. Once ToEvent
+        /// has read the count, an add is refused, as that event may already be written.
         /// </summary>
-        public void Add(LikeEvent value) =>
-            Interlocked.Add(ref _count, value.Count);
+        public bool Add(LikeEvent value)
+        {
+            lock (_gate)
+            {
+                if (_taken) return false;
+                _count += value.Count;
+                return true;
+            }
+        }
 
         /// <summary>
         /// The emitted event copies the first like's fields and carries the summed count.
         /// </summary>
-        public LikeEvent ToEvent() =>
-            _initial with { Count = Volatile.Read(ref _count) };
+        public LikeEvent ToEvent()
+        {
+            lock (_gate)
+            {
+                _taken = true;
+                return _initial with { Count = _count };
+            }
+        }
     }
 }

@@ -61,6 +61,19 @@ public class EventPipelineTests
     }
 
     [Fact]
+    public async Task Dispose_WithTheNormalQueueFullAndNoReader_EndsAndReportsTheUnwrittenLikes()
+    {
+        var pipeline = new EventPipeline(new EventPipelineOptions { NormalCapacity = 1, LikeAggregationWindow = TimeSpan.FromMinutes(1) });
+        await pipeline.EnqueueAsync(Chat("c1"));
+        await pipeline.EnqueueAsync(Like("1", "ann", 5));
+
+        var dispose = pipeline.DisposeAsync().AsTask();
+
+        Assert.Same(dispose, await Task.WhenAny(dispose, Task.Delay(TimeSpan.FromSeconds(10))));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => dispose);
+    }
+
+    [Fact]
     public async Task ZeroLikeWindow_StartsAndQueuesEachLike()
     {
         var create = Task.Run(() => new EventPipeline(new EventPipelineOptions { LikeAggregationWindow = TimeSpan.Zero }));
