@@ -74,7 +74,7 @@ public sealed class CaptureCoordinator : IAsyncDisposable
             {
                 // No mode is recorded as active because the adapter never finished starting; the
                 // target mode is also cleared.
-                SetFailed(mode, null, ex);
+                SetFailed(null, null, ex);
                 throw;
             }
         }

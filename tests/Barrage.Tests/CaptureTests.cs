@@ -90,6 +90,27 @@ public class CaptureTests
     }
 
     [Fact]
+    public async Task Coordinator_FailedStart_RecordsNoActiveMode_SoAnotherStartRuns()
+    {
+        var devTools = new TestDevToolsTransport();
+        var sunny = new TestSunnyNetTransport { StartGate = Task.FromException(new IOException("port in use")) };
+        await using var coordinator = new CaptureCoordinator(new ILiveCaptureAdapter[]
+        {
+            new WebViewDevToolsCaptureAdapter(devTools),
+            new SunnyNetCaptureAdapter(sunny, new SunnyNetCaptureOptions(["game.exe"]))
+        });
+        var channel = Channel.CreateUnbounded<RawLiveFrame>();
+
+        await Assert.ThrowsAsync<IOException>(() =>
+            coordinator.StartAsync(CaptureMode.SunnyNet, Context("s1", channel), CancellationToken.None));
+        var health = coordinator.GetHealth();
+        Assert.Equal((CaptureState.Failed, (CaptureMode?)null, "port in use"), (health.State, health.ActiveMode, health.LastError));
+
+        await coordinator.StartAsync(CaptureMode.WebViewDevTools, Context("s2", channel), CancellationToken.None);
+        Assert.Equal((CaptureMode.WebViewDevTools, 1), (coordinator.GetHealth().ActiveMode!.Value, devTools.Subscribed));
+    }
+
+    [Fact]
     public void Coordinator_RequiresOneAdapterPerMode()
     {
         Assert.Throws<ArgumentException>(() => new CaptureCoordinator(

@@ -23,12 +23,14 @@ public sealed class TestSunnyNetTransport : ISunnyNetCaptureTransport
     public event Func<SunnyNetCapturedFrame, Task>? FrameReceived;
     public IReadOnlyCollection<string>? Processes { get; private set; }
     public bool Running { get; private set; }
+    /// <summary>Awaited by each start before the proxy runs, so a test can hold a start or fail it.</summary>
+    public Task StartGate { get; set; } = Task.CompletedTask;
 
-    public Task StartAsync(IReadOnlyCollection<string> processNames, CancellationToken cancellationToken)
+    public async Task StartAsync(IReadOnlyCollection<string> processNames, CancellationToken cancellationToken)
     {
         Processes = processNames;
+        await StartGate;
         Running = true;
-        return Task.CompletedTask;
     }
 
     public Task StopAsync(CancellationToken cancellationToken)
