@@ -213,6 +213,10 @@ public sealed class SunnyNetCaptureAdapter(ISunnyNetCaptureTransport transport, 
 
     private async Task StopCoreAsync()
     {
+        // A start still waiting on the transport undoes its own transport start once it sees the
+        // stop, so the stop waits for it (its failure is the start's to report); otherwise a new
+        // session could start the transport before that cleanup stops it.
+        await (_startTask ?? Task.CompletedTask).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         if (_transportStarted)
         {
             await _transport.StopAsync(CancellationToken.None).ConfigureAwait(false);

@@ -184,19 +184,24 @@ public sealed class WebViewDevToolsCaptureAdapter(IWebViewDevToolsTransport tran
                 }
             }
             // Unsubscribe runs only if Subscribe was reached. An exception from Unsubscribe here
-            // replaces the original one.
-            if (subscribeAttempted)
+            // replaces the original one, though the failure is still recorded.
+            try
             {
-                _transport.Unsubscribe();
-            }
-
-            lock (_gate)
-            {
-                if (_generation == generation)
+                if (subscribeAttempted)
                 {
-                    _state = CaptureState.Failed;
-                    _lastError = exception.Message;
-                    _context = null;
+                    _transport.Unsubscribe();
+                }
+            }
+            finally
+            {
+                lock (_gate)
+                {
+                    if (_generation == generation)
+                    {
+                        _state = CaptureState.Failed;
+                        _lastError = exception.Message;
+                        _context = null;
+                    }
                 }
             }
             throw;

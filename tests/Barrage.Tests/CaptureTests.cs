@@ -60,6 +60,35 @@ public class CaptureTests
     }
 
     [Fact]
+    public async Task SunnyNetAdapter_StoppedWhileItsTransportStarts_LeavesTheTransportToTheNextSession()
+    {
+        var transport = new TestSunnyNetTransport();
+        var adapter = new SunnyNetCaptureAdapter(transport, new SunnyNetCaptureOptions(["game.exe"]));
+        var channel = Channel.CreateUnbounded<RawLiveFrame>();
+        var gate = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        transport.StartGate = gate.Task;
+        var staleStart = adapter.StartAsync(Context("s1", channel), CancellationToken.None);
+        transport.StartGate = Task.CompletedTask;
+
+        // The next session starts as soon as the stop completes.
+        var next = StartWhenStopped(adapter.StopAsync(CancellationToken.None));
+        gate.SetResult();
+        await staleStart;
+        await next;
+
+        Assert.True(transport.Running);
+        Assert.Equal(("s2", CaptureState.Running), (adapter.GetHealth().SessionId, adapter.GetHealth().State));
+        await adapter.StopAsync(CancellationToken.None);
+        Assert.False(transport.Running);
+
+        async Task StartWhenStopped(Task stop)
+        {
+            await stop;
+            await adapter.StartAsync(Context("s2", channel), CancellationToken.None);
+        }
+    }
+
+    [Fact]
     public async Task Coordinator_StartsSwitchesAndStops_WithBothAdapters()
     {
         var devTools = new TestDevToolsTransport();
