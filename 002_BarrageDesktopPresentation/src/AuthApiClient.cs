@@ -324,7 +324,8 @@ public sealed class AuthApiClient : IDisposable
 
         try
         {
-            return body.Data.Deserialize<T>() ?? throw new AuthProtocolException("认证服务响应缺少 data。");
+            // The data is read with the same web options as the envelope, so names match alike.
+            return body.Data.Deserialize<T>(JsonSerializerOptions.Web) ?? throw new AuthProtocolException("认证服务响应缺少 data。");
         }
         catch (JsonException ex)
         {

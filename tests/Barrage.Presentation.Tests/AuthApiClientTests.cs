@@ -77,6 +77,17 @@ public sealed class AuthApiClientTests
     }
 
     [Fact]
+    public async Task Data_IsReadIgnoringNameCase_AsTheEnvelopeIs()
+    {
+        var handler = new ServiceHandler((_, _) => ServiceHandler.Json("""{"Code":0,"Msg":"ok","Data":{"Account":"acc","Credit_Enabled":true}}"""));
+        using var client = new AuthApiClient("c", "1", handler, BaseUrl);
+
+        var credit = await client.GetMyCreditStatusAsync("tok", "acc", None);
+
+        Assert.Equal(("acc", true), (credit.Account, credit.CreditEnabled));
+    }
+
+    [Fact]
     public async Task TikTokBinding_DirectAndByReview()
     {
         var handler = new ServiceHandler((request, body) => request.RequestUri!.AbsolutePath switch
