@@ -731,11 +731,12 @@ public sealed class CompanionLiveStartClient : IDisposable
 
     private static double? Number(System.Text.Json.JsonElement element, string name)
     {
-        return element.TryGetProperty(name, out var value) && value.TryGetDouble(out var number) ? number : null;
+        return element.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.Number &&
+               value.TryGetDouble(out var number) ? number : null;
     }
 
     /// <summary>
-    /// A missing retry_after becomes 2 seconds. Values below 1 become 1 and values above 60 become
+    /// A missing or non-numeric retry_after becomes 2 seconds. Values below 1 become 1 and values above 60 become
     /// 60, so a retry_after of 0 still waits one second.
     /// </summary>
     private static TimeSpan ClampRetryDelay(double? seconds) =>

@@ -21,6 +21,7 @@ public sealed class CompanionLiveTests
         [
             (HttpStatusCode.ServiceUnavailable, "{}"),
             (HttpStatusCode.Accepted, """{"error_code":"LIVE.START_PROCESSING","retry_after":0}"""),
+            (HttpStatusCode.Accepted, """{"error_code":"LIVE.START_PROCESSING","retry_after":null}"""),
             (HttpStatusCode.OK, $$$"""{"code":0,"data":{"id":"42","live_status":1,"tiktok_id":"anna","event_token":"{{{EventToken}}}"}}""")
         ]);
         var handler = new ServiceHandler((_, _) => { var (status, body) = answers.Dequeue(); return ServiceHandler.Json(body, status); });
@@ -30,7 +31,7 @@ public sealed class CompanionLiveTests
         var result = await client.StartWithRetryAsync("tok", "anna", "req-00001", None, new Uri("https://game.test/play"));
 
         Assert.Equal((42L, 1, "anna", EventToken), (result.Id, result.LiveStatus, result.TiktokId, result.EventToken));
-        Assert.Equal([TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(1)], delays);
+        Assert.Equal([TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2)], delays);
         Assert.All(handler.Requests, r => Assert.Equal("""{"tiktok_id":"anna","client_request_no":"req-00001","game_url":"https://game.test/play"}""", r.Body));
         Assert.Equal("POST /api/v1/streamer/live/start", handler.Lines[0]);
     }
