@@ -46,13 +46,27 @@ public sealed class LegacyLocalWebSocketServer : IDisposable
                     RalnoVikLog.Write("ws", $"client close id={socket.ConnectionInfo.Id}");
                     RemoveClient(socket.ConnectionInfo.Id);
                 };
-                socket.OnMessage = async message => await HandleMessageAsync(socket, message).ConfigureAwait(false);
+                socket.OnMessage = async message =>
+                {
+                    // The handler is async void: an exception left here would end the process.
+                    try
+                    {
+                        await HandleMessageAsync(socket, message).ConfigureAwait(false);
+                    }
+                    catch (Exception ex)
+                    {
+                        RalnoVikLog.Write("ws", "control failed: " + ex.GetType().Name + ": " + ex.Message);
+                    }
+                };
             });
             RalnoVikLog.Write("ws", "server listening on " + location);
         }
         catch (Exception ex)
         {
             RalnoVikLog.Write("ws", "server start FAILED: " + ex.GetType().Name + ": " + ex.Message);
+            // A server that failed to start is dropped, so a later Start can try again.
+            _server?.Dispose();
+            _server = null;
             throw;
         }
     }

@@ -110,4 +110,15 @@ public sealed class LocalWebSocketServerTests : IDisposable
         await SendAsync(client, """{"Action":"Ping"}""");
         Assert.Equal("Pong", (await ReceiveAsync(client)).GetProperty("Type").GetString());
     }
+
+    [Fact]
+    public async Task Diagnostics_WhenTheHandlerFails_KeepsTheServerUp()
+    {
+        _server.DiagnosticsRequested += () => throw new InvalidOperationException("no source");
+        using var client = await ConnectAsync();
+
+        await SendAsync(client, """{"Action":"GetDiagnostics"}""");
+        await SendAsync(client, """{"Action":"Ping"}""");
+        Assert.Equal("Pong", (await ReceiveAsync(client)).GetProperty("Type").GetString());
+    }
 }
