@@ -88,6 +88,11 @@ public sealed record TiktokLiveStreamPayload(
         var flv = streams?.FirstOrDefault(stream => string.Equals(stream.Protocol, "flv", StringComparison.Ordinal));
         var hls = streams?.FirstOrDefault(stream => string.Equals(stream.Protocol, "hls", StringComparison.Ordinal));
         var first = flv ?? hls;
+        // Without a proxy URL only an flv stream gives the payload its stream URL.
+        if (proxy is null && flv is null)
+        {
+            return null;
+        }
 
         // The proxy URL, host and expiry take precedence over the stream's own values; metadata
         // otherwise comes from the flv stream, or from hls when there is no flv.
