@@ -131,8 +131,13 @@ public sealed class CompanionViewerEventClient(
                 credential,
                 CancellationTokenSource.CreateLinkedTokenSource(cancellation));
             _current = next;
-            // Every session is kept so DisposeAsync can await replaced sessions that are still
-            // unwinding.
+            // Replaced sessions whose run has ended are dropped and their token sources disposed;
+            // the others are kept so DisposeAsync can await those still unwinding.
+            foreach (var finished in _sessions.Where(session => session.Run.IsCompleted).ToArray())
+            {
+                _sessions.Remove(finished);
+                finished.Stop.Dispose();
+            }
             _sessions.Add(next);
             next.Run = Task.Run(() => RunAsync(next));
         }
