@@ -127,14 +127,14 @@ internal static partial class PluginProtocol
     /// 1 to 64 ASCII letters, digits or hyphens, never starting with a hyphen, for example
     /// "obs-overlay2".
     /// </summary>
-    [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9-]{0,63}$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9-]{0,63}\\z", RegexOptions.CultureInvariant)]
     private static partial Regex SafeIdRegex();
 
     /// <summary>
     /// Lowercase dotted segments that each start with a letter, for example "overlay.show"; no
     /// hyphens, unlike bus topics.
     /// </summary>
-    [GeneratedRegex("^[a-z][a-z0-9]*(?:[.][a-z][a-z0-9]*)*$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("^[a-z][a-z0-9]*(?:[.][a-z][a-z0-9]*)*\\z", RegexOptions.CultureInvariant)]
     private static partial Regex TypeRegex();
 }
 
