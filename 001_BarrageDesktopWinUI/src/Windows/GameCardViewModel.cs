@@ -117,7 +117,7 @@ internal sealed class GameCardViewModel : INotifyPropertyChanged
     public string DocumentationHint => App.Localization.Get(CanOpenDocumentation ? "game_center.documentation" : "game_center.documentation_unavailable");
     public string PreviewHeading => App.Localization.Get("game_center.preview_heading");
     public string PreviewDescription => App.Localization.Get(Game.IsComingSoon ? "game_center.preview_description" : "game_center.test_description");
-    public string PreviewHint => App.Localization.Get(Game.IsComingSoon ? "game_center.preview_hint" : "game_center.test_description");
+    public string PreviewHint => Game.IsComingSoon ? App.Localization.Get("game_center.preview_hint") : string.Empty;
     public string PreviewState => App.Localization.Get(Game.IsComingSoon ? "game_center.coming_soon" : "game_center.test_access");
     public Visibility TestVisibility => Game.IsInternalTest ? Visibility.Visible : Visibility.Collapsed;
     public Visibility ErrorVisibility => HasError ? Visibility.Visible : Visibility.Collapsed;
@@ -276,7 +276,7 @@ internal sealed class GameCardViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(VersionText));
         OnPropertyChanged(nameof(ComingSoonText));
         OnPropertyChanged(nameof(PrimaryActionName));
-        foreach (var propertyName in new[] { nameof(FolderActionName), nameof(FolderHint), nameof(DocumentationActionName), nameof(DocumentationHint), nameof(PreviewHeading), nameof(PreviewDescription), nameof(PreviewHint), nameof(PreviewState), nameof(CompactStatus) })
+        foreach (var propertyName in new[] { nameof(FolderActionName), nameof(CancelActionName), nameof(FolderHint), nameof(DocumentationActionName), nameof(DocumentationHint), nameof(PreviewHeading), nameof(PreviewDescription), nameof(PreviewHint), nameof(PreviewState), nameof(CompactStatus) })
             OnPropertyChanged(propertyName);
 
         if (Game.IsComingSoon)
