@@ -123,6 +123,9 @@ public sealed partial class TeamBroadcastWindow : ToolWindowBase
             card.ActionButton.Click -= ActionButton_Click;
         }
 
+        // An open settings window moves to its plugin's new card, so TryCloseOpenSettings still
+        // finds it after a refresh.
+        var settingsWindows = _cards.Values.Where(card => card.SettingsWindow is not null).ToDictionary(card => card.Id, card => card.SettingsWindow, StringComparer.OrdinalIgnoreCase);
         _cards.Clear();
         _cardsPanel.Children.Clear();
         // ToDictionary throws on duplicate ids, with case ignored. That exception reaches the
@@ -143,6 +146,7 @@ public sealed partial class TeamBroadcastWindow : ToolWindowBase
                 catalogItem is not null && PluginInstallationService.IsCompatible(catalogItem)
             );
             var card = CreateCard(id, catalogItem, manifest, state);
+            card.SettingsWindow = settingsWindows.GetValueOrDefault(id);
             _cards.Add(id, card);
             _cardsPanel.Children.Add(card.Root);
         }
@@ -343,9 +347,15 @@ public sealed partial class TeamBroadcastWindow : ToolWindowBase
                     card.Manifest.Version,
                     settingsRuntime
                 );
-                // Clearing the reference on close lets the next click build a new window rather
-                // than reuse a closed one.
-                card.SettingsWindow.Closed += (_, _) => card.SettingsWindow = null;
+                // Clearing the reference on close, on whichever card now holds it, lets the next
+                // click build a new window rather than reuse a closed one.
+                card.SettingsWindow.Closed += (_, _) =>
+                {
+                    if (_cards.TryGetValue(card.Id, out var current))
+                    {
+                        current.SettingsWindow = null;
+                    }
+                };
             }
             card.SettingsWindow.ShowSettings();
             card.Status.Text = App.Localization.Get("team_broadcast.settings_open");
