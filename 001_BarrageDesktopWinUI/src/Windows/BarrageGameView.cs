@@ -335,7 +335,13 @@ internal sealed partial class BarrageGameView : UserControl, IDisposable
                 }
 
                 // The provider may return normally even when cancellation was requested, so
-                // cancellation is checked here before anything is extracted.
+                // cancellation is checked here before anything is extracted, after deleting the
+                // package it returned.
+                if (operation.Token.IsCancellationRequested && packagePath is not null)
+                {
+                    StreamingGamePackageProvider.DeletePackage(packagePath);
+                }
+
                 operation.Token.ThrowIfCancellationRequested();
                 // A null path ends the attempt without an error message, and the card goes back to
                 // its not-installed state.
