@@ -582,8 +582,10 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
             var payloadData = response.GetProperty("payloadData").GetString() ?? string.Empty;
             Interlocked.Increment(ref _framesDispatchedCount);
             // Fire and forget, so the DevTools event handler never waits on downstream processing.
-            // Frames can therefore be handled concurrently.
-            _ = DispatchAsync(handler, new DevToolsWebSocketFrame(url, opcode, payloadData, kind.Value));
+            // Frames can therefore be handled concurrently; a handler failure is still recorded.
+            _ = DispatchAsync(handler, new DevToolsWebSocketFrame(url, opcode, payloadData, kind.Value)).ContinueWith(
+                task => _lastError = "DevTools WebSocket frame handler: " + task.Exception!.GetBaseException().Message,
+                CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
         }
         catch (Exception exception)
         {
@@ -722,18 +724,14 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
     private void OnLoadingFinished(CoreWebView2 sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs args)
     {
         var handler = WebSocketFrameReceived;
-        if (handler is null)
-        {
-            return;
-        }
-
         try
         {
             using var document = JsonDocument.Parse(args.ParameterObjectAsJson);
             var requestId = document.RootElement.GetProperty("requestId").GetString();
             // Remove with out makes each fetch body captured at most once. loadingFailed removes
-            // the same entry, so a request never gets both paths.
-            if (string.IsNullOrWhiteSpace(requestId) || !_fetchUrls.Remove(requestId, out var url))
+            // the same entry, so a request never gets both paths. The entry goes even with no
+            // handler, so finished fetches never pile up.
+            if (string.IsNullOrWhiteSpace(requestId) || !_fetchUrls.Remove(requestId, out var url) || handler is null)
             {
                 return;
             }
