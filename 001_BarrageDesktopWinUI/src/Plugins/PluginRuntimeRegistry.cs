@@ -346,7 +346,7 @@ internal sealed partial class PluginRuntimeRegistry : IDisposable
     /// Two to eight dotted lowercase segments; hyphens are allowed. "chat.vote" matches, but a
     /// single "chat" does not.
     /// </summary>
-    [GeneratedRegex("^[a-z][a-z0-9-]*(?:[.][a-z][a-z0-9-]*){1,7}$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("^[a-z][a-z0-9-]*(?:[.][a-z][a-z0-9-]*){1,7}\\z", RegexOptions.CultureInvariant)]
     private static partial Regex TopicRegex();
 
     /// <summary>

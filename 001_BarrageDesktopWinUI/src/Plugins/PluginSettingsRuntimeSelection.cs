@@ -128,6 +128,6 @@ internal sealed partial class PluginSettingsStore
     /// Keys are 1 to 64 characters from letters, digits, '.', '_' and '-'. This is stricter than
     /// RequiredKey, so a key that passes there can still be rejected on save.
     /// </summary>
-    [GeneratedRegex("^[A-Za-z0-9._-]{1,64}$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("^[A-Za-z0-9._-]{1,64}\\z", RegexOptions.CultureInvariant)]
     private static partial Regex SettingsKeyRegex();
 }

@@ -94,6 +94,6 @@ internal sealed partial class PluginSharedStorage
     /// <summary>
     /// A key is 1 to 256 characters long, and its first character must be a letter or a digit.
     /// </summary>
-    [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9._:/-]{0,255}$", RegexOptions.CultureInvariant)] private static partial Regex SharedKeyRegex();
-    [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9._:/-]{0,255}$", RegexOptions.CultureInvariant)] private static partial Regex SharedPrefixRegex();
+    [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9._:/-]{0,255}\\z", RegexOptions.CultureInvariant)] private static partial Regex SharedKeyRegex();
+    [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9._:/-]{0,255}\\z", RegexOptions.CultureInvariant)] private static partial Regex SharedPrefixRegex();
 }
