@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Text.Json;
-using Barrage.Contracts;
-using Google.Protobuf;
-
 namespace Barrage.Protocol;
 
 /// <summary>
