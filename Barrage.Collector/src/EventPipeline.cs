@@ -270,8 +270,7 @@ public sealed class EventPipeline : IAsyncDisposable
 
             // TryRemove lets only one caller take an expired entry, whether it is this method or
             // the flush loop, so each accumulator is written at most once.
-            LikeAccumulator? expired = null;
-            if (_likes.TryRemove(key, out expired))
+            if (_likes.TryRemove(key, out var expired))
             {
                 try
                 {
