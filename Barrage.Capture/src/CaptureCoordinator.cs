@@ -60,8 +60,7 @@ public sealed class CaptureCoordinator : IAsyncDisposable
 
             try
             {
-                var adapter = _adapters[mode];
-                await adapter.StartAsync(context, cancellationToken).ConfigureAwait(false);
+                await _adapters[mode].StartAsync(context, cancellationToken).ConfigureAwait(false);
                 lock (_gate)
                 {
                     _activeMode = mode;
