@@ -44,10 +44,9 @@ public sealed class SunnyNetCaptureAdapter(ISunnyNetCaptureTransport transport, 
         long generation;
         lock (_gate)
         {
-            var state = _state;
             // A repeat start for the same session shares the pending start task instead of
             // starting the transport twice.
-            if (state is CaptureState.Starting or CaptureState.Connecting or CaptureState.Running)
+            if (_state is CaptureState.Starting or CaptureState.Connecting or CaptureState.Running)
             {
                 if (_context?.SessionId != context.SessionId)
                 {

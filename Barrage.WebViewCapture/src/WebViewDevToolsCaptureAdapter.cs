@@ -33,8 +33,7 @@ public sealed class WebViewDevToolsCaptureAdapter(IWebViewDevToolsTransport tran
         context.Validate();
         lock (_gate)
         {
-            var state = _state;
-            if (state is CaptureState.Starting or CaptureState.Connecting or CaptureState.Running)
+            if (_state is CaptureState.Starting or CaptureState.Connecting or CaptureState.Running)
             {
                 if (_context?.SessionId != context.SessionId)
                 {
@@ -52,9 +51,8 @@ public sealed class WebViewDevToolsCaptureAdapter(IWebViewDevToolsTransport tran
             _context = context;
             _state = CaptureState.Starting;
             _lastError = null;
-            var startTask = StartCoreAsync(context, generation, cancellationToken);
-            _startTask = startTask;
-            return startTask;
+            _startTask = StartCoreAsync(context, generation, cancellationToken);
+            return _startTask;
         }
     }
 
