@@ -3,7 +3,7 @@ using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text;
 using AlvaZo.Diagnostics;
-using RalnoVik.Overlay.Probe;
+using RalnoVik.Overlay.Rendering;
 
 namespace RalnoVik.Overlay;
 

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
 
-namespace RalnoVik.Overlay.Probe;
+namespace RalnoVik.Overlay.Rendering;
 
 /// <summary>
 /// The single producer writes a 64-byte header followed by width*height BGRA-sized pixels, guarded

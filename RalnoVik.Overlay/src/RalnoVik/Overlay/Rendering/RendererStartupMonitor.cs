@@ -4,7 +4,7 @@ using CefSharp;
 using CefSharp.OffScreen;
 using IPath = System.IO.Path;
 
-namespace RalnoVik.Overlay.Probe;
+namespace RalnoVik.Overlay.Rendering;
 
 /// <summary>
 /// Waits for ready, calling reportSlow at most once if ten seconds pass first. Caller cancellation

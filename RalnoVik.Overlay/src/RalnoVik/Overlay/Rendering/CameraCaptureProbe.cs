@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using AlvaZo.Diagnostics;
 
-namespace RalnoVik.Overlay.Probe;
+namespace RalnoVik.Overlay.Rendering;
 
 internal static class CameraCaptureProbe
 {

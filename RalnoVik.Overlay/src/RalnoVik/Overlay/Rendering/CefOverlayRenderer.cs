@@ -6,7 +6,7 @@ using CefSharp.Enums;
 using CefSharp.Handler;
 using CefSharp.OffScreen;
 using CefSharp.SchemeHandler;
-namespace RalnoVik.Overlay.Probe;
+namespace RalnoVik.Overlay.Rendering;
 internal sealed class CefOverlayRenderer : IDisposable {
     private readonly ChromiumWebBrowser browser;
     private readonly CefFramePublisher publisher;
