@@ -1,9 +1,3 @@
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using CefSharp;
-using CefSharp.OffScreen;
-using IPath = System.IO.Path;
-
 namespace RalnoVik.Overlay.Rendering;
 
 /// <summary>
