@@ -21,11 +21,11 @@ internal static class Program
         {
             string pidText = args[1];
             string message = args[2];
-            if (int.TryParse(pidText, out int visualProcessId) && visualProcessId > 0)
+            if (int.TryParse(pidText, out int clientProcessId) && clientProcessId > 0)
             {
                 try
                 {
-                    using var watched = Process.GetProcessById(visualProcessId);
+                    using var watched = Process.GetProcessById(clientProcessId);
                     // If the process has already gone, GetProcessById throws ArgumentException and
                     // the notice is shown at once.
                     watched.WaitForExit();
