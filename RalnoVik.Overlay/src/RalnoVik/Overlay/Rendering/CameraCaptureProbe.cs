@@ -1,9 +1,8 @@
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Text;
 using AlvaZo.Diagnostics;
 
-namespace RalnoVik.Overlay.Probe;
+namespace RalnoVik.Overlay.Rendering;
 
 internal static class CameraCaptureProbe
 {
