@@ -19,7 +19,7 @@ public sealed record AlvaZoWebSocketOptions(bool ReceiveGifts, TimeSpan ConnectT
 
 /// <summary>
 /// The service's event socket for the signed-in account's companion live, on the page's base URL.
-/// 002's CompanionViewerEventClient runs the sessions (resume, de-duplication, ended and expired
+/// CompanionViewerEventClient runs the sessions (resume, de-duplication, ended and expired
 /// frames); this client starts them from the live start result and raises the page's events.
 /// StopAsync ends the running session and leaves the client ready for the next Update.
 /// </summary>
