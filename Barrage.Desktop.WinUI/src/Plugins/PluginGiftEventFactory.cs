@@ -94,7 +94,6 @@ internal static class PluginGiftEventFactory
             : null;
         var groupId = String(data, "GroupId");
         var roomId = String(data, "RoomId");
-        var observedAt = occurredAt;
         var messageId = String(data, "MsgId");
         var userId = String(data, "Uid");
         var nickName = String(data, "NickName");
@@ -116,7 +115,7 @@ internal static class PluginGiftEventFactory
             recipient_username = recipientUsername,
             recipient_name = recipientName,
             ToUser = toUser, GroupId = groupId, RoomId = roomId,
-            T = observedAt,
+            T = occurredAt,
             MsgId = messageId, Uid = userId,
             NickName = nickName, GiftId = giftId, GiftName = giftName,
             GiftCount = giftCount, GiftPrice = giftValue, secUid = secUid,
