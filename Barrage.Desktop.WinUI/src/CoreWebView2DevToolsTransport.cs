@@ -32,10 +32,10 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
     private readonly CoreWebView2DevToolsProtocolEventReceiver _videoDataReceived;
     private readonly DispatcherQueueTimer _videoTimer;
     /// <summary>
-    /// Request id maps to the stream URL and the TickCount64 of its last data chunk. A CompletedAt
+    /// Request id maps to the stream URL and the TickCount64 of its last data chunk. A LastDataAt
     /// of 0 means the response headers arrived but no data has been seen yet.
     /// </summary>
-    private readonly Dictionary<string, (string Url, long CompletedAt)> _videoRequests = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Url, long LastDataAt)> _videoRequests = new(StringComparer.Ordinal);
     private bool _videoProbeBusy;
     private string? _lastVideoProbeDiagnosis;
     private long _lastVideoProbeLogAt;
@@ -169,7 +169,7 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
             // 20000, an entry stamped 16000 passes and one stamped 14000 does not. Entries still
             // at 0 have had no data yet and are excluded.
             var receiving = _videoRequests.Values
-                .Where(value => value.CompletedAt > 0 && now - value.CompletedAt < 5000)
+                .Where(value => value.LastDataAt > 0 && now - value.LastDataAt < 5000)
                 .Select(value => value.Url)
                 .Distinct(StringComparer.Ordinal)
                 .ToArray();
