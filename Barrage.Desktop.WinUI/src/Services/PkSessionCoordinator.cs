@@ -84,10 +84,10 @@ public sealed class PkSessionCoordinator : IDisposable
         lock (_gate)
         {
             if (_disposed || _endsAt == default) return;
-            var winner = _teams.Values.OrderByDescending(team => team.Score).ToArray();
+            var ranking = _teams.Values.OrderByDescending(team => team.Score).ToArray();
             // A tie for the lead has no winner.
             message = Message("pk.end",
-                winner.Length > 0 && (winner.Length == 1 || winner[0].Score > winner[1].Score) ? winner[0].Id : null);
+                ranking.Length > 0 && (ranking.Length == 1 || ranking[0].Score > ranking[1].Score) ? ranking[0].Id : null);
             _endsAt = default;
             _seenMessages.Clear();
             _comboCounts.Clear();
