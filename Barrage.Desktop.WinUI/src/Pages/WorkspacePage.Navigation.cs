@@ -153,7 +153,7 @@ public sealed partial class WorkspacePage
                 {
                     _nextDiagnosticHistoryCleanup = DateTimeOffset.UtcNow.AddHours(1);
                     await _giftUploadDispatcher.PruneTerminalHistoryAsync(_shutdown.Token);
-                    await _pendingGameGiftStore.PruneClosedRoomHistoryAsync(_shutdown.Token);
+                    await _pendingGameGiftStore.PruneDeliveredHistoryAsync(_shutdown.Token);
                 }
             }
             catch (OperationCanceledException) when (_shutdown.IsCancellationRequested)

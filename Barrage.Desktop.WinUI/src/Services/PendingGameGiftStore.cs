@@ -127,7 +127,7 @@ FROM pending_game_gift GROUP BY delivered_at IS NOT NULL;
     /// <summary>
     /// Removes delivered gifts older than 30 days; gifts not delivered yet stay.
     /// </summary>
-    public async Task<int> PruneClosedRoomHistoryAsync(CancellationToken cancellationToken = default)
+    public async Task<int> PruneDeliveredHistoryAsync(CancellationToken cancellationToken = default)
     {
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
         await using var command = connection.CreateCommand();
