@@ -139,14 +139,14 @@ internal sealed partial class BarrageGameView : UserControl, IDisposable
         _allGames.Clear();
         try
         {
-            var cards = await _catalogProvider.GetGamesAsync(_lifetime.Token);
+            var games = await _catalogProvider.GetGamesAsync(_lifetime.Token);
             if (_disposed)
             {
                 return;
             }
 
-            RalnoVikLog.Write("game-catalog", $"catalog refreshed count={cards.Count}");
-            foreach (var game in cards)
+            RalnoVikLog.Write("game-catalog", $"catalog refreshed count={games.Count}");
+            foreach (var game in games)
             {
                 var card = new GameCardViewModel(game);
                 card.SetInstalled(_installer.IsInstalled(game));
