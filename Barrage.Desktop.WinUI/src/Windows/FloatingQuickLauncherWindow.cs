@@ -544,26 +544,24 @@ internal sealed class FloatingQuickLauncherWindow : Window
         string textKey,
         string glyph)
     {
-        var item = new MenuFlyoutItem
+        return new MenuFlyoutItem
         {
             Text = App.Localization.Get(textKey),
             Icon = new FontIcon { Glyph = glyph },
             RequestedTheme = ElementTheme.Dark
         };
-        return item;
     }
 
     private static MenuFlyoutItem CreateDarkMenuItem(
         string textKey,
         IconElement icon)
     {
-        var item = new MenuFlyoutItem
+        return new MenuFlyoutItem
         {
             Text = App.Localization.Get(textKey),
             Icon = icon,
             RequestedTheme = ElementTheme.Dark
         };
-        return item;
     }
 
     private static Style CreateDarkMenuStyle()
