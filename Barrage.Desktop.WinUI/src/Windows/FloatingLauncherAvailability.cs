@@ -1,16 +1,3 @@
-using Barrage.Desktop.Presentation;
-using Microsoft.UI;
-using Microsoft.UI.Input;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media.Imaging;
-using WinRT.Interop;
-using Windows.Storage.Streams;
-using Point = Windows.Foundation.Point;
-using Microsoft.Windows.AppLifecycle;
-using WinUIWindow = Microsoft.UI.Xaml.Window;
-
 namespace Barrage.Desktop.WinUI.Windows;
 
 /// <summary>
