@@ -288,8 +288,7 @@ public sealed class VirtualLiveWindow : ToolWindowBase
         {
             _visiblePosition = AppWindow.Position;
             _visibleSize = AppWindow.Size;
-            var backgroundWindow = WindowNative.GetWindowHandle(this);
-            _visibleExtendedStyle = GetWindowLongPtr(backgroundWindow, GwlExStyle);
+            _visibleExtendedStyle = GetWindowLongPtr(WindowNative.GetWindowHandle(this), GwlExStyle);
             _backgrounded = true;
         }
 
