@@ -364,15 +364,15 @@ public sealed class VirtualLiveWindow : ToolWindowBase
             _avatarCards.Children.Add(CreateCatalogMessage("正在加载虚拟形象…"));
         }
 
-        var timelineScroll = new ScrollViewer
+        var avatarScroll = new ScrollViewer
         {
             Content = _avatarCards,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
         };
-        Grid.SetRow(timelineScroll, 1);
+        Grid.SetRow(avatarScroll, 1);
 
-        _libraryView.Children.Add(timelineScroll);
+        _libraryView.Children.Add(avatarScroll);
     }
 
     /// <summary>
