@@ -517,8 +517,8 @@ public sealed class VirtualLiveWindow : ToolWindowBase
 
         root.Children.Add(new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 
-        var trackingCard = CreateCard();
-        trackingCard.Margin = new Thickness(0);
+        var previewCard = CreateCard();
+        previewCard.Margin = new Thickness(0);
         var previewGrid = new Grid { MinHeight = 500 };
         previewGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         previewGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -570,9 +570,9 @@ public sealed class VirtualLiveWindow : ToolWindowBase
         previewGrid.Children.Add(_loadingOverlay);
 
         ApplyPreviewMirror();
-        trackingCard.Child = previewGrid;
-        Grid.SetColumn(trackingCard, 1);
-        root.Children.Add(trackingCard);
+        previewCard.Child = previewGrid;
+        Grid.SetColumn(previewCard, 1);
+        root.Children.Add(previewCard);
         _configurationView.Children.Add(root);
     }
 
