@@ -288,8 +288,7 @@ public sealed class VirtualLiveWindow : ToolWindowBase
         {
             _visiblePosition = AppWindow.Position;
             _visibleSize = AppWindow.Size;
-            var backgroundWindow = WindowNative.GetWindowHandle(this);
-            _visibleExtendedStyle = GetWindowLongPtr(backgroundWindow, GwlExStyle);
+            _visibleExtendedStyle = GetWindowLongPtr(WindowNative.GetWindowHandle(this), GwlExStyle);
             _backgrounded = true;
         }
 
@@ -365,15 +364,15 @@ public sealed class VirtualLiveWindow : ToolWindowBase
             _avatarCards.Children.Add(CreateCatalogMessage("正在加载虚拟形象…"));
         }
 
-        var timelineScroll = new ScrollViewer
+        var avatarScroll = new ScrollViewer
         {
             Content = _avatarCards,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
         };
-        Grid.SetRow(timelineScroll, 1);
+        Grid.SetRow(avatarScroll, 1);
 
-        _libraryView.Children.Add(timelineScroll);
+        _libraryView.Children.Add(avatarScroll);
     }
 
     /// <summary>
@@ -518,8 +517,8 @@ public sealed class VirtualLiveWindow : ToolWindowBase
 
         root.Children.Add(new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 
-        var trackingCard = CreateCard();
-        trackingCard.Margin = new Thickness(0);
+        var previewCard = CreateCard();
+        previewCard.Margin = new Thickness(0);
         var previewGrid = new Grid { MinHeight = 500 };
         previewGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         previewGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -571,9 +570,9 @@ public sealed class VirtualLiveWindow : ToolWindowBase
         previewGrid.Children.Add(_loadingOverlay);
 
         ApplyPreviewMirror();
-        trackingCard.Child = previewGrid;
-        Grid.SetColumn(trackingCard, 1);
-        root.Children.Add(trackingCard);
+        previewCard.Child = previewGrid;
+        Grid.SetColumn(previewCard, 1);
+        root.Children.Add(previewCard);
         _configurationView.Children.Add(root);
     }
 
