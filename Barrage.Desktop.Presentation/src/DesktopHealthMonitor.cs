@@ -11,7 +11,7 @@ public sealed class DesktopHealthMonitor
     private readonly DateTimeOffset startedAt = DateTimeOffset.UtcNow;
     private string previousAlerts = string.Empty;
     private long previousDropped;
-    // 001's caller (WorkspacePage health check) must pass new { Runtime = new { Workspace = <capture
+    // The caller (WorkspacePage health check) must pass new { Runtime = new { Workspace = <capture
     // diagnostics: PipelineDepth, DecodeLoopError, PublishLoopError>, LocalSockets =
     // _webSocketServer.GetDiagnostics(), Live = _tiktokPageWasLive, GameId = _trackedGameId },
     // Billing = uploads, PendingGameGifts = <pending as { Count, OldestCreatedAt }> }.
