@@ -86,11 +86,10 @@ public sealed class LegacyLocalWebSocketServer : IDisposable
             if (item.Value.Enqueue(text)) sent++;
         }
 
-        var diagnosticText = text;
         // The last argument flags the broadcast when there were no authorized targets or when any
         // target's queue refused the message.
-        GameEventDiagnostics.RecordJson("broadcast-enqueue", diagnosticText, $"accepted={sent} targets={targets} excluded={excludedConnectionId}", targets == 0 || sent != targets);
-        Broadcasted?.Invoke(this, new BroadcastRecord(payload, diagnosticText, sent, targets, DateTimeOffset.UtcNow));
+        GameEventDiagnostics.RecordJson("broadcast-enqueue", text, $"accepted={sent} targets={targets} excluded={excludedConnectionId}", targets == 0 || sent != targets);
+        Broadcasted?.Invoke(this, new BroadcastRecord(payload, text, sent, targets, DateTimeOffset.UtcNow));
         return Task.CompletedTask;
     }
     public Task<bool> SendToAsync(Guid connectionId, object payload)
