@@ -49,10 +49,10 @@ public static class DesktopDiagnosticArchive
             for (var i = 0; i < selected.Length; i++)
             {
                 cancellationToken.ThrowIfCancellationRequested(); var source = selected[i]; var name = $"logs/{i:D2}-{Path.GetFileName(source)}";
-                var group = Path.GetFileName(source).StartsWith("gift-diagnostic.log", StringComparison.Ordinal);
+                var isGiftDiagnostic = Path.GetFileName(source).StartsWith("gift-diagnostic.log", StringComparison.Ordinal);
                 // Gift diagnostic files draw on one shared 8 MiB pool that shrinks as each one is
                 // written, so the newest file sorted first gets the most.
-                var allowance = group ? diagnosticBudget : cap;
+                var allowance = isGiftDiagnostic ? diagnosticBudget : cap;
                 try
                 {
                     // Share flags let the export read logs that are still being written, rotated
@@ -73,14 +73,14 @@ public static class DesktopDiagnosticArchive
                     // inside a character.
                     var count = Math.Min(payload.Length, allowance); var first = payload.Length - count;
                     while (first < payload.Length && (payload[first] & 0xC0) == 0x80) first++;
-                    if (group) diagnosticBudget -= payload.Length - first;
+                    if (isGiftDiagnostic) diagnosticBudget -= payload.Length - first;
                     using Stream entry = archive.CreateEntry(name, CompressionLevel.Fastest).Open(); entry.Write(payload.AsSpan(first));
                     entries.Add(new { path = name, source = source.Length <= 2048 ? source : source[..2048], originalLength = length, includedBytes = payload.Length - first, truncated = length > toRead || payload.Length > count || pos < toRead, firstTime = LineTime(sanitized.Split('\n').FirstOrDefault()), lastTime = LineTime(sanitized.TrimEnd().Split('\n').LastOrDefault()), sourceLastWriteUtc = SafeLastWrite(source), status = "included" });
                 }
                 catch (Exception error) when (error is IOException or UnauthorizedAccessException) { entries.Add(new { path = name, source = source.Length <= 2048 ? source : source[..2048], status = "read-failed", exceptionType = error.GetType().Name }); }
             }
             WriteText(archive, "health.json", DiagnosticLogStore.Redact(Volatile.Read(ref latestHealth)));
-            WriteText(archive, "manifest.json", JsonSerializer.Serialize(new { createdAtUtc = DateTimeOffset.UtcNow, operatingSystem = Environment.OSVersion, runtime = RuntimeInformation.FrameworkDescription, architecture = RuntimeInformation.ProcessArchitecture.ToString(), appVersion = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(), textBudget = TextBudget, maxFiles = MaxFiles, omittedFileCount = Math.Max(0, all.Length - selected.Length), entries, diagnosticWritesSkipped = clearedDropped, giftReplaysSkipped = GiftFilterDiagnostics.PendingSkipped, retention = "4 MiB per file, 3 backups; at most 7 days subject to disk budget. Newest 8 MiB prioritized in export; check Truncated. Queued records may be lost on abrupt exit; queueSkipped/diagnosticWritesSkipped indicate observed write loss.", optionalMissing = new[] { "workspace.log", "game.log", "virtual-camera.log", "virtual-camera-native.log", "overlay-gift.log", "crash.log", "webview2-init-error.log" }.Where(n => !selected.Any(p => Path.GetFileName(p)==n)).ToArray(), inferenceLimitation = "Desktop, Overlay, native camera, startup and installer logs; cached game/capture/queue health. External game-internal execution is not acknowledged by the current protocol." }));
+            WriteText(archive, "manifest.json", JsonSerializer.Serialize(new { createdAtUtc = DateTimeOffset.UtcNow, operatingSystem = Environment.OSVersion, runtime = RuntimeInformation.FrameworkDescription, architecture = RuntimeInformation.ProcessArchitecture.ToString(), appVersion = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(), textBudget = TextBudget, maxFiles = MaxFiles, omittedFileCount = Math.Max(0, all.Length - selected.Length), entries, diagnosticWritesSkipped = clearedDropped, giftReplaysSkipped = GiftFilterDiagnostics.ReplaysSkipped, retention = "4 MiB per file, 3 backups; at most 7 days subject to disk budget. Newest 8 MiB prioritized in export; check Truncated. Queued records may be lost on abrupt exit; queueSkipped/diagnosticWritesSkipped indicate observed write loss.", optionalMissing = new[] { "workspace.log", "game.log", "virtual-camera.log", "virtual-camera-native.log", "overlay-gift.log", "crash.log", "webview2-init-error.log" }.Where(n => !selected.Any(p => Path.GetFileName(p)==n)).ToArray(), inferenceLimitation = "Desktop, Overlay, native camera, startup and installer logs; cached game/capture/queue health. External game-internal execution is not acknowledged by the current protocol." }));
         }
     }
     /// <summary>

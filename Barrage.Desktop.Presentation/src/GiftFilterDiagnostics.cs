@@ -23,7 +23,7 @@ public static class GiftFilterDiagnostics
     /// Replayed gifts (an exact resend of a message already seen) that the filter did not charge
     /// again.
     /// </summary>
-    public static long PendingSkipped => Interlocked.Read(ref replaysSkipped);
+    public static long ReplaysSkipped => Interlocked.Read(ref replaysSkipped);
 
     public static void Record(GiftEvent gift, DateTimeOffset now, GiftFilterResult result, string reason, long? previous)
     {
