@@ -385,9 +385,8 @@ public sealed class CompanionLiveStartClient : IDisposable
             allocationContext);
         var json = System.Text.Json.JsonSerializer.Serialize(payload, RequestJsonOptions);
         request.Content = new StringContent(json, MediaTypeHeaderValue.Parse("application/json"));
-        const string logScope = "live-start";
         RalnoVikLog.Write(
-            logScope,
+            "live-start",
             $"request started tiktok_id={tiktokId} requestNo={clientRequestNo} streamState={streamState ?? "legacy"} sourceRoom={sourceRoomId ?? "none"} hasStream={stream is not null} payloadPreview={PreviewPayload(payload)}");
         using var response = await _http.SendAsync(request, cancellationToken).ConfigureAwait(false);
         var payloadText = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
@@ -438,9 +437,8 @@ public sealed class CompanionLiveStartClient : IDisposable
                     AllocationContextReason: String(body, "reason"));
                 if (allocationContext is not null)
                 {
-                    const string allocationLogScope = "live-allocation";
                     RalnoVikLog.Write(
-                        allocationLogScope,
+                        "live-allocation",
                         $"sequence={allocationContext.Sequence} scene={allocationContext.Scene} gameId={allocationContext.GameId ?? "none"} status={result.AllocationContextStatus ?? "unsupported"} reason={result.AllocationContextReason ?? "none"}");
                 }
                 // Replies to state reports must match the requested stream protocol. "ready" must
@@ -466,9 +464,8 @@ public sealed class CompanionLiveStartClient : IDisposable
                     // is dropped rather than passed to callers.
                     result = result with { EventToken = null, EventTokenExpiresAt = null };
                 }
-                const string okLogScope = "live-start";
                 RalnoVikLog.Write(
-                    okLogScope,
+                    "live-start",
                     $"request ok tiktok_id={tiktokId} requestNo={clientRequestNo} status={(int)response.StatusCode} live_id={result.Id} live_status={result.LiveStatus} streamState={result.StreamState ?? "legacy"}");
                 return new StartOutcome(result, response.StatusCode, null, string.Empty, null);
             }
@@ -481,9 +478,8 @@ public sealed class CompanionLiveStartClient : IDisposable
                           ?? response.ReasonPhrase
                           ?? "开播失败";
             var retryAfter = Number(root, "retry_after") ?? Number(body, "retry_after");
-            const string failLogScope = "live-start";
             RalnoVikLog.Write(
-                failLogScope,
+                "live-start",
                 $"request failed tiktok_id={tiktokId} requestNo={clientRequestNo} status={(int)response.StatusCode} errorCode={errorCode ?? "<none>"}");
             return new StartOutcome(null, response.StatusCode, errorCode, message, retryAfter);
         }
@@ -497,8 +493,7 @@ public sealed class CompanionLiveStartClient : IDisposable
         using var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/streamer/live/stop");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         request.Content = JsonContent.Create(new CompanionLiveStopRequest(liveId));
-        const string logScope = "live-stop";
-        RalnoVikLog.Write(logScope, $"request started live_id={liveId}");
+        RalnoVikLog.Write("live-stop", $"request started live_id={liveId}");
         using var response = await _http.SendAsync(request, cancellationToken).ConfigureAwait(false);
         var payload = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         System.Text.Json.JsonDocument document;
@@ -526,9 +521,8 @@ public sealed class CompanionLiveStartClient : IDisposable
                     liveStatus,
                     String(body, "tiktok_id", "tiktokId") ?? string.Empty,
                     Boolean(body, "replayed") ?? false);
-                const string okLogScope = "live-stop";
                 RalnoVikLog.Write(
-                    okLogScope,
+                    "live-stop",
                     $"request ok live_id={result.Id} live_status={result.LiveStatus} replayed={result.Replayed} status={(int)response.StatusCode}");
                 return new StopOutcome(result, response.StatusCode, null, string.Empty);
             }
@@ -538,9 +532,8 @@ public sealed class CompanionLiveStartClient : IDisposable
                           ?? String(body, "msg") ?? String(body, "message")
                           ?? response.ReasonPhrase
                           ?? "下播失败";
-            const string failLogScope = "live-stop";
             RalnoVikLog.Write(
-                failLogScope,
+                "live-stop",
                 $"request failed live_id={liveId} status={(int)response.StatusCode} errorCode={errorCode ?? "<none>"} message={message} body={payload}");
             return new StopOutcome(null, response.StatusCode, errorCode, message);
         }
