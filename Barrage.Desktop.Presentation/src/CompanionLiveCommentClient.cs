@@ -38,7 +38,7 @@ public sealed class CompanionLiveCommentClient : IAsyncDisposable
         _http = handler is null
             ? new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
             : new HttpClient(handler);
-        _http.BaseAddress = new Uri(baseUrl ?? "https://live.companion.example");
+        _http.BaseAddress = new Uri(baseUrl ?? CompanionLiveOptions.BaseUrl);
         _http.Timeout = TimeSpan.FromSeconds(5);
         _worker = Task.Run(RunAsync);
     }
@@ -200,7 +200,7 @@ public sealed class CompanionLiveCommentClient : IAsyncDisposable
             var root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object ||
                 !root.TryGetProperty("Type", out var type) || type.ValueKind != JsonValueKind.Number ||
-                !type.TryGetInt32(out var kind) || kind != 2 ||
+                !type.TryGetInt32(out var kind) || kind != (int)MessageType.ChatText ||
                 !root.TryGetProperty("Data", out var data) || data.ValueKind != JsonValueKind.Object)
             {
                 return false;
