@@ -268,7 +268,7 @@ public sealed class CompanionViewerEventClient(
             }
             // Gifts bypass the id check, so every gift frame past the cursor is delivered even
             // with a repeated id.
-            var isGift = message.Payload.GetProperty("Type").GetInt32() == 4;
+            var isGift = message.Payload.GetProperty("Type").GetInt32() == (int)MessageType.PaidGiftText;
             if (!isGift && session.Seen.Contains(message.EventId))
             {
                 // A duplicate still moves the cursor so a reconnect does not ask for it again.
@@ -361,8 +361,8 @@ public sealed class CompanionViewerEventClient(
                 !root.TryGetProperty("payload", out var payload) ||
                 payload.ValueKind != JsonValueKind.Object ||
                 !Number(payload, "Type", out var payloadType) ||
-                payloadType is not (1 or 2 or 3) &&
-                    !(receiveGifts && payloadType == 4) ||
+                payloadType is not ((int)MessageType.Welcome or (int)MessageType.ChatText or (int)MessageType.LikeText) &&
+                    !(receiveGifts && payloadType == (int)MessageType.PaidGiftText) ||
                 !payload.TryGetProperty("Data", out var data) ||
                 data.ValueKind != JsonValueKind.Object ||
                 Text(data, "platform") != "alvazo" ||
@@ -379,19 +379,19 @@ public sealed class CompanionViewerEventClient(
             {
                 return CompanionViewerFrameKind.Invalid;
             }
-            if (payloadType == 2 &&
+            if (payloadType == (int)MessageType.ChatText &&
                 (!data.TryGetProperty("Content", out var content) ||
                  content.ValueKind != JsonValueKind.String))
             {
                 return CompanionViewerFrameKind.Invalid;
             }
-            if (payloadType == 3 &&
+            if (payloadType == (int)MessageType.LikeText &&
                 (!Number(data, "LikeCount", out var likeCount) ||
                  likeCount <= 0))
             {
                 return CompanionViewerFrameKind.Invalid;
             }
-            if (payloadType == 4)
+            if (payloadType == (int)MessageType.PaidGiftText)
             {
                 if (Text(data, "charge_event_id") != eventIdText ||
                     string.IsNullOrWhiteSpace(Text(data, "GiftId")) ||

@@ -33,7 +33,7 @@ public static class GameEventDiagnostics
     public static void Record(string stage, int type, object identity, string? detail = null)
     {
         Count(stage);
-        if (type == 4) RalnoVikLog.Game(stage, $"type={type} {identity} {detail}");
+        if (type == (int)MessageType.PaidGiftText) RalnoVikLog.Game(stage, $"type={type} {identity} {detail}");
     }
 
     /// <summary>
