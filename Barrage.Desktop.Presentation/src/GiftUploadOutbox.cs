@@ -132,7 +132,7 @@ ON CONFLICT(charge_event_id) DO NOTHING;
 """;
         // Both next_attempt_at and created_at take the same round-trip ("O") UTC string. That form
         // sorts lexically in time order, and GetNextAsync relies on this for its <= comparison.
-        var timestamp=DateTimeOffset.UtcNow.ToString("O"); command.Parameters.AddWithValue("$id",chargeEventId);command.Parameters.AddWithValue("$key",gameKey);command.Parameters.AddWithValue("$json",requestJson);command.Parameters.AddWithValue("$now",timestamp);var rows=await command.ExecuteNonQueryAsync(cancellationToken);var inserted=rows==1;
+        var timestamp=DateTimeOffset.UtcNow.ToString("O"); command.Parameters.AddWithValue("$id",chargeEventId);command.Parameters.AddWithValue("$key",gameKey);command.Parameters.AddWithValue("$json",requestJson);command.Parameters.AddWithValue("$now",timestamp);var inserted=await command.ExecuteNonQueryAsync(cancellationToken)==1;
         // `DO NOTHING` must not let this process believe it now owns a queued
         // claim. If a usable row already exists, fail closed and abort the
         // transaction rather than activating a second account/payload pair.
