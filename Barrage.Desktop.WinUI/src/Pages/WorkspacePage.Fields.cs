@@ -19,7 +19,7 @@ public sealed partial class WorkspacePage
     private const int ChatRowCap = 200;
     /// <summary>Feed events taken from the incoming queue per UI flush.</summary>
     private const int FlushBudget = 64;
-    /// <summary>The overlay program (003) serves this pipe; one JSON envelope a line.</summary>
+    /// <summary>The overlay program serves this pipe; one JSON envelope a line.</summary>
     private const string OverlayControlPipeName = "RalnoVik.Overlay.Control.v1";
 
     // Session, from the navigation's WorkspaceLoginContext.

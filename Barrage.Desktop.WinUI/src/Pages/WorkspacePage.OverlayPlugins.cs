@@ -15,7 +15,7 @@ namespace Barrage.Desktop.WinUI.Pages;
 /// </summary>
 public sealed partial class WorkspacePage
 {
-    /// <summary>The overlay program (003), built into the app's output beside it.</summary>
+    /// <summary>The overlay program, built into the app's output beside it.</summary>
     private static readonly string OverlayProgramPath =
         Path.Combine(AppContext.BaseDirectory, "Overlay", "RalnoVik.Overlay.exe");
 
