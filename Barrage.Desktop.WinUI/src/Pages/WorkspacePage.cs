@@ -42,8 +42,8 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
         // may already have been reset by an earlier switch that failed.
         var previousCaptureTiktokId = NormalizeTiktokId(previousLiveStreams.FirstOrDefault()?.TiktokId) ??
                                       NormalizeTiktokId(previousAnchor.TiktokId);
-        var hasMatchingCapturedStreams = previousLiveStreams.Where(LivePublishingCandidateResolver.Accepts).ToArray();
-        var preserveCapturedStreams = hasMatchingCapturedStreams.Length > 0 &&
+        var matchingCapturedStreams = previousLiveStreams.Where(LivePublishingCandidateResolver.Accepts).ToArray();
+        var preserveCapturedStreams = matchingCapturedStreams.Length > 0 &&
                                       string.Equals(previousCaptureTiktokId, boundTiktokId, StringComparison.OrdinalIgnoreCase);
 
         // 新账号没有房间前不能继续使用旧房间的礼物历史补偿规则。同账户刷新不能清空刚成功抓到的流。
@@ -53,7 +53,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
         // not split them from the account.
         if (preserveCapturedStreams)
         {
-            Volatile.Write(ref _latestLiveStreams, hasMatchingCapturedStreams
+            Volatile.Write(ref _latestLiveStreams, matchingCapturedStreams
                 .Select(stream => stream with { TiktokId = boundTiktokId })
                 .ToArray());
             RalnoVikLog.Write("live-stream", $"preserved during same-account refresh tiktokId={boundTiktokId}");
