@@ -267,12 +267,11 @@ public sealed partial class WorkspacePage
             await _gameHandshakeGate.WaitAsync();
             try
             {
-                var requestArgs = args;
                 var observerSocket = await HandleSwitchWebcastCommandAsync(
                     args.UserName, args.Key, args.ConnectionId, args.IsObserver, args.PeerPort);
                 // The handler's returned value replaces the requested observer flag before the
                 // result is built.
-                requestArgs.IsObserver = observerSocket;
+                args.IsObserver = observerSocket;
                 args.ResultData = CreateSwitchWebcastResult(args);
                 completion.TrySetResult();
             }
