@@ -233,7 +233,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
             var height = decoder.PixelHeight;
             // Straight alpha and no colour management keep the sampled bytes as stored, with EXIF
             // rotation ignored.
-            var pd = await decoder.GetPixelDataAsync(
+            var pixelData = await decoder.GetPixelDataAsync(
                 global::Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
                 global::Windows.Graphics.Imaging.BitmapAlphaMode.Straight,
                 new global::Windows.Graphics.Imaging.BitmapTransform(),
@@ -244,7 +244,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
             using var output = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
             var enc = await global::Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
                 global::Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, output);
-            var pixels = pd.DetachPixelData();
+            var pixels = pixelData.DetachPixelData();
             // BGRA layout, 4 bytes per pixel.
             var off = ((long)(height / 2) * width + width / 2) * 4;
             // Guards a zero-size image or a buffer shorter than expected; returns null instead of
