@@ -56,15 +56,15 @@ internal sealed class ActivityItem : INotifyPropertyChanged
         }
     }
 
-    public static ActivityItem FromPayload(in LiveFeedPayload p)
+    public static ActivityItem FromPayload(in LiveFeedPayload payload)
     {
-        string title = p.Type switch
+        string title = payload.Type switch
         {
             1 => App.Localization.Get("workspace.event.member"),
-            3 => App.Localization.Format("workspace.event.like_detail", p.LikeCount),
-            _ => $"Type={p.Type}",
+            3 => App.Localization.Format("workspace.event.like_detail", payload.LikeCount),
+            _ => $"Type={payload.Type}",
         };
-        return new ActivityItem(title, p.NickName, p.Avatar, p.PayGrade);
+        return new ActivityItem(title, payload.NickName, payload.Avatar, payload.PayGrade);
     }
 
     public void BeginLoadAvatar(DispatcherQueue dispatcher)

@@ -19,19 +19,19 @@ internal sealed class ChatItem : INotifyPropertyChanged
     private BitmapImage? _avatar;
     private int _loadStarted;
 
-    private ChatItem(in LiveFeedPayload p)
+    private ChatItem(in LiveFeedPayload payload)
     {
-        NickName = p.NickName;
-        Content = p.Content;
-        _avatarField = p.Avatar;
-        UserLevelText = p.PayGrade > 0 ? p.PayGrade.ToString() : string.Empty;
-        UserLevelVisibility = p.PayGrade > 0 ? Visibility.Visible : Visibility.Collapsed;
+        NickName = payload.NickName;
+        Content = payload.Content;
+        _avatarField = payload.Avatar;
+        UserLevelText = payload.PayGrade > 0 ? payload.PayGrade.ToString() : string.Empty;
+        UserLevelVisibility = payload.PayGrade > 0 ? Visibility.Visible : Visibility.Collapsed;
         // AlvaZo rows are told apart from TikTok rows by their badge colour; any other platform
         // shows its own name on the TikTok colours.
-        var alvaZo = string.Equals(p.Platform, "alvazo", StringComparison.OrdinalIgnoreCase);
+        var alvaZo = string.Equals(payload.Platform, "alvazo", StringComparison.OrdinalIgnoreCase);
         PlatformLabel = alvaZo ? "AlvaZo"
-            : string.IsNullOrEmpty(p.Platform) || string.Equals(p.Platform, "tiktok", StringComparison.OrdinalIgnoreCase)
-                ? "TikTok" : p.Platform;
+            : string.IsNullOrEmpty(payload.Platform) || string.Equals(payload.Platform, "tiktok", StringComparison.OrdinalIgnoreCase)
+                ? "TikTok" : payload.Platform;
         var accent = alvaZo ? Color.FromArgb(255, 124, 92, 255) : Color.FromArgb(255, 254, 44, 85);
         PlatformBadgeBackground = new SolidColorBrush(Color.FromArgb(40, accent.R, accent.G, accent.B));
         PlatformBadgeBorder = new SolidColorBrush(accent);
@@ -66,7 +66,7 @@ internal sealed class ChatItem : INotifyPropertyChanged
         }
     }
 
-    public static ChatItem FromPayload(in LiveFeedPayload p) => new(p);
+    public static ChatItem FromPayload(in LiveFeedPayload payload) => new(payload);
 
     public void BeginLoadAvatar(DispatcherQueue dispatcher)
     {

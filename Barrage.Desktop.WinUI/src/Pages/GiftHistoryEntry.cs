@@ -49,15 +49,15 @@ internal sealed class GiftItem : INotifyPropertyChanged
     private BitmapImage? _giftImage;
     private int _loadStarted;
 
-    public GiftItem(in LiveFeedPayload p, long count)
+    public GiftItem(in LiveFeedPayload payload, long count)
     {
-        NickName = p.NickName;
-        GiftName = p.GiftName;
+        NickName = payload.NickName;
+        GiftName = payload.GiftName;
         CountText = $"×{count}";
-        UserLevelText = p.PayGrade > 0 ? p.PayGrade.ToString() : string.Empty;
-        UserLevelVisibility = p.PayGrade > 0 ? Visibility.Visible : Visibility.Collapsed;
-        _avatarField = p.Avatar;
-        _giftImageField = p.GiftImage;
+        UserLevelText = payload.PayGrade > 0 ? payload.PayGrade.ToString() : string.Empty;
+        UserLevelVisibility = payload.PayGrade > 0 ? Visibility.Visible : Visibility.Collapsed;
+        _avatarField = payload.Avatar;
+        _giftImageField = payload.GiftImage;
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
