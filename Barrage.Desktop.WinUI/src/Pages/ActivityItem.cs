@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Barrage.Desktop.Presentation;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media.Imaging;
@@ -60,8 +61,8 @@ internal sealed class ActivityItem : INotifyPropertyChanged
     {
         string title = payload.Type switch
         {
-            1 => App.Localization.Get("workspace.event.member"),
-            3 => App.Localization.Format("workspace.event.like_detail", payload.LikeCount),
+            (int)MessageType.Welcome => App.Localization.Get("workspace.event.member"),
+            (int)MessageType.LikeText => App.Localization.Format("workspace.event.like_detail", payload.LikeCount),
             _ => $"Type={payload.Type}",
         };
         return new ActivityItem(title, payload.NickName, payload.Avatar, payload.PayGrade);

@@ -246,10 +246,10 @@ public sealed partial class WorkspacePage
                 payload.Platform, "alvazo", StringComparison.OrdinalIgnoreCase);
             switch (payload.Type)
             {
-                case 2:
+                case (int)MessageType.ChatText:
                     _pendingChatRows.Enqueue(payload);
                     break;
-                case 4:
+                case (int)MessageType.PaidGiftText:
                     gifts.Add(payload);
                     // Dashboard income, entries and likes only count AlvaZo events; TikTok events
                     // are displayed but not added to the totals.
@@ -257,12 +257,12 @@ public sealed partial class WorkspacePage
                         _dashboardIncome = SaturatingAdd(
                             _dashboardIncome, SaturatingMultiply(payload.GiftCount, payload.GiftPrice));
                     break;
-                case 3:
+                case (int)MessageType.LikeText:
                     if (alvaZo)
                         _dashboardLikes = SaturatingAdd(_dashboardLikes, Math.Max(0L, payload.LikeCount));
                     latestActivity = payload;
                     break;
-                case 1:
+                case (int)MessageType.Welcome:
                     if (alvaZo)
                         _dashboardEntries = SaturatingAdd(_dashboardEntries, 1);
                     latestActivity = payload;
