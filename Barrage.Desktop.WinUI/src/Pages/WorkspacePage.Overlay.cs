@@ -98,7 +98,7 @@ public sealed partial class WorkspacePage
             return null;
         }
 
-        var root = TikTokHost.TransformToVisual(null)
+        var hostOrigin = TikTokHost.TransformToVisual(null)
             .TransformPoint(new global::Windows.Foundation.Point(0, 0));
         var scale = xamlRoot.RasterizationScale;
         var origin = default(NativePoint);
@@ -112,10 +112,10 @@ public sealed partial class WorkspacePage
         // The video width is capped at 9:16 of the host height. For example, a host of 1000×800
         // gives min(1000, 450) = 450 wide, with a left inset of (1000 − 450) / 2 = 275. A host
         // narrower than that, e.g. 360×800, gives a 360×640 video with a top inset of 80.
-        var videoSide = Math.Min(TikTokHost.ActualWidth, hostHeight * 9d / 16d);
+        var videoWidth = Math.Min(TikTokHost.ActualWidth, hostHeight * 9d / 16d);
         var videoHeight = Math.Min(hostHeight, TikTokHost.ActualWidth * 16d / 9d);
-        var logicalLeft = root.X + (TikTokHost.ActualWidth - videoSide) / 2d;
-        var logicalTop = root.Y + (hostHeight - videoHeight) / 2d;
+        var logicalLeft = hostOrigin.X + (TikTokHost.ActualWidth - videoWidth) / 2d;
+        var logicalTop = hostOrigin.Y + (hostHeight - videoHeight) / 2d;
         int screenLeft;
         int screenTop;
         int screenRight;
@@ -129,7 +129,7 @@ public sealed partial class WorkspacePage
             // the video area.
             screenLeft = origin.X + (int)Math.Floor(logicalLeft * scale);
             screenTop = origin.Y + (int)Math.Floor(logicalTop * scale);
-            screenRight = origin.X + (int)Math.Ceiling((logicalLeft + videoSide) * scale);
+            screenRight = origin.X + (int)Math.Ceiling((logicalLeft + videoWidth) * scale);
             screenBottom = origin.Y + (int)Math.Ceiling((logicalTop + videoHeight) * scale);
         }
         else
@@ -146,7 +146,7 @@ public sealed partial class WorkspacePage
             };
             var bottomRight = new NativePoint
             {
-                X = origin.X + (int)Math.Ceiling(logicalLeft + videoSide),
+                X = origin.X + (int)Math.Ceiling(logicalLeft + videoWidth),
                 Y = origin.Y + (int)Math.Ceiling(logicalTop + videoHeight)
             };
             if (!LogicalToPhysicalPointForPerMonitorDPI(handle, ref topLeft)
