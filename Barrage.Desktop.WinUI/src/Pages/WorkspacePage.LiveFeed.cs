@@ -385,10 +385,10 @@ public sealed partial class WorkspacePage
     private void DisplayGift(in LiveFeedPayload payload)
     {
         _giftImageCache.Observe(payload.Platform, payload.GiftId, payload.GiftImage, _accessToken);
-        var streamId = string.IsNullOrWhiteSpace(payload.GroupId) ? "0" : payload.GroupId;
+        var groupId = string.IsNullOrWhiteSpace(payload.GroupId) ? "0" : payload.GroupId;
         // Group keys are prefixed with the platform so equal group ids from different platforms
         // never merge.
-        var compositeGroup = streamId == "0" ? "0" : $"{payload.Platform}:{streamId}";
+        var compositeGroup = groupId == "0" ? "0" : $"{payload.Platform}:{groupId}";
         if (compositeGroup != "0")
         {
             _displayedGiftCounts.TryGetValue(compositeGroup, out var accumulated);
