@@ -193,7 +193,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
 
         public CaptureHealth GetHealth()
         {
-            // Reports Idle with zero counters and the localized reason as its message, so a health
+            // Reports Stopped with zero counters and the localized reason as its message, so a health
             // view can explain why nothing is captured.
             return new CaptureHealth(Mode, CaptureState.Stopped, null, null, 0L, 0L, L("workspace.sunnynet.unavailable"));
         }
