@@ -246,10 +246,10 @@ public sealed partial class WorkspacePage
                 payload.Platform, "alvazo", StringComparison.OrdinalIgnoreCase);
             switch (payload.Type)
             {
-                case 2:
+                case (int)MessageType.ChatText:
                     _pendingChatRows.Enqueue(payload);
                     break;
-                case 4:
+                case (int)MessageType.PaidGiftText:
                     gifts.Add(payload);
                     // Dashboard income, entries and likes only count AlvaZo events; TikTok events
                     // are displayed but not added to the totals.
@@ -257,12 +257,12 @@ public sealed partial class WorkspacePage
                         _dashboardIncome = SaturatingAdd(
                             _dashboardIncome, SaturatingMultiply(payload.GiftCount, payload.GiftPrice));
                     break;
-                case 3:
+                case (int)MessageType.LikeText:
                     if (alvaZo)
                         _dashboardLikes = SaturatingAdd(_dashboardLikes, Math.Max(0L, payload.LikeCount));
                     latestActivity = payload;
                     break;
-                case 1:
+                case (int)MessageType.Welcome:
                     if (alvaZo)
                         _dashboardEntries = SaturatingAdd(_dashboardEntries, 1);
                     latestActivity = payload;
@@ -385,10 +385,10 @@ public sealed partial class WorkspacePage
     private void DisplayGift(in LiveFeedPayload payload)
     {
         _giftImageCache.Observe(payload.Platform, payload.GiftId, payload.GiftImage, _accessToken);
-        var streamId = string.IsNullOrWhiteSpace(payload.GroupId) ? "0" : payload.GroupId;
+        var groupId = string.IsNullOrWhiteSpace(payload.GroupId) ? "0" : payload.GroupId;
         // Group keys are prefixed with the platform so equal group ids from different platforms
         // never merge.
-        var compositeGroup = streamId == "0" ? "0" : $"{payload.Platform}:{streamId}";
+        var compositeGroup = groupId == "0" ? "0" : $"{payload.Platform}:{groupId}";
         if (compositeGroup != "0")
         {
             _displayedGiftCounts.TryGetValue(compositeGroup, out var accumulated);
