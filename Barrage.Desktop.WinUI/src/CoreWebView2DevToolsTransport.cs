@@ -107,10 +107,10 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
     public event Action<string, string?>? VideoStreamObserved;
 
     /// <summary>
-    /// Supplies the current room id and sec uid. Probing is skipped while either is blank, and it
-    /// is called again after the await to detect a room change.
+    /// Supplies the bound TikTok id and the current room id. Probing is skipped while either is
+    /// blank, and it is called again after the await to detect a room change.
     /// </summary>
-    public Func<(string RoomId, string SecUid)>? VideoContextProvider { get; set; }
+    public Func<(string TiktokId, string RoomId)>? VideoContextProvider { get; set; }
 
     public DevToolsCaptureDiagnostics GetDiagnostics()
     {
@@ -154,8 +154,8 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
         {
             cancellationToken.ThrowIfCancellationRequested();
             var context = VideoContextProvider?.Invoke();
-            if (!_subscribed || string.IsNullOrWhiteSpace(context?.RoomId) ||
-                string.IsNullOrWhiteSpace(context?.SecUid))
+            if (!_subscribed || string.IsNullOrWhiteSpace(context?.TiktokId) ||
+                string.IsNullOrWhiteSpace(context?.RoomId))
             {
                 LogVideoProbe("missing-room-context");
                 return Array.Empty<string>();
@@ -174,7 +174,7 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
                 .Distinct(StringComparer.Ordinal)
                 .ToArray();
             var expression = PlayingLiveVideoProbe.CreateExpression(
-                context.Value.RoomId, context.Value.SecUid, receiving);
+                context.Value.TiktokId, context.Value.RoomId, receiving);
             // A 3 second cap on the evaluate call. The TimeoutException goes to OnVideoProbeTick,
             // which logs it and publishes an empty list.
             var response = await _webView.CallDevToolsProtocolMethodAsync(
@@ -191,8 +191,8 @@ internal sealed class CoreWebView2DevToolsTransport : IWebViewDevToolsTransport,
             // for the new one.
             if (!_subscribed || generation != _videoGeneration ||
                 VideoContextProvider?.Invoke() is not { } current ||
-                current.RoomId != context.Value.RoomId ||
-                current.SecUid != context.Value.SecUid)
+                current.TiktokId != context.Value.TiktokId ||
+                current.RoomId != context.Value.RoomId)
             {
                 return Array.Empty<string>();
             }
