@@ -451,7 +451,7 @@ namespace Barrage.Desktop.WinUI.Pages
                 return;
             }
             var token = _accessToken;
-            var tiktokId = _startupTiktokId;
+            var tiktokId = _boundTikTokId;
             var client = _liveStartClient;
             if (string.IsNullOrWhiteSpace(token) ||
                 string.IsNullOrWhiteSpace(tiktokId) ||
@@ -531,7 +531,7 @@ namespace Barrage.Desktop.WinUI.Pages
                 return;
             }
             var token = _accessToken;
-            var tiktokId = _startupTiktokId;
+            var tiktokId = _boundTikTokId;
             var client = _liveStartClient;
             if (string.IsNullOrWhiteSpace(token) ||
                 string.IsNullOrWhiteSpace(tiktokId) ||

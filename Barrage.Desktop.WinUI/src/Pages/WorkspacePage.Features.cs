@@ -186,14 +186,14 @@ public sealed partial class WorkspacePage
             _featureApi ??= CreateApiClient();
             RalnoVikLog.Write("binding", "direct binding lookup begin");
             var binding = await _featureApi.GetTikTokBindingAsync(accessToken, _shutdown.Token);
-            // An unbound account clears the startup id, so automatic start is skipped.
-            _startupTiktokId = binding.Bound
+            // An unbound account clears the bound id, so automatic start is skipped.
+            _boundTikTokId = binding.Bound
                 ? NormalizeTiktokId(binding.TiktokId)
                 : null;
             // A successful live-current read is newer than any startup snapshot.
             Interlocked.Increment(ref _tiktokBindingGeneration);
             (App.MainWindowRef as MainWindow)?
-                .UpdateBoundTikTokId(_startupTiktokId);
+                .UpdateBoundTikTokId(_boundTikTokId);
             RalnoVikLog.Write("binding", $"direct binding lookup OK bound={binding.Bound}");
         }
         catch (OperationCanceledException) when (_shutdown.IsCancellationRequested)

@@ -26,7 +26,7 @@ public sealed partial class WorkspacePage
     private string? _accessToken;
     private string? _platformUser;
     private string? _billingUsername;
-    private string? _startupTiktokId;
+    private string? _boundTikTokId;
     private LiveAllocationContextTracker? _allocationContext;
     private AuthApiClient? _featureApi;
     private Task? _bindingLoadTask;

@@ -116,7 +116,7 @@ public sealed partial class WorkspacePage
         var account = _billingUsername;
         var gameId = _deliveryGameId;
         var gameKey = Volatile.Read(ref _gameKey);
-        var tiktokId = _startupTiktokId;
+        var tiktokId = _boundTikTokId;
         if (string.IsNullOrWhiteSpace(account) || string.IsNullOrWhiteSpace(gameId) ||
             string.IsNullOrWhiteSpace(gameKey) || string.IsNullOrWhiteSpace(tiktokId))
         {
@@ -181,7 +181,7 @@ public sealed partial class WorkspacePage
             var gameId = _deliveryGameId;
             var gameKey = Volatile.Read(ref _gameKey);
             var account = _billingUsername;
-            var tiktokId = _startupTiktokId;
+            var tiktokId = _boundTikTokId;
             if (string.IsNullOrWhiteSpace(gameId) || string.IsNullOrWhiteSpace(gameKey) ||
                 string.IsNullOrWhiteSpace(account) || string.IsNullOrWhiteSpace(tiktokId) ||
                 !IsGiftDeliveryTargetCurrent(generation, connectionId, gameId, gameKey, account, tiktokId))

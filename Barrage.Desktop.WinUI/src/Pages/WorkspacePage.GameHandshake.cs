@@ -69,7 +69,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
             {
                 // An observer returns true here and never reaches the binding or delivery state
                 // below. The binding path returns false.
-                if (!WebSocketDeliveryPolicy.CanObserve(accessDecision, NormalizeTiktokId(userName), _startupTiktokId))
+                if (!WebSocketDeliveryPolicy.CanObserve(accessDecision, NormalizeTiktokId(userName), _boundTikTokId))
                     throw new InvalidOperationException("接收授权失败：请使用有权限的有效游戏 Key 和当前直播间账号。");
                 RalnoVikLog.Write("ws", $"observer authorized connection={connectionId}");
                 return true;
@@ -258,7 +258,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
             // No local WebSocket route or configuration is changed. The current game process
             // keeps its existing connection while the backend binding, player state, and
             // official WebSocket are switched together.
-            if (!string.Equals(normalized, _startupTiktokId, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(normalized, _boundTikTokId, StringComparison.OrdinalIgnoreCase))
             {
                 _featureApi ??= CreateApiClient();
                 var bindingPolicy = await _featureApi.GetTikTokBindingPolicyAsync(_accessToken, _shutdown.Token);
@@ -266,7 +266,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                 // running until an approval arrives.
                 if (string.Equals(bindingPolicy.Mode, "review", StringComparison.OrdinalIgnoreCase))
                 {
-                    var changeRequest = await _featureApi.CreateTikTokBindingRequestAsync(_accessToken, _startupTiktokId, normalized, _shutdown.Token);
+                    var changeRequest = await _featureApi.CreateTikTokBindingRequestAsync(_accessToken, _boundTikTokId, normalized, _shutdown.Token);
                     LastTikTokBindingChangeRequiresReview = true;
                     RalnoVikLog.Write("binding", "review requested id=" + changeRequest.Id + " tiktokId=" + normalized);
                     // The poll is not awaited, so this method returns while the review is pending.
@@ -289,7 +289,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                     throw new AuthProtocolException("The binding response did not contain a TikTok ID.");
                 // Only the id confirmed by the backend is stored, which may differ in form from
                 // the requested one.
-                _startupTiktokId = confirmed;
+                _boundTikTokId = confirmed;
                 // Bumping the generation lets work started for the old binding recognize that it
                 // is stale.
                 Interlocked.Increment(ref _tiktokBindingGeneration);
@@ -298,7 +298,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
             }
 
             // Uses the stored id, so it covers both the unchanged id and a newly confirmed one.
-            await SwitchWebcastAsync(_startupTiktokId);
+            await SwitchWebcastAsync(_boundTikTokId);
         }
         finally
         {
@@ -333,7 +333,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                 // on the next round.
                 if (string.IsNullOrWhiteSpace(confirmed))
                     throw new AuthProtocolException("The binding response did not contain a TikTok ID.");
-                _startupTiktokId = confirmed;
+                _boundTikTokId = confirmed;
                 Interlocked.Increment(ref _tiktokBindingGeneration);
                 (App.MainWindowRef as MainWindow)?.UpdateBoundTikTokId(confirmed);
                 // The request is marked applied only after the local id has been updated.

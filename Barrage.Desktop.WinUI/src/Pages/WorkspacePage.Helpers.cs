@@ -153,7 +153,7 @@ public sealed partial class WorkspacePage : Page, IAsyncDisposable, ILiveRoomNav
             && gameId == _deliveryGameId
             && gameKey == Volatile.Read(ref _gameKey)
             && account == _billingUsername
-            && tiktokId == _startupTiktokId
+            && tiktokId == _boundTikTokId
             && _webSocketServer.HasClient(connectionId)
             && (_activeGameAllowsUntrackedProcess || IsTrackedGameAlive());
     }

@@ -16,7 +16,7 @@ public sealed partial class WorkspacePage
         if (e.Parameter is WorkspaceLoginContext context)
         {
             _allocationContext = (App.MainWindowRef as MainWindow)?.AllocationContext;
-            _startupTiktokId = null;
+            _boundTikTokId = null;
             _platformUser = context.PlatformAccount;
             // Trim so that the value matches the trimmed account that LoadFeatureVisibilityAsync
             // later stores.
@@ -35,13 +35,13 @@ public sealed partial class WorkspacePage
             LoadFeatureVisibilityAsync();
             LoadCreditStatusAsync();
             // The task is kept so later steps can wait for the binding lookup before relying on
-            // _startupTiktokId.
+            // _boundTikTokId.
             _bindingLoadTask = LoadTikTokBindingAsync(context.AccessToken);
         }
         else
         {
             // 指定技术身份登录携带字符串；对外产品没有传入后门。
-            _startupTiktokId = NormalizeTiktokId(e.Parameter as string);
+            _boundTikTokId = NormalizeTiktokId(e.Parameter as string);
         }
 
         // The null-coalescing assignment starts WebView initialization only once, even when the

@@ -196,7 +196,7 @@ public sealed partial class WorkspacePage
         if (_disposed || !_tiktokPageWasLive)
             return Task.CompletedTask;
         if (!AlvaZoWebSocketClient.TryCreateAccountScopedPayload(
-                payload, _platformUser, _startupTiktokId, out var accountScopedPayload, out var sourceAlias))
+                payload, _platformUser, _boundTikTokId, out var accountScopedPayload, out var sourceAlias))
             return Task.CompletedTask;
         GameEventDiagnostics.Record("platform-received", accountScopedPayload,
             $"gameId={_trackedGameId} connection={_activeGameConnectionId}");
@@ -624,10 +624,10 @@ public sealed partial class WorkspacePage
         if (_workspace is null || _disposed)
             return;
 
-        // Use the identity that started this live, then the anchor; if both are
+        // Use the bound identity, then the anchor; if both are
         // empty, recover the live profile id from the current page.
-        var tiktokId = !string.IsNullOrWhiteSpace(_startupTiktokId)
-            ? _startupTiktokId
+        var tiktokId = !string.IsNullOrWhiteSpace(_boundTikTokId)
+            ? _boundTikTokId
             : _anchor.TiktokId;
         if (string.IsNullOrWhiteSpace(tiktokId) &&
             _core is not null &&

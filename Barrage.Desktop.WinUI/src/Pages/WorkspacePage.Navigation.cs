@@ -227,7 +227,7 @@ public sealed partial class WorkspacePage
         // The flag is set before the id check and before the switch, so a failure or a missing id
         // never causes a retry.
         _startupWebcastAttempted = true;
-        if (string.IsNullOrWhiteSpace(_startupTiktokId))
+        if (string.IsNullOrWhiteSpace(_boundTikTokId))
         {
             RalnoVikLog.Write("switch", "automatic start skipped: account has no TikTok ID");
             return;
@@ -235,8 +235,8 @@ public sealed partial class WorkspacePage
 
         try
         {
-            RalnoVikLog.Write("switch", $"automatic start userName={_startupTiktokId}");
-            await SwitchWebcastAsync(_startupTiktokId);
+            RalnoVikLog.Write("switch", $"automatic start userName={_boundTikTokId}");
+            await SwitchWebcastAsync(_boundTikTokId);
         }
         catch (OperationCanceledException) when (_shutdown.IsCancellationRequested)
         {

@@ -424,6 +424,6 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
     private (string, string) GetLiveIdentity()
     {
         // Null ids become empty strings, so callers always get two non-null values.
-        return (_startupTiktokId ?? string.Empty, _anchor.RoomId ?? string.Empty);
+        return (_boundTikTokId ?? string.Empty, _anchor.RoomId ?? string.Empty);
     }
 }

@@ -147,7 +147,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
             _liveRoomInfoFetcher = new TiktokLiveRoomInfoFetcher();
             _devToolsTransport = new CoreWebView2DevToolsTransport(CoreWebView2, DispatcherQueue);
             // Give the transport the navigator's current (uniqueId, roomId).
-            _devToolsTransport.VideoContextProvider = () => (_startupTiktokId ?? string.Empty, _anchor.RoomId ?? string.Empty);
+            _devToolsTransport.VideoContextProvider = () => (_boundTikTokId ?? string.Empty, _anchor.RoomId ?? string.Empty);
             _devToolsTransport.LiveWebSocketFrameObserved += OnLiveWebSocketFrameObserved;
             _devToolsTransport.PlayingVideoStreamsChanged += OnPlayingVideoStreamsChanged;
             _devToolsTransport.VideoStreamObserved += OnVideoStreamObserved;

@@ -271,7 +271,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                     {
                         var username = _billingUsername;
                         var deliveryGameId = _deliveryGameId;
-                        var tiktokId = _startupTiktokId;
+                        var tiktokId = _boundTikTokId;
                         if (!string.IsNullOrWhiteSpace(username) &&
                             !string.IsNullOrWhiteSpace(deliveryGameId) &&
                             !string.IsNullOrWhiteSpace(tiktokId))
@@ -334,7 +334,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                 url,
                 uri.AbsolutePath.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase) ? "hls" : "flv",
                 uri.Host,
-                anchor.RoomId, _startupTiktokId,
+                anchor.RoomId, _boundTikTokId,
                 Volatile.Read(ref _liveCoverUrl),
                 null,
                 now);
@@ -349,9 +349,9 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
             // The playback source is refreshed only when the URL list changed and publishing is
             // still current for this generation.
             if (currentObservations.Length > 0 && TryGetLivePublishingContext(out var frameGeneration, out var frameToken) &&
-                IsLivePublishingCurrent(frameGeneration, frameToken) && !string.IsNullOrWhiteSpace(_startupTiktokId))
+                IsLivePublishingCurrent(frameGeneration, frameToken) && !string.IsNullOrWhiteSpace(_boundTikTokId))
             {
-                _liveStartClient?.RefreshCurrentPlaybackSource(_startupTiktokId, GetLatestLiveStreams());
+                _liveStartClient?.RefreshCurrentPlaybackSource(_boundTikTokId, GetLatestLiveStreams());
                 RalnoVikLog.Write("live-stream",
                     $"rendered fallback offered sourceRoom={anchor.RoomId} generation={frameGeneration} sources={currentObservations.Length}");
             }
@@ -408,9 +408,9 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
         RalnoVikLog.Write("live-stream", $"captured protocol={protocol} host={uri.Host}");
 
         if (TryGetLivePublishingContext(out var observedGeneration, out var observedToken) &&
-            IsLivePublishingCurrent(observedGeneration, observedToken) && !string.IsNullOrWhiteSpace(_startupTiktokId))
+            IsLivePublishingCurrent(observedGeneration, observedToken) && !string.IsNullOrWhiteSpace(_boundTikTokId))
         {
-            _liveStartClient?.RefreshCurrentPlaybackSource(_startupTiktokId, GetLatestLiveStreams());
+            _liveStartClient?.RefreshCurrentPlaybackSource(_boundTikTokId, GetLatestLiveStreams());
         }
         TryStartThirdPartyLive();
     }
@@ -434,7 +434,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
         var candidates = CompanionLiveStreamSnapshot.SelectSources(
             [],
             Volatile.Read(ref _playingLiveStreams),
-            _startupTiktokId ?? string.Empty,
+            _boundTikTokId ?? string.Empty,
             _anchor.RoomId,
             DateTimeOffset.UtcNow);
         // Captured streams are the fallback when page playback gives no candidate. Streams with no

@@ -134,7 +134,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
             // The bound path is JSON-serialized so it drops into the script as a quoted, escaped
             // JavaScript string literal; lower-casing keeps the comparison with the page path
             // case-insensitive.
-            var boundPathLiteral = JsonSerializer.Serialize(("/@" + _startupTiktokId + "/live").ToLowerInvariant());
+            var boundPathLiteral = JsonSerializer.Serialize(("/@" + _boundTikTokId + "/live").ToLowerInvariant());
             var script = OriginalTikTokPageScript.Replace(
                 "__BOUND_LIVE_PATH__", boundPathLiteral, StringComparison.Ordinal);
             var raw = await _core.ExecuteScriptAsync(script)
@@ -226,7 +226,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
         {
             // Control the browser element itself through DevTools instead of emitting keyboard input.
             var script = TikTokPlaybackScript
-                .Replace("__BOUND_LIVE_PATH__", JsonSerializer.Serialize(("/@" + _startupTiktokId + "/live").ToLowerInvariant()), StringComparison.Ordinal)
+                .Replace("__BOUND_LIVE_PATH__", JsonSerializer.Serialize(("/@" + _boundTikTokId + "/live").ToLowerInvariant()), StringComparison.Ordinal)
                 .Replace("__TOGGLE__", toggle ? "true" : "false", StringComparison.Ordinal);
             var raw = await _core.CallDevToolsProtocolMethodAsync(
                 "Runtime.evaluate",
@@ -419,7 +419,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
 
         // An empty request falls back to the bound ID; a leading '@' and surrounding spaces are
         // stripped so "@name " matches "name".
-        var requested = string.IsNullOrWhiteSpace(tiktokId) ? _startupTiktokId : tiktokId.Trim().TrimStart('@');
+        var requested = string.IsNullOrWhiteSpace(tiktokId) ? _boundTikTokId : tiktokId.Trim().TrimStart('@');
         var requestedStreams = snapshot
             .Where(stream =>
                 string.IsNullOrWhiteSpace(requested)
@@ -441,13 +441,13 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
         return CompanionLiveStreamSnapshot.SelectSources(
             Volatile.Read(ref _latestLiveStreams),
             Volatile.Read(ref _playingLiveStreams),
-            _startupTiktokId ?? string.Empty,
+            _boundTikTokId ?? string.Empty,
             _anchor.RoomId,
             DateTimeOffset.UtcNow);
     }
 
     public CoreWebView2 CoreWebView2 => _core ?? throw new InvalidOperationException("WebView2 is not initialized.");
-    public string BoundTikTokId => _startupTiktokId;
+    public string BoundTikTokId => _boundTikTokId;
 
     internal void UpdateAccessToken(string accessToken)
     {
