@@ -41,7 +41,7 @@ internal readonly struct LiveFeedPayload
         // GetInt32 throws if the number is fractional or outside the Int32 range; it is not caught
         // here.
         int type = typeEl.GetInt32();
-        if (type is not 1 and not 2 and not 3 and not 4)
+        if (type is not (int)MessageType.Welcome and not (int)MessageType.ChatText and not (int)MessageType.LikeText and not (int)MessageType.PaidGiftText)
         {
             return false;
         }
@@ -57,16 +57,16 @@ internal readonly struct LiveFeedPayload
             Type = type,
             NickName = GetString(data, "NickName"),
             Avatar = GetImageField(data, "Avatar", "avatar"),
-            Content = type == 2 ? GetString(data, "Content") : string.Empty,
+            Content = type == (int)MessageType.ChatText ? GetString(data, "Content") : string.Empty,
             // Gift / group fields are only populated for Type 4 to avoid coercing unrelated
             // payloads.
-            GiftId = type == 4 ? GetString(data, "GiftId") : string.Empty,
-            GiftName = type == 4 ? GetString(data, "GiftName") : string.Empty,
-            GiftImage = type == 4 ? GetImageField(data, "GiftImage", "giftImage", "gift_image") : string.Empty,
-            GiftCount = type == 4 ? GetInt64(data, "GiftCount") : 0,
-            GiftPrice = type == 4 ? GetInt64(data, "GiftPrice") : 0,
-            GroupId = type == 4 ? GetString(data, "GroupId") : string.Empty,
-            LikeCount = type == 3 ? GetInt64(data, "LikeCount") : 0,
+            GiftId = type == (int)MessageType.PaidGiftText ? GetString(data, "GiftId") : string.Empty,
+            GiftName = type == (int)MessageType.PaidGiftText ? GetString(data, "GiftName") : string.Empty,
+            GiftImage = type == (int)MessageType.PaidGiftText ? GetImageField(data, "GiftImage", "giftImage", "gift_image") : string.Empty,
+            GiftCount = type == (int)MessageType.PaidGiftText ? GetInt64(data, "GiftCount") : 0,
+            GiftPrice = type == (int)MessageType.PaidGiftText ? GetInt64(data, "GiftPrice") : 0,
+            GroupId = type == (int)MessageType.PaidGiftText ? GetString(data, "GroupId") : string.Empty,
+            LikeCount = type == (int)MessageType.LikeText ? GetInt64(data, "LikeCount") : 0,
             PayGrade = GetInt64(data, "PayGrade"),
         };
         return true;

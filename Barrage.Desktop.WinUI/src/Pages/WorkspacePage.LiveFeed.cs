@@ -30,7 +30,7 @@ public sealed partial class WorkspacePage
         var json = JsonSerializer.SerializeToElement(payload);
         // Only a positive count and price plus a non-blank charge_event_id qualify; the id is what
         // later ties an acknowledgement or rejection back to this projection.
-        if (!json.TryGetProperty("Type", out var type) || type.GetInt32() != 4 ||
+        if (!json.TryGetProperty("Type", out var type) || type.GetInt32() != (int)MessageType.PaidGiftText ||
             !json.TryGetProperty("Data", out var data) ||
             !data.TryGetProperty("platform", out var platform) ||
             !string.Equals(platform.GetString(), "tiktok", StringComparison.OrdinalIgnoreCase) ||
@@ -86,7 +86,7 @@ public sealed partial class WorkspacePage
         decorated["new_coin"] = newBalance;
         return new
         {
-            Type = 4,
+            Type = (int)MessageType.PaidGiftText,
             Data = decorated
         };
     }
@@ -165,7 +165,7 @@ public sealed partial class WorkspacePage
     {
         var json = JsonSerializer.SerializeToElement(payload);
         return json.TryGetProperty("Type", out var type) &&
-               type.TryGetInt32(out var value) && value == 4 &&
+               type.TryGetInt32(out var value) && value == (int)MessageType.PaidGiftText &&
                json.TryGetProperty("Data", out var data) &&
                data.TryGetProperty("platform", out var platform) &&
                (string.Equals(platform.GetString(), "tiktok", StringComparison.OrdinalIgnoreCase) ||

@@ -183,7 +183,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
             {
                 GameEventDiagnostics.Record(
                     "filtered-session",
-                    ev is GiftEvent ? 4 : 0,
+                    ev is GiftEvent ? (int)MessageType.PaidGiftText : 0,
                     new RoomGiftIdentity(ev.RoomId, (ev as GiftEvent)?.MessageId),
                     $"session={ev.SessionId}");
                 continue;
@@ -192,7 +192,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
             {
                 GameEventDiagnostics.Record(
                     "filtered-ended-room",
-                    ev is GiftEvent ? 4 : 0,
+                    ev is GiftEvent ? (int)MessageType.PaidGiftText : 0,
                     new RoomGiftIdentity(ev.RoomId, (ev as GiftEvent)?.MessageId));
                 continue;
             }

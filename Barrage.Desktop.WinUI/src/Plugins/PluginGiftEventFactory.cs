@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Barrage.Contracts;
+using Barrage.Desktop.Presentation;
 
 namespace Barrage.Desktop.WinUI.Plugins;
 
@@ -75,7 +76,7 @@ internal static class PluginGiftEventFactory
             || !payload.TryGetProperty("Type", out var type)
             || type.ValueKind != JsonValueKind.Number
             || !type.TryGetInt32(out var eventType)
-            || eventType != 4
+            || eventType != (int)MessageType.PaidGiftText
             || !payload.TryGetProperty("Data", out var data)
             || data.ValueKind != JsonValueKind.Object)
             return false;
@@ -138,7 +139,7 @@ internal static class PluginGiftEventFactory
     public static bool TryChatFromAlvaZo(JsonElement payload, out JsonElement chat)
     {
         chat = new JsonElement();
-        if (!TryData(payload, 2, out var data))
+        if (!TryData(payload, (int)MessageType.ChatText, out var data))
             return false;
         var timestamp = Int64(data, "TimeSpan");
         var platform = String(data, "platform", "alvazo");
@@ -172,7 +173,7 @@ internal static class PluginGiftEventFactory
     public static bool TryLikeFromAlvaZo(JsonElement payload, out JsonElement like)
     {
         like = new JsonElement();
-        if (!TryData(payload, 3, out var data))
+        if (!TryData(payload, (int)MessageType.LikeText, out var data))
             return false;
         var timestamp = Int64(data, "TimeSpan");
         var platform = String(data, "platform", "alvazo");

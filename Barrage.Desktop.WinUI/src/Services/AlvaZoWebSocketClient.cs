@@ -94,7 +94,7 @@ public sealed class AlvaZoWebSocketClient : IAsyncDisposable
         if (string.IsNullOrWhiteSpace(platformUser) || string.IsNullOrWhiteSpace(tiktokId) ||
             payload.ValueKind != JsonValueKind.Object ||
             !payload.TryGetProperty("Type", out var type) || type.ValueKind != JsonValueKind.Number ||
-            !type.TryGetInt32(out var kind) || kind is < 1 or > 4 ||
+            !type.TryGetInt32(out var kind) || kind is < (int)MessageType.Welcome or > (int)MessageType.PaidGiftText ||
             !payload.TryGetProperty("Data", out var data) || data.ValueKind != JsonValueKind.Object ||
             !data.TryGetProperty("platform", out var platform) || platform.ValueKind != JsonValueKind.String ||
             !string.Equals(platform.GetString(), "alvazo", StringComparison.OrdinalIgnoreCase) ||
