@@ -392,7 +392,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
         var previous = Interlocked.Exchange(ref _profileExtractionCancellation, cancellation);
         previous?.Cancel();
         previous?.Dispose();
-        _ = ExtractPageAvatarAsync(sender, profileId, generation, _roomInfoSession.Generation, cancellation.Token);
+        _ = ExtractPageProfileAsync(sender, profileId, generation, _roomInfoSession.Generation, cancellation.Token);
         StartTikTokVideoFocus(sender, generation, cancellation.Token);
     }
 

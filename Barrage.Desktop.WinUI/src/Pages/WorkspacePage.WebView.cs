@@ -24,7 +24,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator, IAsyncDisp
     /// since the call began. The generation checks and user-id checks make a stale or mismatched
     /// page result a silent no-op.
     /// </summary>
-    private async Task ExtractPageAvatarAsync(CoreWebView2 core, string requestedUser, int generation, long roomInfoGeneration, CancellationToken cancellationToken)
+    private async Task ExtractPageProfileAsync(CoreWebView2 core, string requestedUser, int generation, long roomInfoGeneration, CancellationToken cancellationToken)
     {
         try
         {
