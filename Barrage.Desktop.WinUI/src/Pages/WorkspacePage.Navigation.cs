@@ -267,11 +267,11 @@ public sealed partial class WorkspacePage
             await _gameHandshakeGate.WaitAsync();
             try
             {
-                var observerSocket = await HandleSwitchWebcastCommandAsync(
+                var isObserver = await HandleSwitchWebcastCommandAsync(
                     args.UserName, args.Key, args.ConnectionId, args.IsObserver, args.PeerPort);
                 // The handler's returned value replaces the requested observer flag before the
                 // result is built.
-                args.IsObserver = observerSocket;
+                args.IsObserver = isObserver;
                 args.ResultData = CreateSwitchWebcastResult(args);
                 completion.TrySetResult();
             }

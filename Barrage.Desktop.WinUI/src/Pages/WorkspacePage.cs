@@ -348,12 +348,12 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
             RalnoVikLog.Write("live-stream", $"rendered playback sources={currentObservations.Length}");
             // The playback source is refreshed only when the URL list changed and publishing is
             // still current for this generation.
-            if (currentObservations.Length > 0 && TryGetLivePublishingContext(out var frameGeneration, out var frameToken) &&
-                IsLivePublishingCurrent(frameGeneration, frameToken) && !string.IsNullOrWhiteSpace(_boundTikTokId))
+            if (currentObservations.Length > 0 && TryGetLivePublishingContext(out var liveGeneration, out var liveToken) &&
+                IsLivePublishingCurrent(liveGeneration, liveToken) && !string.IsNullOrWhiteSpace(_boundTikTokId))
             {
                 _liveStartClient?.RefreshCurrentPlaybackSource(_boundTikTokId, GetLatestLiveStreams());
                 RalnoVikLog.Write("live-stream",
-                    $"rendered fallback offered sourceRoom={anchor.RoomId} generation={frameGeneration} sources={currentObservations.Length}");
+                    $"rendered fallback offered sourceRoom={anchor.RoomId} generation={liveGeneration} sources={currentObservations.Length}");
             }
         }
 
@@ -429,8 +429,8 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
         }
         // This scan also updates _playingLiveStreams as a side effect before the candidates are
         // selected.
-        var diagnosticUrls = await transport.DiscoverVideoStreamsFromPageAsync(cancellationToken).ConfigureAwait(false);
-        OnPlayingVideoStreamsChanged(diagnosticUrls);
+        var pageStreamUrls = await transport.DiscoverVideoStreamsFromPageAsync(cancellationToken).ConfigureAwait(false);
+        OnPlayingVideoStreamsChanged(pageStreamUrls);
         var candidates = CompanionLiveStreamSnapshot.SelectSources(
             [],
             Volatile.Read(ref _playingLiveStreams),
@@ -444,7 +444,7 @@ public sealed partial class WorkspacePage : Page, ILiveRoomNavigator
                              string.Equals(stream.TiktokId.Trim().TrimStart('@'), tiktokId.Trim().TrimStart('@'),
                                  StringComparison.OrdinalIgnoreCase))
             .ToArray();
-        RalnoVikLog.Write("live-proxy", $"Worker-requested PC page scan completed tiktok_id={tiktokId} urls={diagnosticUrls.Count} usable={result.Length}");
+        RalnoVikLog.Write("live-proxy", $"Worker-requested PC page scan completed tiktok_id={tiktokId} urls={pageStreamUrls.Count} usable={result.Length}");
         return result;
     }
 
