@@ -327,21 +327,21 @@ public sealed partial class TeamBroadcastWindow : ToolWindowBase
             {
                 return;
             }
-            var scope = "settings";
-            // A settings window that is already open for this plugin and scope is shown instead of
+            var instanceId = PluginSettingsRuntimeSelection.SettingsInstanceId;
+            // A settings window that is already open for this plugin and instance is shown instead of
             // creating a second one.
-            if (PluginSettingsWindow.ShowOpen(card.Manifest.Id, scope))
+            if (PluginSettingsWindow.ShowOpen(card.Manifest.Id, instanceId))
             {
                 card.Status.Text = App.Localization.Get("team_broadcast.settings_open");
                 return;
             }
             if (card.SettingsWindow is null)
             {
-                var settingsRuntime = _runtimeFactory(card.Manifest, scope);
+                var settingsRuntime = _runtimeFactory(card.Manifest, instanceId);
                 var installDirectory = _plugins.GetInstallDirectory(card.Manifest);
                 card.SettingsWindow = new PluginSettingsWindow(
                     card.Manifest.Id,
-                    scope,
+                    instanceId,
                     installDirectory,
                     card.Manifest.SettingsEntry,
                     card.Manifest.Version,
