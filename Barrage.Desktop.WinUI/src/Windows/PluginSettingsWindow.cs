@@ -194,7 +194,7 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
     {
         // Hooks are installed on every activation, but the zero-handle checks inside make the
         // repeat calls no-ops.
-        EnsureMouseWheelHook();
+        EnsureInputHooks();
         // Activation fires many times. The two flags make sure initialization starts once, and
         // they allow a retry after a failed attempt, because _initializing is cleared in finally
         // while _initialized stays false. A view that was already initialized keeps its
@@ -311,7 +311,7 @@ internal sealed class PluginSettingsWindow : ToolWindowBase
         return true;
     }
 
-    private void EnsureMouseWheelHook()
+    private void EnsureInputHooks()
     {
         if (_disposed) return;
         if (_mouseHook == nint.Zero)
