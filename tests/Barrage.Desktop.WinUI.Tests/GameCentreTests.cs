@@ -34,7 +34,7 @@ public class GameCentreTests : IDisposable
         Assert.Equal("/v1/external/games/catalog", Assert.Single(handler.Paths));
         Assert.Equal(["g1", "g2", "g3"], games.Select(game => game.Id));
         Assert.Equal(("Studio", "duel.exe", "https://cdn.test.example/duel.png", false, false),
-            (games[0].Description, games[0].ExecutableRelativePath, games[0].CoverImage, games[0].IsComingSoon, games[0].IsInternalTest));
+            (games[0].Description, games[0].ExecutableName, games[0].CoverImage, games[0].IsComingSoon, games[0].IsInternalTest));
         Assert.Equal(("uncategorized", string.Empty, true, false),
             (games[1].Category, games[1].CoverImage, games[1].IsComingSoon, games[1].IsInternalTest));
         Assert.Equal((true, true, "https://docs.test.example/beta"),

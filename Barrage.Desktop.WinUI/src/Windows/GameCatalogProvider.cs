@@ -13,7 +13,7 @@ internal sealed record GameCatalogItem(
     string Description,
     string CoverImage,
     string Version,
-    string ExecutableRelativePath,
+    string ExecutableName,
     Uri DownloadUrl,
     Uri DocumentationUrl,
     Uri ExternalSiteUrl,

@@ -90,7 +90,7 @@ internal sealed class GameInstaller
                     }
                 }
 
-                var executable = FindExecutable(staging, game.ExecutableRelativePath)
+                var executable = FindExecutable(staging, game.ExecutableName)
                     ?? throw new InvalidDataException(App.Localization.Get("game.error.not_installed"));
                 var metadata = new GameInstallMetadata(game.Id, game.Version, Path.GetRelativePath(staging, executable));
                 await File.WriteAllTextAsync(
