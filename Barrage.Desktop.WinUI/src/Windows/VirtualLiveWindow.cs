@@ -1702,10 +1702,10 @@ public sealed class VirtualLiveWindow : ToolWindowBase
 
             // checked makes a stream larger than int.MaxValue throw instead of wrapping into a
             // negative array size. The exception is caught and logged below.
-            var uploadedBytes = new byte[checked((int)memoryStream.Size)];
+            var jpegBytes = new byte[checked((int)memoryStream.Size)];
             using var reader = new DataReader(memoryStream.GetInputStreamAt(0));
             await reader.LoadAsync((uint)memoryStream.Size);
-            reader.ReadBytes(uploadedBytes);
+            reader.ReadBytes(jpegBytes);
             // The frame goes to the page as a base64 JPEG data URL in a JSON message; the tick
             // timestamp travels with it.
             var message = JsonSerializer.Serialize(new
@@ -1713,7 +1713,7 @@ public sealed class VirtualLiveWindow : ToolWindowBase
                 type = "face.frame",
                 payload = new
                 {
-                    dataUrl = "data:image/jpeg;base64," + Convert.ToBase64String(uploadedBytes),
+                    dataUrl = "data:image/jpeg;base64," + Convert.ToBase64String(jpegBytes),
                     timestamp = now
                 }
             });
