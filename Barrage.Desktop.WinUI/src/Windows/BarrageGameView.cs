@@ -602,7 +602,7 @@ internal sealed partial class BarrageGameView : UserControl, IDisposable
 
     private void UpdatePreviewGames()
     {
-        var all = _allGames
+        var previewCards = _allGames
             .Where(card => card.Game.GameType == _selectedBusiness &&
                 (card.Game.IsComingSoon ||
                 (card.Game.IsInternalTest && card.Game.PreviewEnabled)))
@@ -610,21 +610,21 @@ internal sealed partial class BarrageGameView : UserControl, IDisposable
         // Leaves the strip alone when the set of preview cards is unchanged. `ApplyFilters` calls
         // this on every keystroke, and rebuilding each time would restart the rotation at the
         // first card.
-        if (PreviewGames.SequenceEqual(all))
+        if (PreviewGames.SequenceEqual(previewCards))
         {
             return;
         }
 
         StopPreviewTransition();
         PreviewGames.Clear();
-        foreach (var card in all)
+        foreach (var card in previewCards)
         {
             PreviewGames.Add(card);
         }
 
         _previewIndex = 0;
         ShowCurrentPreview();
-        PreviewViewport.Visibility = all.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        PreviewViewport.Visibility = previewCards.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         StartPreviewTimer();
     }
 
