@@ -4,7 +4,7 @@ namespace Barrage.Desktop.WinUI.Services;
 
 /// <summary>
 /// One retained gift on its way to the game: the journal's send slot is taken under EventId, then
-/// Payload is sent and the store marks the gift delivered.
+/// PayloadJson is sent and the store marks the gift delivered.
 /// </summary>
 public sealed record GameGiftDelivery(PendingGameGift Gift)
 {
