@@ -367,13 +367,13 @@ public sealed class LegacyLocalWebSocketServer : IDisposable
             // The capacity is a literal and must match the bounded channel size in the
             // constructor.
             var depth = Math.Max(0, Interlocked.Read(ref _depth)); const int capacity = 1024;
-            var lastSentAt = _lastSentTick == 0 ? -1 : Environment.TickCount64 - Interlocked.Read(ref _lastSentTick);
+            var lastSentAgoMs = _lastSentTick == 0 ? -1 : Environment.TickCount64 - Interlocked.Read(ref _lastSentTick);
             var latency = Interlocked.Read(ref _lastLatency); var error = _lastError;
             var sendingSince = Interlocked.Read(ref _sendingSince);
             return new
             {
                 ConnectionId = id, IsAuthorized = authorized, Enqueued = enqueued, Sent = sent, Dropped = dropped, Failed = failed,
-                QueueDepth = depth, QueueCapacity = capacity, LastSentAgoMs = lastSentAt,
+                QueueDepth = depth, QueueCapacity = capacity, LastSentAgoMs = lastSentAgoMs,
                 LastSocketSendMs = latency, LastSocketSendError = error,
                 SocketSendAgeMs = sendingSince > 0 ? Environment.TickCount64 - sendingSince : 0L,
                 Semantics = "socket send completed; game execution is not acknowledged"
