@@ -49,8 +49,8 @@ public sealed class CompanionLiveStartClient : IDisposable
         string clientRequestNo,
         CancellationToken cancellationToken,
         Uri? gameUrl = null,
-        IReadOnlyList<TiktokLiveStreamInfo>? stream = null) =>
-        ReportWithRetryAsync(accessToken, tiktokId, clientRequestNo, cancellationToken, gameUrl, stream, false);
+        IReadOnlyList<TiktokLiveStreamInfo>? streams = null) =>
+        ReportWithRetryAsync(accessToken, tiktokId, clientRequestNo, cancellationToken, gameUrl, streams, false);
 
     public Task<CompanionLiveStartResult> ReportWithCurrentPlaybackUrlAsync(
         string accessToken,
@@ -58,8 +58,8 @@ public sealed class CompanionLiveStartClient : IDisposable
         string clientRequestNo,
         CancellationToken cancellationToken,
         Uri? gameUrl = null,
-        IReadOnlyList<TiktokLiveStreamInfo>? stream = null) =>
-        ReportWithRetryAsync(accessToken, tiktokId, clientRequestNo, cancellationToken, gameUrl, stream, true);
+        IReadOnlyList<TiktokLiveStreamInfo>? streams = null) =>
+        ReportWithRetryAsync(accessToken, tiktokId, clientRequestNo, cancellationToken, gameUrl, streams, true);
 
     public void ClearCurrentPlaybackUrl()
     {
@@ -255,7 +255,7 @@ public sealed class CompanionLiveStartClient : IDisposable
         string clientRequestNo,
         CancellationToken cancellationToken,
         Uri? gameUrl,
-        IReadOnlyList<TiktokLiveStreamInfo>? stream,
+        IReadOnlyList<TiktokLiveStreamInfo>? streams,
         bool reuseCurrentPlaybackUrl,
         string? streamState = null,
         string? sourceRoomId = null,
@@ -279,7 +279,7 @@ public sealed class CompanionLiveStartClient : IDisposable
         // URL. Legacy starts (null state) and "ready" reports always build the payload.
         var streamPayload = streamState == "waiting"
             ? null
-            : await BuildStreamPayloadAsync(tiktokId, stream, reuseCurrentPlaybackUrl, cancellationToken).ConfigureAwait(false);
+            : await BuildStreamPayloadAsync(tiktokId, streams, reuseCurrentPlaybackUrl, cancellationToken).ConfigureAwait(false);
         if (streamPayload is not null && sourceRoomId is not null)
         {
             // The source room observed by the caller overrides whatever room id the stream payload
