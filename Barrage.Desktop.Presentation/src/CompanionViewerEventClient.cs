@@ -397,7 +397,7 @@ public sealed class CompanionViewerEventClient(
                     string.IsNullOrWhiteSpace(Text(data, "GiftId")) ||
                     !Number(data, "GiftCount", out var giftCount) || giftCount <= 0 ||
                     !Number(data, "GiftPrice", out var giftPrice) ||
-                    giftPrice is <= 0 or > 2147483647)
+                    giftPrice is <= 0 or > int.MaxValue)
                 {
                     return CompanionViewerFrameKind.Invalid;
                 }
