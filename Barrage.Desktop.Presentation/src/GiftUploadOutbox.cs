@@ -234,8 +234,7 @@ WHERE charge_event_id = $id;
         await using var connection = await OpenAsync(cancellationToken);
         await using var command = connection.CreateCommand();
         command.CommandText = "SELECT count(*) FROM gift_upload_outbox;";
-        var result = await command.ExecuteScalarAsync(cancellationToken);
-        return Convert.ToInt32(result);
+        return Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken));
     }
 
     public async Task<int> PruneTerminalHistoryAsync(CancellationToken cancellationToken=default){
