@@ -53,7 +53,7 @@ public sealed class CompanionLiveCommentClient : IAsyncDisposable
         }
         // A 1,000-char payload is charged 2,000 bytes; the worker subtracts the same amount on
         // dequeue, so both sides must compute it identically.
-        var cost = (long)record.Json.Length * 2L;
+        var cost = record.Json.Length * 2L;
         // The reservation is taken before writing; if the byte cap is exceeded or the channel is
         // full, TryWrite fails rather than waiting, and the reservation is returned below.
         if (Interlocked.Add(ref _bufferedBytes, cost) <= BufferBytes && _queue.Writer.TryWrite(new Pending(record.Json, record.At, liveId, tiktokId, roomId, bearerProvider, publishingCancellation)))
@@ -75,7 +75,7 @@ public sealed class CompanionLiveCommentClient : IAsyncDisposable
         {
             await foreach (var item in _queue.Reader.ReadAllAsync(_stop.Token).ConfigureAwait(false))
             {
-                Interlocked.Add(ref _bufferedBytes, -((long)item.Json.Length * 2L));
+                Interlocked.Add(ref _bufferedBytes, -(item.Json.Length * 2L));
                 if (item.Cancellation.IsCancellationRequested || !TryCreateEvent(item.Json, item.LiveId, item.RoomId, item.TiktokId, item.At, out var message))
                 {
                     continue;

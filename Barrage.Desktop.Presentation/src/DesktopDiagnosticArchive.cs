@@ -59,7 +59,7 @@ public static class DesktopDiagnosticArchive
                     // or deleted.
                     using var stream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                     var length = stream.Length;
-                    var toRead = (int)Math.Min((long)allowance, length);
+                    var toRead = (int)Math.Min(allowance, length);
                     // Reads only the tail, because the newest lines matter most.
                     stream.Position = length - toRead;
                     var raw = new byte[toRead]; int pos = 0; while (pos < toRead) { var n=stream.Read(raw,pos,toRead-pos); if(n==0)break; pos+=n; }
