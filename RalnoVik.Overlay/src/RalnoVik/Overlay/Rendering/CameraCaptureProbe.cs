@@ -35,7 +35,7 @@ internal static class CameraCaptureProbe
                 await Task.Delay(2000).ConfigureAwait(false);
                 // The first window of this class in any process, compared against our own window
                 // in the log.
-                var driverSelected = FindWindow("RalnoVikOverlayRenderWindow", null);
+                var driverSelected = FindWindow(RenderWindow.ClassName, null);
                 // Locate the process-owned render window by class.
                 var owned = IntPtr.Zero;
                 EnumWindows((window, _) =>
@@ -44,7 +44,7 @@ internal static class CameraCaptureProbe
                     if (processId != Environment.ProcessId) return true;
                     var className = new StringBuilder(256);
                     GetClassName(window, className, className.Capacity);
-                    if (className.ToString() != "RalnoVikOverlayRenderWindow") return true;
+                    if (className.ToString() != RenderWindow.ClassName) return true;
                     owned = window;
                     return false;
                 }, IntPtr.Zero);
