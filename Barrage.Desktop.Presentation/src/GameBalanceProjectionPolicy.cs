@@ -1,9 +1,3 @@
-using Microsoft.Data.Sqlite;
-using AlvaZo.Diagnostics;
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Text.Json;
-
 namespace Barrage.Desktop.Presentation;
 
 public static class GameBalanceProjectionPolicy
