@@ -1,6 +1,3 @@
-using System.Threading.Channels;
-using Barrage.Contracts;
-
 namespace Barrage.Collector;
 
 /// <summary>
